@@ -1566,6 +1566,8 @@ UpdateRoomInvitationAsync(
                     return;
                 }
 
+                if (ServerEndpointProvider.Override is { } overrideUrl) { if (!await IsServerAvailableAsync(overrideUrl)) throw new HttpRequestException("The GalmeLin server at GALMELIN_SERVER_URL is not available."); _httpClient.BaseAddress = new Uri(overrideUrl); _serverSelected = true; return; }
+
                 if (await IsServerAvailableAsync(LocalServerUrl))
                 {
                     _httpClient.BaseAddress = new Uri(LocalServerUrl);
@@ -1620,7 +1622,7 @@ UpdateRoomInvitationAsync(
             }
         }
 
-        private static string LoadConfiguredServerUrl()
+        internal static string LoadConfiguredServerUrl()
         {
             try
             {
@@ -1706,7 +1708,7 @@ UpdateRoomInvitationAsync(
             }
         }
 
-        private static async Task<bool> IsServerAvailableAsync(
+        internal static async Task<bool> IsServerAvailableAsync(
             string serverUrl)
         {
             try
