@@ -24,7 +24,7 @@ namespace GalmeLin.APP.Services
         private const string LanServerUrl = "http://10.0.0.3:5050/";
         private const string PublicServerUrl = "http://203.0.113.10:5050/";
 
-        private readonly HttpClient _httpClient;
+        private HttpClient _httpClient;
         private readonly string _token;
         private bool _serverSelected;
         private readonly SemaphoreSlim _serverLock = new(1, 1);
@@ -118,7 +118,7 @@ namespace GalmeLin.APP.Services
             }
         }
 
-        public async Task<AdminResult<bool>> BanUserAsync(long publicUserId, string reason, CancellationToken ct = default)
+        public async Task<AdminResult<bool>> BanUserAsync(long publicUserId, string reason = "", CancellationToken ct = default)
         {
             try
             {
@@ -147,7 +147,7 @@ namespace GalmeLin.APP.Services
             }
         }
 
-        public async Task<AdminResult<bool>> UnbanUserAsync(long publicUserId, string reason, CancellationToken ct = default)
+        public async Task<AdminResult<bool>> UnbanUserAsync(long publicUserId, string reason = "", CancellationToken ct = default)
         {
             try
             {
@@ -2061,6 +2061,8 @@ namespace GalmeLin.APP.Services
                 if (_serverSelected && _httpClient.BaseAddress != null)
                     return;
 
+                if (ServerEndpointProvider.Override is { } overrideUrl) { if (!await IsServerAvailableAsync(overrideUrl)) throw new HttpRequestException("The GalmeLin server at GALMELIN_SERVER_URL is not available."); _httpClient.BaseAddress = new Uri(overrideUrl); _serverSelected = true; return; }
+
                 if (await IsServerAvailableAsync(LocalServerUrl))
                 {
                     _httpClient.BaseAddress = new Uri(LocalServerUrl);
@@ -2108,7 +2110,7 @@ namespace GalmeLin.APP.Services
         private async Task ResetServerAsync()
         {
             await _serverLock.WaitAsync();
-            try { _serverSelected = false; _httpClient.BaseAddress = null; }
+            try { _serverSelected = false; _httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(5) }; }
             finally { _serverLock.Release(); }
         }
 

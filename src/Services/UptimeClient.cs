@@ -12,7 +12,7 @@ namespace GalmeLin.APP.Services;
 /// </summary>
 public sealed class UptimeClient : IDisposable
 {
-    private const string BaseUrl = "http://10.0.0.3:5050";
+    private static string BaseUrl => ServerEndpointProvider.Pick("http://10.0.0.3:5050");
     private readonly HttpClient _http;
     private readonly string _token;
 
