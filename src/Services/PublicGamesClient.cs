@@ -21,7 +21,7 @@ public sealed class PublicGamesClient
     public async Task<List<GameCatalogEntry>?> GetGamesAsync(
         CancellationToken ct = default)
     {
-        foreach (var url in ServerUrls)
+        foreach (var url in ServerEndpointProvider.Candidates(ServerUrls))
         {
             try
             {
@@ -69,6 +69,6 @@ public sealed class PublicGamesClient
     {
         public bool Success { get; set; }
         public int Count { get; set; }
-        public List<ServerGameDto>? Games { get; set; }
+        public List<AdminGameInfo>? Games { get; set; }
     }
 }
