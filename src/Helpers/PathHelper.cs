@@ -25,7 +25,7 @@ public static class PathHelper
             return string.Empty;
         }
 
-        return Path.GetFullPath(Environment.ExpandEnvironmentVariables(value));
+        return Path.GetFullPath(Environment.ExpandEnvironmentVariables(value), AppContext.BaseDirectory);
     }
 
     public static string NormalizeOptional(string? path)

@@ -161,6 +161,10 @@ public sealed class UpdaterClient : IDisposable
         if (path is null)
             return new[] { originalUrl };
 
+        // GALMELIN_SERVER_URL, when set, stands in for every known host.
+        if (ServerEndpointProvider.Override is { } overrideUrl)
+            return new[] { overrideUrl + path };
+
         var candidates = new List<string>(6);
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
