@@ -21,7 +21,11 @@ public sealed class FakeBackend : IDisposable
 
     public static readonly string DataHome = Path.Combine(Path.GetTempPath(), "galmelin-tests-" + Environment.ProcessId);
 
-    static FakeBackend() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+    static FakeBackend()
+    {
+        Directory.CreateDirectory(DataHome); // GetFolderPath gives "" for a folder that does not exist
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+    }
 
     public FakeBackend(Func<Request, (int Status, object? Body)>? respond = null)
     {
@@ -36,7 +40,10 @@ public sealed class FakeBackend : IDisposable
 
     public string BaseUrl { get; }
 
-    /// <summary>Status and body (a string is sent as it is, anything else as web JSON) for a request. "GET /" is the probe.</summary>
+    /// <summary>
+    /// Status and body for a request: a string or byte[] is sent as it is, an Action&lt;HttpListenerContext&gt;
+    /// writes the response itself, anything else goes as web JSON. "GET /" is the probe.
+    /// </summary>
     public Func<Request, (int Status, object? Body)> Respond { get; set; }
 
     public IReadOnlyList<Request> Requests { get { lock (_requests) return _requests.ToList(); } }
@@ -72,6 +79,13 @@ public sealed class FakeBackend : IDisposable
                 lock (_requests) _requests.Add(request);
 
                 var (status, body) = Respond(request);
+                if (body is Action<HttpListenerContext> write)
+                {
+                    context.Response.StatusCode = status;
+                    write(context);
+                    continue;
+                }
+
                 var bytes = body switch
                 {
                     null => Array.Empty<byte>(),
