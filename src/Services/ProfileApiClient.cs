@@ -35,6 +35,8 @@ public sealed class ProfileApiClient
             if (!string.IsNullOrWhiteSpace(_baseUrl))
                 return _baseUrl;
 
+            if (ServerEndpointProvider.Override is { } overrideUrl) { _baseUrl = overrideUrl; return _baseUrl; }
+
             if (await IsServerAvailableAsync(LocalServerUrl))
             {
                 _baseUrl = LocalServerUrl;

@@ -125,6 +125,8 @@ public sealed class RecentPlayersClient
             if (!string.IsNullOrWhiteSpace(_baseUrl))
                 return;
 
+            if (ServerEndpointProvider.Override is { } overrideUrl) { _baseUrl = overrideUrl; return; }
+
             if (await IsServerAvailableAsync(LocalServerUrl))
             {
                 _baseUrl = LocalServerUrl;

@@ -23,7 +23,7 @@ namespace GalmeLin.APP.Services
         private const string GalmeLinLanPrefix = "10.0.0.";
         private const int RequestRetryCount = 1;
 
-        private readonly HttpClient _httpClient;
+        private HttpClient _httpClient;
 
         private bool _serverSelected = false;
 
@@ -54,6 +54,8 @@ namespace GalmeLin.APP.Services
                 {
                     return true;
                 }
+
+                if (ServerEndpointProvider.Override is { } overrideUrl) { SetSelectedServer(overrideUrl); return await IsServerReachableAsync(overrideUrl); }
 
                 if (await IsServerReachableAsync(LoopbackServerUrl))
                 {
@@ -157,7 +159,7 @@ namespace GalmeLin.APP.Services
         private void SetSelectedServer(string serverUrl)
         {
             _selectedServerUrl = NormalizeServerUrl(serverUrl);
-            _httpClient.BaseAddress = new Uri(_selectedServerUrl);
+            _httpClient = new HttpClient { BaseAddress = new Uri(_selectedServerUrl), Timeout = RequestTimeout };
             _serverSelected = true;
         }
 
@@ -921,7 +923,7 @@ namespace GalmeLin.APP.Services
         {
             try
             {
-                var error = await response.Content.ReadFromJsonAsync<ErrorResponse>();
+                var error = await response.Content.ReadFromJsonAsync<RoomClientErrorResponse>();
                 if (!string.IsNullOrWhiteSpace(error?.Error))
                 {
                     return error.Error;

@@ -409,7 +409,7 @@ public sealed class SupportTicketClient
         return AdminResult<T>.Failed($"{operation} ناموفق: {message}", statusCode);
     }
 
-    private readonly HttpClient _httpClient;
+    private HttpClient _httpClient;
     private readonly string _token;
     private bool _serverSelected;
     private readonly SemaphoreSlim _serverLock = new(1, 1);
@@ -428,6 +428,8 @@ public sealed class SupportTicketClient
             {
                 return;
             }
+
+            if (ServerEndpointProvider.Override is { } overrideUrl) { if (!await IsServerAvailableAsync(overrideUrl)) throw new HttpRequestException("The GalmeLin server at GALMELIN_SERVER_URL is not available."); _httpClient.BaseAddress = new Uri(overrideUrl); _serverSelected = true; return; }
 
             if (await IsServerAvailableAsync(LocalServerUrl))
             {
@@ -479,7 +481,7 @@ public sealed class SupportTicketClient
         try
         {
             _serverSelected = false;
-            _httpClient.BaseAddress = null;
+            _httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
         }
         finally
         {

@@ -2,7 +2,6 @@ using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text.Json;
-using GalmeLin.Core;
 using NAudio.Wave;
 
 namespace GalmeLin.APP.Services;

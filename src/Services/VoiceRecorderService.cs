@@ -26,6 +26,7 @@ public sealed class VoiceRecorderService : IDisposable
     private string? _currentFilePath;
     private DateTime _recordingStartedAtUtc;
     private CancellationTokenSource? _recordingTimeoutCts;
+    private TaskCompletionSource<string?>? _stopped;
 
     public bool IsRecording
     {
@@ -134,9 +135,9 @@ public sealed class VoiceRecorderService : IDisposable
     }
 
     /// <summary>
-    /// Returns the path at once, but the writer is closed later in OnRecordingStopped;
-    /// RecordingStopped marks when the file is complete. Returns null when nothing is recording or
-    /// stopping fails.
+    /// Completes with the path once OnRecordingStopped has closed the writer, so the file is
+    /// complete and no longer locked. Returns null when nothing is recording, stopping fails or
+    /// capture ended with an error.
     /// </summary>
     public Task<string?> StopRecordingAsync()
     {
@@ -149,8 +150,9 @@ public sealed class VoiceRecorderService : IDisposable
 
             try
             {
+                _stopped ??= new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
                 _waveIn.StopRecording();
-                return Task.FromResult(_currentFilePath);
+                return _stopped.Task;
             }
             catch (Exception ex)
             {
@@ -384,12 +386,15 @@ public sealed class VoiceRecorderService : IDisposable
     private void OnRecordingStopped(object? sender, StoppedEventArgs e)
     {
         string? filePath;
+        TaskCompletionSource<string?>? stopped;
 
         lock (_sync)
         {
             // The path is captured before cleanup can clear it, for the event raised after the
             // lock.
             filePath = _currentFilePath;
+            stopped = _stopped;
+            _stopped = null;
 
             // A capture error discards the file and skips RecordingStopped.
             if (e.Exception is not null)
@@ -401,6 +406,7 @@ public sealed class VoiceRecorderService : IDisposable
 
                 RecordingError?.Invoke(this, e.Exception);
                 CleanupRecordingResources(deleteFile: true);
+                stopped?.TrySetResult(null);
                 return;
             }
 
@@ -425,6 +431,7 @@ public sealed class VoiceRecorderService : IDisposable
                 AppLogger.Error("Could not finalize voice recording.", "VOICE_RECORDER", ex);
                 CleanupRecordingResources(deleteFile: true);
                 RecordingError?.Invoke(this, ex);
+                stopped?.TrySetResult(null);
                 return;
             }
         }
@@ -435,6 +442,8 @@ public sealed class VoiceRecorderService : IDisposable
             RecordingStopped?.Invoke(this, filePath);
             AppLogger.Info($"Voice recording stopped. File='{filePath}'", "VOICE_RECORDER");
         }
+
+        stopped?.TrySetResult(filePath);
     }
 
     private string CreateTemporaryFilePath()
