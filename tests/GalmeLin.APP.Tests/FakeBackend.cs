@@ -21,7 +21,12 @@ public sealed class FakeBackend : IDisposable
 
     public static readonly string DataHome = Path.Combine(Path.GetTempPath(), "galmelin-tests-" + Environment.ProcessId);
 
-    static FakeBackend() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+    // The folder must exist: GetFolderPath(LocalApplicationData) gives "" for a missing one.
+    static FakeBackend()
+    {
+        Directory.CreateDirectory(DataHome);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+    }
 
     public FakeBackend(Func<Request, (int Status, object? Body)>? respond = null)
     {
