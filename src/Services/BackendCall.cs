@@ -17,10 +17,12 @@ internal static class BackendCall
     public static async Task<HttpResponseMessage> SendAsync(
         HttpMethod method,
         string path,
-        string token,
+        string? token,
         object? body = null,
         string? baseUrl = null,
-        CancellationToken cancellationToken = default)
+        CancellationToken cancellationToken = default,
+        HttpClient? http = null,
+        HttpCompletionOption completion = HttpCompletionOption.ResponseContentRead)
     {
         string root = ServerEndpointProvider.Override
             ?? baseUrl
@@ -28,7 +30,11 @@ internal static class BackendCall
             ?? throw new HttpRequestException("No GalmeLin server is available.");
 
         using var request = new HttpRequestMessage(method, root.TrimEnd('/') + "/" + path);
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token.Trim());
+        if (!string.IsNullOrWhiteSpace(token))
+        {
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token.Trim());
+        }
+
         if (body is not null)
         {
             request.Content = JsonContent.Create(body);
@@ -36,12 +42,52 @@ internal static class BackendCall
 
         try
         {
-            return await Http.SendAsync(request, cancellationToken);
+            return await (http ?? Http).SendAsync(request, completion, cancellationToken);
         }
         catch (HttpRequestException)
         {
             ServerEndpointProvider.Invalidate();
             throw;
+        }
+    }
+
+    /// <summary>
+    /// <see cref="SendAsync"/> that answers null when no server answered (the endpoint is then
+    /// probed again on the next call); any other status is returned.
+    /// </summary>
+    public static async Task<HttpResponseMessage?> TrySendAsync(HttpClient http, HttpMethod method, string path, string? token,
+        object? body = null, HttpCompletionOption completion = HttpCompletionOption.ResponseContentRead)
+    {
+        try
+        {
+            return await SendAsync(method, path, token, body, http: http, completion: completion);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            ServerEndpointProvider.Invalidate();
+            AppLogger.Warning($"{method} {path} failed: {ex.Message}", "SERVER");
+            return null;
+        }
+    }
+
+    /// <summary>The JSON body of a 2xx answer, else null. Disposes the response.</summary>
+    public static async Task<T?> ReadAsync<T>(HttpResponseMessage? response) where T : class
+    {
+        using (response)
+        {
+            if (response is not { IsSuccessStatusCode: true })
+            {
+                if (response != null)
+                    AppLogger.Warning($"{response.RequestMessage?.RequestUri?.AbsolutePath} answered {(int)response.StatusCode}", "SERVER");
+                return null;
+            }
+
+            try { return await response.Content.ReadFromJsonAsync<T>(); }
+            catch (System.Text.Json.JsonException ex)
+            {
+                AppLogger.Warning($"Invalid JSON from {response.RequestMessage?.RequestUri?.AbsolutePath}: {ex.Message}", "SERVER");
+                return null;
+            }
         }
     }
 

@@ -34,7 +34,7 @@ public sealed class BackupClient : IDisposable
     /// <summary>Writes backup <paramref name="id"/> to <paramref name="filePath"/>, reporting percent done.</summary>
     public async Task DownloadAsync(long id, string filePath, IProgress<long> progress)
     {
-        using var response = await BackendRequest.SendAsync(_http, HttpMethod.Get, $"admin/backups/{id}/download", _token,
+        using var response = await BackendCall.TrySendAsync(_http, HttpMethod.Get, $"admin/backups/{id}/download", _token,
                                  completion: HttpCompletionOption.ResponseHeadersRead)
                              ?? throw new HttpRequestException("ارتباط با سرور برقرار نشد.");
         if (!response.IsSuccessStatusCode)
@@ -58,12 +58,12 @@ public sealed class BackupClient : IDisposable
 
     public async Task<bool> DeleteAsync(long id)
     {
-        using var response = await BackendRequest.SendAsync(_http, HttpMethod.Delete, $"admin/backups/{id}", _token);
+        using var response = await BackendCall.TrySendAsync(_http, HttpMethod.Delete, $"admin/backups/{id}", _token);
         return response?.IsSuccessStatusCode == true;
     }
 
     public void Dispose() => _http.Dispose();
 
     private async Task<T?> ReadAsync<T>(HttpMethod method, string path, object? body = null) where T : class
-        => await BackendRequest.ReadAsync<T>(await BackendRequest.SendAsync(_http, method, path, _token, body));
+        => await BackendCall.ReadAsync<T>(await BackendCall.TrySendAsync(_http, method, path, _token, body));
 }

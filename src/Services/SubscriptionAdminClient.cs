@@ -40,7 +40,7 @@ public sealed class SubscriptionAdminClient : IDisposable
     public void Dispose() => _http.Dispose();
 
     private async Task<T?> ReadAsync<T>(HttpMethod method, string path, object? body = null) where T : class
-        => await BackendRequest.ReadAsync<T>(await BackendRequest.SendAsync(_http, method, path, _bearerTokenProvider(), body));
+        => await BackendCall.ReadAsync<T>(await BackendCall.TrySendAsync(_http, method, path, _bearerTokenProvider(), body));
 
     private async Task<bool> SucceedsAsync(string path, object body)
         => (await ReadAsync<SuccessEnvelope>(HttpMethod.Post, path, body))?.Success == true;

@@ -47,7 +47,7 @@ public sealed class GameReviewClient
 
     private static async Task<(T? Body, string Error)> SendAsync<T>(HttpMethod method, string path, string? token, object? body = null) where T : class
     {
-        using var response = await BackendRequest.SendAsync(Http, method, path, token, body);
+        using var response = await BackendCall.TrySendAsync(Http, method, path, token, body);
         if (response == null)
             return (null, "ارتباط با سرور برقرار نشد.");
         if (response.StatusCode == HttpStatusCode.Unauthorized)
