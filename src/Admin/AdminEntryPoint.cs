@@ -71,7 +71,7 @@ public static class AdminEntryPoint
         {
             var pm = PermissionManager.Instance;
 
-            var baseUrls = new[] { "http://10.0.0.3:5050", "http://127.0.0.1:5050", "http://203.0.113.10:5050" };
+            var baseUrls = ServerEndpointProvider.Candidates("http://10.0.0.3:5050", "http://127.0.0.1:5050", "http://203.0.113.10:5050");
             bool refreshed = false;
             foreach (var url in baseUrls)
             {
@@ -313,7 +313,7 @@ public static class AdminEntryPoint
             if (!hasAdmin)
             {
                 bool refreshed = false;
-                var urls = new[] { "http://10.0.0.3:5050", "http://127.0.0.1:5050", "http://203.0.113.10:5050" };
+                var urls = ServerEndpointProvider.Candidates("http://10.0.0.3:5050", "http://127.0.0.1:5050", "http://203.0.113.10:5050");
                 foreach (var url in urls)
                 {
                     try
@@ -345,14 +345,14 @@ public static class AdminEntryPoint
             win.Owner = owner;
 
             // Refresh permissions in the background before showing the admin panel
-            _ = pm.RefreshAsync("http://10.0.0.3:5050", app.AuthToken, CancellationToken.None);
+            _ = pm.RefreshAsync(ServerEndpointProvider.Pick("http://10.0.0.3:5050"), app.AuthToken, CancellationToken.None);
 
             win.ShowDialog();
 
             // Re-check permissions after admin window closes (admin might have granted new perms)
             try
             {
-                await pm.RefreshAsync("http://10.0.0.3:5050", app.AuthToken, CancellationToken.None);
+                await pm.RefreshAsync(ServerEndpointProvider.Pick("http://10.0.0.3:5050"), app.AuthToken, CancellationToken.None);
                 UpdateButtonVisibility(btn);
             }
             catch { }

@@ -79,7 +79,7 @@ namespace GalmeLin.APP.Admin
 
                 // Only the first 200 matching rows are fetched.
                 var page = await _client.QueryAsync(
-                    level: level, category: category, search: search, take: 200, skip: 0);
+                    level: level, category: category, search: search, from: null, to: null, limit: 200, offset: 0);
 
                 // A null page empties the grid.
                 LogsGrid.ItemsSource = page?.Items;

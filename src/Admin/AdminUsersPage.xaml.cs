@@ -182,7 +182,7 @@ public partial class AdminUsersPage : UserControl
     private async Task ToggleUserActiveAsync(AdminUserRowVm row, bool ban)
     {
         if (_client == null) return;
-        if (!AdminPermissions.Has(_permissions, "users.ban"))
+        if (!PermissionManager.Instance.Has("users.ban"))
         {
             MessageBox.Show("شما دسترسی لازم برای این عملیات را ندارید.", "پنل مدیریت",
                 MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -214,7 +214,7 @@ public partial class AdminUsersPage : UserControl
     private async Task ChangeRoleAsync(AdminUserRowVm row, string newRole)
     {
         if (_client == null) return;
-        if (!AdminPermissions.Has(_permissions, "admins.manage"))
+        if (!PermissionManager.Instance.Has("admins.manage"))
         {
             MessageBox.Show("شما دسترسی لازم برای تغییر نقش را ندارید.", "پنل مدیریت",
                 MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -245,7 +245,7 @@ public partial class AdminUsersPage : UserControl
     private async Task ResetUserPasswordAsync(AdminUserRowVm row)
     {
         if (_client == null) return;
-        if (!AdminPermissions.Has(_permissions, "users.ban"))
+        if (!PermissionManager.Instance.Has("users.ban"))
         {
             MessageBox.Show("شما دسترسی لازم برای این عملیات را ندارید.", "پنل مدیریت",
                 MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -290,7 +290,7 @@ public partial class AdminUsersPage : UserControl
     private async Task WarnUserAsync(AdminUserRowVm row)
     {
         if (_client == null) return;
-        if (!AdminPermissions.Has(_permissions, "users.ban"))
+        if (!PermissionManager.Instance.Has("users.ban"))
         {
             MessageBox.Show("شما دسترسی لازم برای این عملیات را ندارید.", "پنل مدیریت",
                 MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -319,7 +319,7 @@ public partial class AdminUsersPage : UserControl
     private async Task MuteUserAsync(AdminUserRowVm row)
     {
         if (_client == null) return;
-        if (!AdminPermissions.Has(_permissions, "users.ban"))
+        if (!PermissionManager.Instance.Has("users.ban"))
         {
             MessageBox.Show("شما دسترسی لازم برای این عملیات را ندارید.", "پنل مدیریت",
                 MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -348,7 +348,7 @@ public partial class AdminUsersPage : UserControl
     private async Task UnmuteUserAsync(AdminUserRowVm row)
     {
         if (_client == null) return;
-        if (!AdminPermissions.Has(_permissions, "users.ban"))
+        if (!PermissionManager.Instance.Has("users.ban"))
         {
             MessageBox.Show("شما دسترسی لازم برای این عملیات را ندارید.", "پنل مدیریت",
                 MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -375,7 +375,7 @@ public partial class AdminUsersPage : UserControl
     private async Task KickUserAsync(AdminUserRowVm row)
     {
         if (_client == null) return;
-        if (!AdminPermissions.Has(_permissions, "users.ban"))
+        if (!PermissionManager.Instance.Has("users.ban"))
         {
             MessageBox.Show("شما دسترسی لازم برای این عملیات را ندارید.", "پنل مدیریت",
                 MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -523,25 +523,12 @@ public partial class AdminUsersPage : UserControl
                 return;
 
             // ─── 5. API call ───
-            var app = System.Windows.Application.Current as App;
-            if (app == null || string.IsNullOrWhiteSpace(app.AuthToken))
-            {
-                MessageBox.Show("نشست معتبر نیست.", "خطا", MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
+            AppLogger.Info($"[DELETE-USER] DELETE admin/users/{publicUserId}", "RBAC");
 
-            var baseUrl = "http://10.0.0.3:5050/";
+            var resp = await _client.DeleteUserAsync(publicUserId);
+            AppLogger.Info($"[DELETE-USER] Response: {(resp.IsSuccess ? "OK" : resp.Error)}", "RBAC");
 
-            using var http = new System.Net.Http.HttpClient { BaseAddress = new Uri(baseUrl), Timeout = TimeSpan.FromSeconds(10) };
-            var req = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Delete, $"admin/users/{publicUserId}");
-            req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", app.AuthToken);
-
-            AppLogger.Info($"[DELETE-USER] DELETE {baseUrl}admin/users/{publicUserId}", "RBAC");
-
-            var resp = await http.SendAsync(req);
-            AppLogger.Info($"[DELETE-USER] Response: {(int)resp.StatusCode}", "RBAC");
-
-            if (resp.IsSuccessStatusCode)
+            if (resp.IsSuccess)
             {
                 MessageBox.Show($"کاربر «{username}» با موفقیت حذف شد.",
                     "موفق", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -573,9 +560,8 @@ public partial class AdminUsersPage : UserControl
             }
             else
             {
-                var body = await resp.Content.ReadAsStringAsync();
-                AppLogger.Warning($"[DELETE-USER] Delete failed: HTTP {(int)resp.StatusCode} — {body}", "RBAC");
-                MessageBox.Show($"خطای حذف (HTTP {(int)resp.StatusCode}):\n\n{body}",
+                AppLogger.Warning($"[DELETE-USER] Delete failed: HTTP {resp.StatusCode} — {resp.Error}", "RBAC");
+                MessageBox.Show($"خطای حذف:\n\n{resp.Error}",
                     "خطا", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }

@@ -29,6 +29,9 @@ namespace GalmeLin.APP.Admin
         private readonly AdminMonitoringPage _monitoringPage;
         private readonly AdminSubscriptionsPage _subscriptionsPage;
         private readonly AdminGameCatalogPage _catalogPage;
+        private readonly AdminBackupsPage _backupsPage;
+        private readonly AdminSystemLogsPage _systemLogsPage;
+        private readonly AdminUptimePage _uptimePage;
 
         private string _currentPage = "Users";
         private readonly IReadOnlyList<string> _permissions;
@@ -61,7 +64,10 @@ namespace GalmeLin.APP.Admin
             _reviewsPage = new AdminReviewsPage(_client);
             _monitoringPage = new AdminMonitoringPage(_client);
             _subscriptionsPage = new AdminSubscriptionsPage(token);
-            _catalogPage = new AdminGameCatalogPage("http://10.0.0.3:5050", token);
+            _catalogPage = new AdminGameCatalogPage(ServerEndpointProvider.Pick("http://10.0.0.3:5050"), token);
+            _backupsPage = new AdminBackupsPage(new BackupClient(token));
+            _systemLogsPage = new AdminSystemLogsPage(new LogClient(token));
+            _uptimePage = new AdminUptimePage(new UptimeClient(token));
 
             // All pages go into the same grid cell and are stacked there. ShowPageAsync decides
             // which one is visible.
@@ -79,6 +85,9 @@ namespace GalmeLin.APP.Admin
             ContentHost.Children.Add(_monitoringPage);
             ContentHost.Children.Add(_subscriptionsPage);
             ContentHost.Children.Add(_catalogPage);
+            ContentHost.Children.Add(_backupsPage);
+            ContentHost.Children.Add(_systemLogsPage);
+            ContentHost.Children.Add(_uptimePage);
 
             // These are display-only placeholders. The permission logic reads the raw role, not
             // this text.
@@ -146,6 +155,9 @@ namespace GalmeLin.APP.Admin
                             SetNavVisibility(NavTicketsButton, true);
                             SetNavVisibility(NavMonitoringButton, true);
                             SetNavVisibility(NavSubscriptionsButton, true);
+                            SetNavVisibility(NavBackupsButton, true);
+                            SetNavVisibility(NavSystemLogsButton, true);
+                            SetNavVisibility(NavUptimeButton, true);
                             if (NavCatalogButton != null) NavCatalogButton.Visibility = Visibility.Visible;
                         }
                         else
@@ -163,6 +175,9 @@ namespace GalmeLin.APP.Admin
                             SetNavVisibility(NavTicketsButton, false);
                             SetNavVisibility(NavMonitoringButton, false);
                             SetNavVisibility(NavSubscriptionsButton, false);
+                            SetNavVisibility(NavBackupsButton, false);
+                            SetNavVisibility(NavSystemLogsButton, false);
+                            SetNavVisibility(NavUptimeButton, false);
                             if (NavCatalogButton != null) NavCatalogButton.Visibility = Visibility.Visible;
                         }
                         // Returning here skips the HasPerm pass below. With no manager and an
@@ -190,6 +205,9 @@ namespace GalmeLin.APP.Admin
                 SetNavVisibility(NavReviewsButton, HasPerm("reviews.manage"));
                 SetNavVisibility(NavMonitoringButton, HasPerm("monitoring.view"));
                 SetNavVisibility(NavSubscriptionsButton, HasPerm("subs.view"));
+                SetNavVisibility(NavBackupsButton, HasPerm("backups.view"));
+                SetNavVisibility(NavSystemLogsButton, HasPerm("syslogs.view"));
+                SetNavVisibility(NavUptimeButton, HasPerm("uptime.view"));
                 if (NavCatalogButton != null) NavCatalogButton.Visibility = HasPerm("catalog.view") ? Visibility.Visible : Visibility.Collapsed;
 
                 AppLogger.Info($"[RBAC] Filter applied: PM={pm.IsLoaded}, Role={_userRole}, Perms={_permissions?.Count ?? 0}", "RBAC");
@@ -238,6 +256,9 @@ namespace GalmeLin.APP.Admin
             if (HasPerm("performance.view")) return "Performance";
             if (HasPerm("monitoring.view")) return "Monitoring";
             if (HasPerm("subs.view")) return "Subscriptions";
+            if (HasPerm("backups.view")) return "Backups";
+            if (HasPerm("syslogs.view")) return "SystemLogs";
+            if (HasPerm("uptime.view")) return "Uptime";
 
             // Fallback: if we're SuperAdmin but no permissions received, show Users
             bool isSuperAdmin = string.Equals(_userRole, "SuperAdmin", StringComparison.OrdinalIgnoreCase);
@@ -269,12 +290,11 @@ namespace GalmeLin.APP.Admin
                     !pm.IsLoaded)
                 {
                     AppLogger.Info("[RBAC] AdminWindow: forcing refresh before filter", "RBAC");
-                    foreach (var baseUrl in new[]
-                             {
+                    foreach (var baseUrl in ServerEndpointProvider.Candidates(
                                  "http://127.0.0.1:5050",
                                  "http://10.0.0.3:5050",
                                  "http://203.0.113.10:5050"
-                             })
+                             ))
                     {
                         try
                         {
@@ -350,6 +370,9 @@ namespace GalmeLin.APP.Admin
                 _monitoringPage.Visibility = page == "Monitoring" ? Visibility.Visible : Visibility.Collapsed;
                 _subscriptionsPage.Visibility = page == "Subscriptions" ? Visibility.Visible : Visibility.Collapsed;
                 _catalogPage.Visibility = page == "Catalog" ? Visibility.Visible : Visibility.Collapsed;
+                _backupsPage.Visibility = page == "Backups" ? Visibility.Visible : Visibility.Collapsed;
+                _systemLogsPage.Visibility = page == "SystemLogs" ? Visibility.Visible : Visibility.Collapsed;
+                _uptimePage.Visibility = page == "Uptime" ? Visibility.Visible : Visibility.Collapsed;
 
                 // Reset all nav buttons to "idle" state before activating the selected one.
                 NavUsersButton.Tag = null;
@@ -366,6 +389,9 @@ namespace GalmeLin.APP.Admin
                 NavMonitoringButton.Tag = null;
                 NavSubscriptionsButton.Tag = null;
                 NavCatalogButton.Tag = null;
+                NavBackupsButton.Tag = null;
+                NavSystemLogsButton.Tag = null;
+                NavUptimeButton.Tag = null;
 
                 switch (page)
                 {
@@ -459,6 +485,25 @@ namespace GalmeLin.APP.Admin
                         PageSubtitleText.Text = "مدیریت بازی‌های کاتالوگ سرور (PR-06)";
                         break;
 
+                    // These three load when they are loaded and poll on their own timers.
+                    case "Backups":
+                        NavBackupsButton.Tag = "Active";
+                        PageTitleText.Text = "پشتیبان‌گیری";
+                        PageSubtitleText.Text = "پشتیبان‌های پایگاه داده، بازیابی آزمایشی و پاک‌سازی";
+                        break;
+
+                    case "SystemLogs":
+                        NavSystemLogsButton.Tag = "Active";
+                        PageTitleText.Text = "لاگ‌های سیستم";
+                        PageSubtitleText.Text = "لاگ‌های سرور با فیلتر سطح، دسته و جستجو";
+                        break;
+
+                    case "Uptime":
+                        NavUptimeButton.Tag = "Active";
+                        PageTitleText.Text = "پایداری سرور";
+                        PageSubtitleText.Text = "درصد دسترس‌پذیری و قطعی‌های اخیر";
+                        break;
+
                     case "Users":
                         NavUsersButton.Tag = "Active";
                         PageTitleText.Text = "کاربران";
@@ -493,6 +538,9 @@ namespace GalmeLin.APP.Admin
         private async void NavMonitoringButton_Click(object sender, RoutedEventArgs e) => await ShowPageAsync("Monitoring");
         private async void NavSubscriptionsButton_Click(object sender, RoutedEventArgs e) => await ShowPageAsync("Subscriptions");
         private async void NavCatalogButton_Click(object sender, RoutedEventArgs e) => await ShowPageAsync("Catalog");
+        private async void NavBackupsButton_Click(object sender, RoutedEventArgs e) => await ShowPageAsync("Backups");
+        private async void NavSystemLogsButton_Click(object sender, RoutedEventArgs e) => await ShowPageAsync("SystemLogs");
+        private async void NavUptimeButton_Click(object sender, RoutedEventArgs e) => await ShowPageAsync("Uptime");
 
         private void TitleBar_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {

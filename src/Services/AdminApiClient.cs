@@ -176,6 +176,35 @@ namespace GalmeLin.APP.Services
             }
         }
 
+        /// <summary>Deletes the account on the server this client selected (DELETE admin/users/{id}).</summary>
+        public async Task<AdminResult<bool>> DeleteUserAsync(long publicUserId, CancellationToken ct = default)
+        {
+            try
+            {
+                await EnsureServerSelectedAsync(ct);
+                using var req = BuildRequest(HttpMethod.Delete, $"admin/users/{publicUserId}");
+                using var resp = await _httpClient.SendAsync(req, ct);
+                if (!resp.IsSuccessStatusCode)
+                    return await MapErrorAsync<bool>(resp, "حذف کاربر");
+                return AdminResult<bool>.Succeeded(true);
+            }
+            catch (TaskCanceledException)
+            {
+                await ResetServerAsync();
+                return AdminResult<bool>.Failed("زمان درخواست به پایان رسید.");
+            }
+            catch (HttpRequestException)
+            {
+                await ResetServerAsync();
+                return AdminResult<bool>.Failed("ارتباط با سرور برقرار نشد.");
+            }
+            catch (Exception ex)
+            {
+                AppLogger.Error($"DeleteUser({publicUserId}) failed.", "ADMIN", ex);
+                return AdminResult<bool>.Failed("خطای غیرمنتظره.");
+            }
+        }
+
         public async Task<AdminResult<string>> SetUserRoleAsync(long publicUserId, string newRole, CancellationToken ct = default)
         {
             try
