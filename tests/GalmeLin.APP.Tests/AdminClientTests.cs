@@ -10,7 +10,7 @@ public class AdminClientTests
         ("GET", "/") => (200, "GalmeLin"),
         ("GET", "/admin/users?limit=100&offset=0&search=ros") =>
             (200, new { success = true, total = 1, count = 1, users = new[] { new { publicUserId = 7007, username = "rostam", role = "Admin", isActive = true } } }),
-        ("POST", "/admin/users/7007/ban") or ("POST", "/admin/features/voice") => (200, new { success = true }),
+        ("POST", "/admin/users/7007/ban") or ("POST", "/admin/features/voice") or ("DELETE", "/admin/users/7007") => (200, new { success = true }),
         ("GET", "/admin/crashes/stats") => (200, new { success = true, totalCrashes = 3, unresolvedCrashes = 2 }),
         ("GET", "/admin/stats") => (401, null),
         _ => (500, new { error = "پایگاه داده در دسترس نیست" })
@@ -26,6 +26,7 @@ public class AdminClientTests
         Assert.True(users.IsSuccess, users.Error);
         Assert.Equal("rostam", users.Data!.Users.Single().Username);
         Assert.True((await client.BanUserAsync(7007)).IsSuccess);
+        Assert.True((await client.DeleteUserAsync(7007)).IsSuccess);
         Assert.True((await client.SetFeatureFlagAsync("voice", false)).IsSuccess);
         var stats = await client.GetCrashStatsAsync();
         Assert.Equal((3, 2), (stats.Data!.TotalCrashes, stats.Data.UnresolvedCrashes));
@@ -106,6 +107,24 @@ public class AdminClientTests
         Assert.True(await client.RevokeKeyAsync(2, "revoked by admin"));
         Assert.False(await client.RevokeKeyAsync(3, "revoked by admin"));
         Assert.All(backend.Calls, c => Assert.Equal("Bearer tok", c.Authorization));
+    }
+
+    [Fact]
+    public async Task System_logs_are_queried_as_the_page_asks_and_uptime_is_read()
+    {
+        using var backend = new FakeBackend(r => r.PathAndQuery switch
+        {
+            "/admin/system-logs?level=Error&limit=200&offset=0" => (200, new { success = true, data = new { total = 1, items = new[] { new { id = 9, level = "Error", message = "db down" } } } }),
+            "/admin/uptime/summary" => (200, new { success = true, data = new { window24h = new { totalChecks = 4, upChecks = 3, uptimePercent = 75.0 } } }),
+            _ => (500, null)
+        });
+        using var logs = new LogClient("tok");
+        using var uptime = new UptimeClient("tok");
+
+        var page = await logs.QueryAsync(level: "Error", category: null!, search: null!, from: null, to: null, limit: 200, offset: 0);
+        Assert.Equal("db down", page.Items.Single().Message);
+        Assert.Equal("75.00%", (await uptime.GetSummaryAsync())!.Window24h.UptimeDisplay);
+        Assert.Null(await logs.GetStatsAsync());
     }
 
     [Fact]

@@ -45,6 +45,27 @@ public class CatalogClientTests
         Assert.Equal("نشست کاربر منقضی شده است. لطفاً دوباره وارد شوید.", (await client.SubmitReviewAsync("Counter-Strike", "old", 5, "")).Error);
     }
 
+    [Fact]
+    public async Task Admin_lists_saves_and_deletes_catalogue_games()
+    {
+        using var backend = new FakeBackend(r => (r.Method, r.PathAndQuery) switch
+        {
+            ("GET", "/games/catalog") => (200, new { games = new[] { new { id = "cs16", name = "Counter-Strike" } } }),
+            ("POST", "/admin/games/catalog") => (200, r.Body.Replace("\"Id\":\"\"", "\"Id\":\"dota\"")),
+            ("DELETE", "/admin/games/catalog/cs16") => (200, null),
+            _ => (404, null)
+        });
+        var client = new GameCatalogAdminClient(backend.BaseUrl);
+        client.SetToken("tok-admin");
+
+        Assert.Equal("cs16", (await client.GetCatalogAsync())!.Games.Single().Id);
+        var saved = await client.UpsertAsync(new GalmeLin.APP.Catalog.Models.GameCatalogEntry { Name = "Dota", Year = 2003 });
+        Assert.Equal(("dota", 2003), (saved!.Id, saved.Year));
+        Assert.True(await client.DeleteAsync("cs16"));
+        Assert.False(await client.DeleteAsync("missing"));
+        Assert.All(backend.Calls, c => Assert.Equal("Bearer tok-admin", c.Authorization));
+    }
+
     private static bool Add(List<string> stored, string body)
     {
         stored.Add(body);
