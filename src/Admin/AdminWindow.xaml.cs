@@ -485,7 +485,7 @@ namespace GalmeLin.APP.Admin
                         PageSubtitleText.Text = "مدیریت بازی‌های کاتالوگ سرور (PR-06)";
                         break;
 
-                    // These three load when they are loaded and poll on their own timers.
+                    // These three fetch on their own Loaded event and then poll on their own timers.
                     case "Backups":
                         NavBackupsButton.Tag = "Active";
                         PageTitleText.Text = "پشتیبان‌گیری";
