@@ -99,16 +99,16 @@ public partial class CreateRoomWindow : Window
                 maxPlayers,
                 passwordToSend);
 
-            if (!result.success || result.room == null)
+            if (!result.Success || result.Room == null)
             {
-                ShowError(string.IsNullOrWhiteSpace(result.message)
+                ShowError(string.IsNullOrWhiteSpace(result.Message)
                     ? "ساخت اتاق ناموفق بود."
-                    : EnsureSentenceEnd(result.message));
+                    : EnsureSentenceEnd(result.Message));
 
                 return;
             }
 
-            CreatedRoom = result.room;
+            CreatedRoom = result.Room;
             PlayerName = playerName;
 
             // Setting DialogResult closes the dialog; the finally block still runs afterwards.

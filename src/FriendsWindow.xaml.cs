@@ -294,7 +294,7 @@ namespace GalmeLin.APP
                         title: "درخواست دوستی",
                         message: $"کاربر «{request.Username}» برای شما درخواست دوستی فرستاده است.",
                         relatedId: relatedId,
-                        actionPublicUserId: request.PublicUserId);
+                        relatedPublicUserId: request.PublicUserId);
 
                     // The new key is added to the set so a duplicate inside the same batch is
                     // skipped too.
@@ -383,7 +383,7 @@ namespace GalmeLin.APP
                         title: "قبول درخواست دوستی",
                         message: $"کاربر «{acceptedUsername}» درخواست دوستی شما را پذیرفت.",
                         relatedId: relatedId,
-                        actionPublicUserId: friend.PublicUserId);
+                        relatedPublicUserId: friend.PublicUserId);
 
                     existingRelatedIds.Add(relatedId);
                     // The pending state is removed only after AddAsync succeeds. If adding the

@@ -588,8 +588,8 @@ namespace GalmeLin.APP
                 title,
                 message,
                 relatedId,
-                activityId: 0,
-                roomId: _roomId);
+                relatedPublicUserId: 0,
+                relatedRoomId: _roomId);
         }
 
         /// <summary>

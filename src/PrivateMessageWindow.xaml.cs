@@ -39,6 +39,9 @@ namespace GalmeLin.APP
 
             _friendPublicUserId = friendPublicUserId;
             _friendUsername = string.IsNullOrWhiteSpace(friendUsername) ? "کاربر" : friendUsername.Trim();
+            Title = "پیام خصوصی - " + _friendUsername;
+            FriendUsernameTextBlock.Text = _friendUsername;
+            FriendPublicIdTextBlock.Text = "شناسه عمومی: " + friendPublicUserId;
 
             _authClient = new AuthClient();
 
@@ -570,9 +573,9 @@ namespace GalmeLin.APP
 
                 VoiceMessageSendResult sendResult =
                     await _voiceMessageService.UploadAsync(
-                        recordingFilePath: filePath,
+                        filePath: filePath,
                         authToken: currentApp.AuthToken,
-                        recipientPublicUserId: _friendPublicUserId);
+                        recipientUserId: _friendPublicUserId);
 
 
                 if (!sendResult.Success)

@@ -1,5 +1,6 @@
 using System;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
@@ -60,7 +61,7 @@ namespace GalmeLin.APP
                 catch { /* اگر رنگ نامعتبر باشد، همان رنگ پایه‌ی XAML می‌ماند */ }
             }
 
-            Left = targetLeft + 420;
+            Left = targetLeft;
             Top = targetTop;
             Show();
 

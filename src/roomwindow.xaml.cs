@@ -679,7 +679,7 @@ namespace GalmeLin.APP
                 if (!result.Success || result.Room == null)
                 {
                     MessageBox.Show(
-                        GetJoinStateMessage(result.Error, room),
+                        GetJoinStateMessage(result.Message, room),
                         "ورود به اتاق",
                         MessageBoxButton.OK,
                         MessageBoxImage.Warning);

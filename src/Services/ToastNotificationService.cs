@@ -79,7 +79,7 @@ public sealed class ToastNotificationService
             {
                 try
                 {
-                    return w is null || !w.IsLoaded;
+                    return w is null || PresentationSource.FromVisual(w) is null;
                 }
                 catch
                 {
