@@ -25,6 +25,8 @@ public sealed class FakeBackend : IDisposable
     {
         Directory.CreateDirectory(DataHome); // GetFolderPath gives "" for a folder that does not exist
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+        // Temp files (update downloads) of this run only, apart from other runs on the machine.
+        Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateDirectory(Path.Combine(DataHome, "tmp")).FullName);
     }
 
     public FakeBackend(Func<Request, (int Status, object? Body)>? respond = null)
