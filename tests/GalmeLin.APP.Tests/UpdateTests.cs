@@ -27,6 +27,7 @@ public class UpdateTests
             if (breakOff && ranges.Count == 1)
             {
                 c.Response.OutputStream.Write(Package, 0, Package.Length / 2);
+                Thread.Sleep(300); // let the client read the half before the connection is reset
                 c.Response.Abort();
                 return;
             }
