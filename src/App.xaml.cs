@@ -130,6 +130,7 @@ namespace GalmeLin.APP
                     var restoredWindow = new MainWindow();
                     AdminEntryPoint.AttachIfAdmin(restoredWindow);
                     MainWindow = restoredWindow;
+                    ShutdownMode = ShutdownMode.OnMainWindowClose;
                     restoredWindow.Show();
                     return;
                 }
@@ -148,6 +149,7 @@ namespace GalmeLin.APP
                     var main = new MainWindow();
                     AdminEntryPoint.AttachIfAdmin(main);
                     MainWindow = main;
+                    ShutdownMode = ShutdownMode.OnMainWindowClose;
                     main.Show();
                 }
                 else
@@ -190,7 +192,7 @@ namespace GalmeLin.APP
                                 "✅",
                                 "به\u200Cروزرسانی آماده است",
                                 "نسخه جدید دانلود شد. برای نصب، برنامه را دوباره باز کنید.",
-                                accentHex: "#10B981",
+                                accentColor: "#10B981",
                                 duration: TimeSpan.FromSeconds(10));
                             break;
 
@@ -200,7 +202,7 @@ namespace GalmeLin.APP
                                 "⚠",
                                 "دانلود به\u200Cروزرسانی ناموفق",
                                 UpdateDownloadManager.Instance.LastError ?? "لطفاً دوباره تلاش کنید.",
-                                accentHex: "#EF4444",
+                                accentColor: "#EF4444",
                                 duration: TimeSpan.FromSeconds(8));
                             break;
                     }
@@ -690,7 +692,7 @@ namespace GalmeLin.APP
             {
                 if (_vpnManager != null)
                 {
-                    _vpnManager.DisconnectDefaultAsync().GetAwaiter().GetResult();
+                    Task.Run(_vpnManager.DisconnectDefaultAsync).GetAwaiter().GetResult();
                 }
             }
             catch (Exception ex)
@@ -711,7 +713,7 @@ namespace GalmeLin.APP
             catch { }
 
             base.OnExit(e);
-            Environment.Exit(0);
+            Environment.Exit(e.ApplicationExitCode);
         }
 
         /// <summary>

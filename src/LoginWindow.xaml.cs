@@ -480,7 +480,9 @@ namespace GalmeLin.APP
                         token: result.Token,
                         userId: result.UserId,
                         publicUserId: result.PublicUserId,
-                        username: result.Username
+                        username: result.Username,
+                        role: result.Role,
+                        permissions: result.Permissions
                     );
                 }
 
@@ -615,7 +617,9 @@ namespace GalmeLin.APP
                         token: loginResult.Token,
                         userId: loginResult.UserId,
                         publicUserId: loginResult.PublicUserId,
-                        username: loginResult.Username
+                        username: loginResult.Username,
+                        role: loginResult.Role,
+                        permissions: loginResult.Permissions
                     );
                 }
 
