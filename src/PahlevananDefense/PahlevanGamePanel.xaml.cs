@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using GalmeLin.APP.PahlevananDefense.Models;
-using GalmeLin.APP.PahlevananDefense.ViewModels;
 
 namespace GalmeLin.APP.PahlevananDefense
 {
