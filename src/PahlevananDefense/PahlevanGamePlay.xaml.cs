@@ -479,6 +479,7 @@ public partial class PahlevanGamePlay : UserControl
         _spawnedThisWave = 0;
         _isGameOver = false;
         _isPaused = false;
+        if (PauseButton != null) PauseButton.Content = "⏸";
         _lastSpawnTime = DateTime.MinValue;
         _lastFrameTime = DateTime.UtcNow;
         _sessionGoldEarned = 0;
@@ -757,6 +758,8 @@ public partial class PahlevanGamePlay : UserControl
     {
         if (UpgradeOverlay != null)
             UpgradeOverlay.Visibility = Visibility.Collapsed;
+        // Upgrades opened from the game-over screen return to it, where the match can restart.
+        if (_isGameOver && GameOverOverlay != null) GameOverOverlay.Visibility = Visibility.Visible;
     }
 
     private void UpdateUpgradeUI()
@@ -896,6 +899,8 @@ public partial class PahlevanGamePlay : UserControl
     {
         _isPaused = !_isPaused;
         if (PauseButton != null) PauseButton.Content = _isPaused ? "▶" : "⏸";
+        // Exit stops the timer, so resuming starts it again.
+        if (!_isPaused) _gameTimer.Start();
     }
 
     private void ExitButton_Click(object sender, RoutedEventArgs e)
@@ -1024,6 +1029,7 @@ public partial class PahlevanGamePlay : UserControl
         _spawnedThisWave = 0;
         _isGameOver = false;
         _isPaused = false;
+        if (PauseButton != null) PauseButton.Content = "⏸";
         _lastSpawnTime = DateTime.MinValue;
         _lastFrameTime = DateTime.UtcNow;
         _sessionGoldEarned = 0;

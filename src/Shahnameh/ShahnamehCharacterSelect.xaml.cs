@@ -317,10 +317,9 @@ namespace GalmeLin.APP.Shahnameh
                 "ZahhakCastle" => ArenaType.ZahhakCastle,
                 _ => ArenaType.Damavand
             };
-            // Loads and saves the profile itself instead of using _profile.
-            var profile = ShahnamehPlayerProfile.Load();
-            profile.ArenaPreference = chosen;
-            profile.Save();
+            // Saved through _profile, so a later hero pick keeps this arena.
+            _profile.ArenaPreference = chosen;
+            _profile.Save();
             UpdateArenaPickerVisual(chosen);
         }
 

@@ -55,6 +55,7 @@ namespace GalmeLin.APP.Shahnameh
         private DateTime _lastSpawnTime = DateTime.MinValue;
         private bool _isGameOver;
         private bool _isPaused;
+        private DateTime _pausedAt;
         private bool _hasRevival = true;
         private bool _bossSpawnedThisWave;
         /// <summary>
@@ -135,6 +136,10 @@ namespace GalmeLin.APP.Shahnameh
                 _bossSpawnedThisWave = false;
                 _meteors.Clear();
                 _projectiles.Clear();
+                _powerUps.Clear();
+                _comboCount = _maxCombo = 0;
+                // The first tick ends a boost left from the last match and hides its panel.
+                _powerUpEndTime = _abilityCooldownEnd = _invulnerableUntil = _slowMeteorsUntil = DateTime.MinValue;
                 // Clearing the canvas removes the player visual as well, so it is recreated
                 // further down.
                 GameCanvas.Children.Clear();
@@ -390,9 +395,15 @@ namespace GalmeLin.APP.Shahnameh
 
                 UpdateWave(now);
                 TrySpawnMeteor(now);
+                TrySpawnPowerUp(now);
                 UpdateMeteors(dt);
+                UpdatePowerUps(dt);
                 UpdateProjectiles(dt);
                 CheckCollisions();
+                CheckPowerUpCollection();
+                UpdatePowerUpActive(now);
+                UpdateCombo(now);
+                UpdateAbilityUI();
                 UpdateTimerLabel(now);
                 UpdateShootingStars(now);
             }
@@ -575,6 +586,8 @@ namespace GalmeLin.APP.Shahnameh
         {
             // Clean up boss label textblocks whose meteor is gone
             CleanupBossLabels();
+            // Jamshid's ability: meteors and bosses move at half speed until it ends.
+            if (DateTime.UtcNow < _slowMeteorsUntil) dt *= 0.5;
 
             // The loop runs backwards so RemoveAt(i) does not shift entries that have not been
             // visited yet.
@@ -681,6 +694,11 @@ namespace GalmeLin.APP.Shahnameh
                         {
                             AddScore(m.ScoreValue);
                             _meteorsDestroyed++;
+                            // Each kill within 3 s of the last one (UpdateCombo) adds to the combo;
+                            // from 3 it is shown with the current damage multiplier.
+                            _lastHitTime = DateTime.UtcNow;
+                            _maxCombo = Math.Max(_maxCombo, ++_comboCount);
+                            if (_comboCount >= 3) ShowComboDisplay(_comboCount, _damageMultiplier);
                             DestroyMeteor(m, hitGround: false);
                             _meteors.RemoveAt(mi);
                         }
@@ -777,6 +795,8 @@ namespace GalmeLin.APP.Shahnameh
         // ══════════════════════════════════════════════════════════════════
         private void ApplyDamage(int amount)
         {
+            // Esfandiar's ability: Earth takes no damage until it ends.
+            if (DateTime.UtcNow < _invulnerableUntil) return;
             _earthHp -= amount;
             UpdateHud();
 
@@ -945,6 +965,9 @@ namespace GalmeLin.APP.Shahnameh
         {
             _isPaused = !_isPaused;
             PauseButton.Content = _isPaused ? "▶" : "⏸";
+            // The wave clock stands still while paused: resuming moves its start on by the pause.
+            if (_isPaused) _pausedAt = DateTime.UtcNow;
+            else _waveStartTime += DateTime.UtcNow - _pausedAt;
         }
 
         /// <summary>
