@@ -12,14 +12,9 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using GalmeLin.APP.Controls;
 using GalmeLin.APP.Models;
-using GalmeLin.APP.Pages.Chat;
 using GalmeLin.APP.Services;
-using DiamondMode = GalmeLin.App.PlaytimeTracker.DiamondMode;
-using GalmeLin.App.PlaytimeTracker;
 using GalmeLin.APP.PahlevananDefense;
 using GalmeLin.APP.Shahnameh;
-using GalmeLin.APP.Login;
-using GalmeLin.APP.Windows;
 using NAudio.Wave;
 
 namespace GalmeLin.APP

@@ -11,7 +11,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using GalmeLin.APP.Models;
-using GalmeLin.APP.Platform.Common.Abstractions;
 using GalmeLin.APP.Services;
 
 namespace GalmeLin.APP
@@ -23,12 +22,6 @@ namespace GalmeLin.APP
             public Ellipse Shape;
             public double VX;
             public double VY;
-        }
-
-        private enum GameStatus
-        {
-            Ready,
-            RepairRequired,
         }
 
         /// <summary>

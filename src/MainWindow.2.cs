@@ -15,7 +15,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using GalmeLin.APP.Services;
-using GalmeLin.APP.Services.LocalPrint;
 using Microsoft.AspNetCore.SignalR.Client;
 
 namespace GalmeLin.APP;

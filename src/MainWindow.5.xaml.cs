@@ -350,7 +350,7 @@ namespace GalmeLin.APP
         };
 
         private readonly int[] _gemUpgCosts = { 2, 3, 4, 5 };
-        private readonly List<(string, int, string, bool)> _leaderboard = new();
+        private readonly List<(string Name, int Score, string Date, bool IsNewRecord)> _leaderboard = new();
         private string _playerName = "پهلوان";
         private DateTime _lastHitTime = DateTime.MinValue;
         private double _difficultySpeedMultiplier = 1.0;

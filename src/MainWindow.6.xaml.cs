@@ -1,7 +1,5 @@
 using GalmeLin.APP.Admin;
-using GalmeLin.APP.Api;
 using GalmeLin.APP.Services;
-using GalmeLin.APP.Views;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

@@ -533,7 +533,7 @@ public partial class MainWindow
             {
                 // Depth and item caps bound each walk, so broad roots like a drive or Program
                 // Files are only searched partway.
-                var found = SearchDirectoryTree(directory, executableName, maxDepth: 4, maxItems: 12000);
+                var found = SearchDirectoryTree(directory, executableName, maxDepth: 4, maxVisitedDirectories: 12000);
                 if (!string.IsNullOrWhiteSpace(found)) return found;
             }
         }

@@ -7,10 +7,8 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using GalmeLin.APP.Models;
-using GalmeLin.APP.Models.GameModels;
 using GalmeLin.APP.Services;
 using Microsoft.AspNetCore.SignalR.Client;
-using GalmeLin.APP.Models.Sync;
 
 namespace GalmeLin.APP;
 

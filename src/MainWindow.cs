@@ -16,8 +16,6 @@ using System.Windows.Shell;
 using System.Windows.Threading;
 using System.Security.Principal;
 using NAudio.Wave;
-using GalmeLin.APP.StatusPage;
-using GalmeLin.APP.Analytics;
 using GalmeLin.APP.Controls;
 using GalmeLin.APP.Catalog.Models;
 using GalmeLin.APP.Catalog.Services;
