@@ -411,6 +411,58 @@ namespace GalmeLin.APP
             Closed += MainWindow_Closed;
         }
 
+        /// <summary>
+        /// The coordinator reaches OpenVPN ("آتشین") only through these callbacks; they go to the
+        /// window's VpnManager and its default GalmeLin connection.
+        /// </summary>
+        private void WireOpenVpnBridgeCallbacks()
+        {
+            _vpnCoordinator.IsOpenVpnConnectedAsyncCallback = () => _vpnManager.IsDefaultConnectedAsync();
+            _vpnCoordinator.OpenVpnConnectAsyncCallback = () => _vpnManager.ConnectDefaultWithRetryAsync();
+            _vpnCoordinator.OpenVpnDisconnectAsyncCallback = () => _vpnManager.DisconnectDefaultAsync();
+        }
+
+        /// <summary>
+        /// Stops everything the window started. _shutdownCleanupDone is set first, so a poll or a
+        /// notification sync that is still awaiting does nothing once it resumes.
+        /// </summary>
+        private void MainWindow_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
+        {
+            if (_shutdownCleanupDone) return;
+            _shutdownCleanupDone = true;
+            try
+            {
+                _vpnIpRefreshTimer?.Stop();
+                _updateCheckTimer?.Stop();
+                _envTimer?.Stop();
+                _tempBadgeTimer?.Stop();
+                StopEmberStreakTimer();
+                StopFrostCrystalTimer();
+                StopParticleField();
+                _notificationWaitCts?.Cancel();
+                _presenceHeartbeat?.Dispose();
+                _presenceHeartbeat = null;
+                SubscriptionManager.SubscriptionChanged -= OnSubscriptionChanged;
+                if (_isOnlineMode) ExitOnlineMiniGame();
+                StopMiniGame();
+                _shahnamehPanel?.StopGame();
+                GameSoundService.Shutdown();
+            }
+            catch (Exception ex)
+            {
+                AppLogger.Warning($"Shutdown cleanup failed: {ex.Message}", "MAIN");
+            }
+        }
+
+        /// <summary>
+        /// The main window is the program: closing it ends the application, and App.OnExit then
+        /// disconnects the VPN and stops the helper processes.
+        /// </summary>
+        private void MainWindow_Closed(object? sender, EventArgs e)
+        {
+            Application.Current?.Shutdown();
+        }
+
         private void TitleBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             try

@@ -452,6 +452,80 @@ public partial class MainWindow
         }
     }
 
+    /// <summary>
+    /// Starts the "online" heartbeat for the signed-in token. Without a token, or while one is
+    /// already running, it does nothing; logout stops and clears the old one before calling this.
+    /// </summary>
+    private void StartPresenceHeartbeat()
+    {
+        try
+        {
+            if (_presenceHeartbeat != null) return;
+            if (Application.Current is not App app || string.IsNullOrWhiteSpace(app.AuthToken)) return;
+
+            _presenceClient = new PresenceClient();
+            _presenceHeartbeat = new PresenceHeartbeatService(_presenceClient, app.AuthToken);
+            _presenceHeartbeat.Start();
+            AppLogger.Info("Presence heartbeat started.", "PRESENCE");
+        }
+        catch (Exception ex)
+        {
+            AppLogger.Warning($"Presence heartbeat could not start: {ex.Message}", "PRESENCE");
+        }
+    }
+
+    /// <summary>
+    /// Shows the subscription in the header (the crown badge) and in the profile menu. The event
+    /// may be raised off the UI thread.
+    /// </summary>
+    private void OnSubscriptionChanged(SubscriptionInfoDto info)
+    {
+        if (!Dispatcher.CheckAccess())
+        {
+            Dispatcher.BeginInvoke(new Action(() => OnSubscriptionChanged(info)));
+            return;
+        }
+
+        PremiumBadge.Visibility = info.IsPremium ? Visibility.Visible : Visibility.Collapsed;
+        SubscriptionMenuText.Text = info.IsPremium
+            ? $"👑 اشتراک {info.Tier} — {info.DaysRemaining} روز ({SubscriptionManager.StatusDisplayName})"
+            : "ارتقا به Premium";
+    }
+
+    /// <summary>
+    /// Asks the update server for a newer version. The update window opens at most once a session,
+    /// whether this runs after startup or from the periodic timer.
+    /// </summary>
+    private async Task CheckForUpdateOnStartupAsync()
+    {
+        if (_updateDialogShownThisSession || _shutdownCleanupDone) return;
+
+        try
+        {
+            using var updateService = new UpdateService();
+            var response = await updateService.CheckAsync();
+            AppLogger.Info($"Update check. Success={response.IsSuccess}, Available={response.UpdateAvailable}, Latest='{response.LatestVersion}'", "UPDATE");
+
+            if (!response.IsSuccess || !response.UpdateAvailable || _updateDialogShownThisSession || _shutdownCleanupDone) return;
+
+            _updateDialogShownThisSession = true;
+            new UpdateAvailableWindow(response) { Owner = this }.ShowDialog();
+        }
+        catch (Exception ex)
+        {
+            AppLogger.Warning($"Update check failed: {ex.Message}", "UPDATE");
+        }
+    }
+
+    private void StartUpdateCheckTimer()
+    {
+        if (_updateCheckTimer != null) return;
+
+        _updateCheckTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(UpdateCheckIntervalMinutes) };
+        _updateCheckTimer.Tick += async (_, _) => await CheckForUpdateOnStartupAsync();
+        _updateCheckTimer.Start();
+    }
+
     private void CompleteSplashScreen()
     {
         try

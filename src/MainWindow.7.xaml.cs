@@ -110,6 +110,55 @@ public partial class MainWindow : Window
         }
     }
 
+    // Fire (orange) card and the server page's button: OpenVPN.
+    private async void VpnLinuxButton_Click(object sender, RoutedEventArgs e) => await TrySwitchVpnAsync(VpnType.OpenVpn);
+
+    // Ice (blue) card and the server page's button: PPTP.
+    private async void VpnMicrosoftButton_Click(object sender, RoutedEventArgs e) => await TrySwitchVpnAsync(VpnType.Pptp);
+
+    // The poll leaves a card in "Disconnecting" alone, so this handler itself moves each card it
+    // put there on to Idle or Failed.
+    private async void VpnDisconnectButton_Click(object sender, RoutedEventArgs e)
+    {
+        if (_vpnSwitchInProgress) return;
+
+        bool fire = _ovpnConnected;
+        bool ice = _pptpConnected;
+        try
+        {
+            _vpnSwitchInProgress = true;
+            SetVpnButtonsEnabled(false);
+            if (fire) UpdateServerCardUI(true, "Disconnecting");
+            if (ice) UpdateServerCardUI(false, "Disconnecting");
+
+            var (ok, message) = await _vpnCoordinator.DisconnectCurrentAsync();
+            if (fire) UpdateServerCardUI(true, ok ? "Idle" : "Failed");
+            if (ice) UpdateServerCardUI(false, ok ? "Idle" : "Failed");
+            AppLogger.Info($"VPN disconnect. Success={ok}, Msg='{message}'", "VPN");
+
+            if (!ok)
+            {
+                MessageBox.Show(
+                    Bidi("قطع اتصال ناموفق بود." + Environment.NewLine + Environment.NewLine + TechnicalMessage(message)),
+                    "کافه بازی ها — سرور",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Warning);
+            }
+        }
+        catch (Exception ex)
+        {
+            AppLogger.Error("VPN disconnect failed.", "VPN", ex);
+            if (fire) UpdateServerCardUI(true, "Failed");
+            if (ice) UpdateServerCardUI(false, "Failed");
+        }
+        finally
+        {
+            _vpnSwitchInProgress = false;
+            await RefreshCurrentVpnIpAsync();
+            SetVpnButtonsEnabled(true);
+        }
+    }
+
     // Greys out both legacy buttons and both home-page mode cards while a VPN
     // switch is in flight.
     private void SetVpnButtonsEnabled(bool enabled)
@@ -677,6 +726,33 @@ public partial class MainWindow : Window
         }
     }
 
+    // Wired to Loaded and also called from MainWindow_Loaded, so the flag lets only the first call
+    // through. The first sync runs at once, then one every 15 seconds until the window closes.
+    private async void NotificationRealtimeUi_Loaded(object sender, RoutedEventArgs e)
+    {
+        if (_notificationRealtimeInitialized) return;
+        _notificationRealtimeInitialized = true;
+        _notificationWaitCts = new System.Threading.CancellationTokenSource();
+
+        try
+        {
+            await RunNotificationRealtimeSyncAsync();
+            using var timer = new System.Threading.PeriodicTimer(TimeSpan.FromSeconds(15));
+            while (!_shutdownCleanupDone && await timer.WaitForNextTickAsync(_notificationWaitCts.Token))
+            {
+                await RunNotificationRealtimeSyncAsync();
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            // The window closed.
+        }
+        catch (Exception ex)
+        {
+            AppLogger.Warning($"Notification realtime loop stopped. Error='{ex.Message}'", "NOTIFICATIONS");
+        }
+    }
+
     private async Task RunNotificationRealtimeSyncAsync()
     {
         // Single-flight: an overlapping caller returns at once and does not wait for the running
@@ -937,6 +1013,8 @@ public partial class MainWindow : Window
                 }
             }
 
+            // The rebuilt cards all start visible, so a search still in the box is applied again.
+            FilterLocalLibraryGames(GameSearchBox?.Text);
             AppLogger.Info($"Game library loaded. Count={games.Count}", "MAIN");
         }
         catch (Exception ex)
