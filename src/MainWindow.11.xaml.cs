@@ -240,12 +240,44 @@ namespace GalmeLin.APP
         }
 
         /// <summary>
+        /// An ember: the colour at the centre fading out to the edge. Frozen, since the profiles
+        /// share it between all windows.
+        /// </summary>
+        private static Brush CreateGlowBrush(Color c)
+        {
+            var brush = new RadialGradientBrush(c, Color.FromArgb(0, c.R, c.G, c.B));
+            brush.Freeze();
+            return brush;
+        }
+
+        /// <summary>
+        /// A snowflake: a soft, mostly solid core with a short fade at the rim. Frozen and shared.
+        /// </summary>
+        private static Brush CreateSnowBrush(Color c)
+        {
+            var brush = new RadialGradientBrush
+            {
+                GradientStops =
+                {
+                    new GradientStop(Color.FromArgb(230, c.R, c.G, c.B), 0),
+                    new GradientStop(Color.FromArgb(160, c.R, c.G, c.B), 0.6),
+                    new GradientStop(Color.FromArgb(0, c.R, c.G, c.B), 1),
+                }
+            };
+            brush.Freeze();
+            return brush;
+        }
+
+        /// <summary>
         /// Builds the visual tree in code. Children added to the same Grid cell stack in insertion
         /// order, so later layers draw over earlier ones.
         /// </summary>
         public void InitializeComponent()
         {
             Loaded += NotificationRealtimeUi_Loaded;
+            Title = "کافه بازی ها";
+            Width = 1280;
+            Height = 800;
 
             RootGrid = new Grid();
             Content = RootGrid;
@@ -264,9 +296,9 @@ namespace GalmeLin.APP
             EnvBackgroundOverlay = new Border { Background = EnvBgGradient, IsHitTestVisible = false };
             RootGrid.Children.Add(EnvBackgroundOverlay);
 
-            EnvBottomGlow = new Border { VerticalAlignment = VerticalAlignment.Bottom, IsHitTestVisible = false };
+            EnvBottomGlow = new Border { VerticalAlignment = VerticalAlignment.Bottom, Height = 240, IsHitTestVisible = false };
             RootGrid.Children.Add(EnvBottomGlow);
-            EnvTopGlow = new Border { VerticalAlignment = VerticalAlignment.Top, IsHitTestVisible = false };
+            EnvTopGlow = new Border { VerticalAlignment = VerticalAlignment.Top, Height = 240, IsHitTestVisible = false };
             RootGrid.Children.Add(EnvTopGlow);
 
             EnvironmentCanvas = new Canvas { IsHitTestVisible = false };
@@ -292,13 +324,13 @@ namespace GalmeLin.APP
             CustomTitleBar.Children.Add(TitleBarVersionText);
 
             var titleButtons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-            TitleBarMinimizeButton = new Button();
+            TitleBarMinimizeButton = new Button { Content = "کوچک" };
             TitleBarMinimizeButton.Click += TitleBarMinimizeButton_Click;
             titleButtons.Children.Add(TitleBarMinimizeButton);
-            TitleBarMaximizeButton = new Button();
+            TitleBarMaximizeButton = new Button { Content = "بزرگ" };
             TitleBarMaximizeButton.Click += TitleBarMaximizeButton_Click;
             titleButtons.Children.Add(TitleBarMaximizeButton);
-            TitleBarCloseButton = new Button();
+            TitleBarCloseButton = new Button { Content = "بستن" };
             TitleBarCloseButton.Click += TitleBarCloseButton_Click;
             titleButtons.Children.Add(TitleBarCloseButton);
             CustomTitleBar.Children.Add(titleButtons);
@@ -311,34 +343,38 @@ namespace GalmeLin.APP
             layoutGrid.Children.Add(sidebar);
 
             IconHomeScale = new ScaleTransform();
-            IconHome = new TextBlock { RenderTransform = IconHomeScale, RenderTransformOrigin = new Point(0.5, 0.5) };
+            IconHome = new TextBlock { Text = "خانه", RenderTransform = IconHomeScale, RenderTransformOrigin = new Point(0.5, 0.5) };
             NavHomeButton = new Button { Content = IconHome };
             NavHomeButton.Click += NavHomeButton_Click;
             sidebar.Children.Add(NavHomeButton);
 
             IconGamesRotate = new RotateTransform();
-            IconGames = new TextBlock { RenderTransform = IconGamesRotate, RenderTransformOrigin = new Point(0.5, 0.5) };
+            IconGames = new TextBlock { Text = "بازی‌ها", RenderTransform = IconGamesRotate, RenderTransformOrigin = new Point(0.5, 0.5) };
+            // NavBounceAnimation and NavWiggleAnimation (App.xaml) find these transforms by name.
+            NameScope.SetNameScope(this, new NameScope());
+            RegisterName(nameof(IconHomeScale), IconHomeScale);
+            RegisterName(nameof(IconGamesRotate), IconGamesRotate);
             NavGamesButton = new Button { Content = IconGames };
             NavGamesButton.Click += NavGamesButton_Click;
             sidebar.Children.Add(NavGamesButton);
 
-            NavMiniGameButton = new Button();
+            NavMiniGameButton = new Button { Content = "آرش کمانگیر" };
             NavMiniGameButton.Click += NavMiniGameButton_Click;
             sidebar.Children.Add(NavMiniGameButton);
 
-            NavShahnamehButton = new Button();
+            NavShahnamehButton = new Button { Content = "پهلوانان شاهنامه" };
             NavShahnamehButton.Click += NavShahnamehButton_Click;
             sidebar.Children.Add(NavShahnamehButton);
 
-            NavPahlevananButton = new Button();
+            NavPahlevananButton = new Button { Content = "دفاع پهلوانان" };
             NavPahlevananButton.Click += NavPahlevananButton_Click;
             sidebar.Children.Add(NavPahlevananButton);
 
-            NavSupportButton = new Button();
+            NavSupportButton = new Button { Name = "SupportButton", Content = "پشتیبانی" };
             NavSupportButton.Click += SupportButton_Click;
             sidebar.Children.Add(NavSupportButton);
 
-            NavAboutButton = new Button();
+            NavAboutButton = new Button { Content = "درباره" };
             NavAboutButton.Click += NavAboutButton_Click;
             sidebar.Children.Add(NavAboutButton);
 
@@ -375,24 +411,24 @@ namespace GalmeLin.APP
             var userChipContent = new StackPanel { Orientation = Orientation.Horizontal };
             CurrentUsernameText = new TextBlock();
             userChipContent.Children.Add(CurrentUsernameText);
-            PremiumBadge = new Border();
+            PremiumBadge = new Border { Child = new TextBlock { Text = "👑" }, Visibility = Visibility.Collapsed };
             userChipContent.Children.Add(PremiumBadge);
             UserChipButton = new Button { Content = userChipContent };
             UserChipButton.Click += UserChipButton_Click;
             headerTools.Children.Add(UserChipButton);
 
             var profileMenu = new StackPanel();
-            SubscriptionMenuText = new TextBlock();
-            var subscriptionMenuButton = new Button { Content = SubscriptionMenuText };
+            SubscriptionMenuText = new TextBlock { Text = "اشتراک" };
+            var subscriptionMenuButton = new Button { Content = SubscriptionMenuText, Tag = "Subscription" };
             subscriptionMenuButton.Click += ProfileMenuItem_Click;
             profileMenu.Children.Add(subscriptionMenuButton);
-            var profileMenuButton2 = new Button();
+            var profileMenuButton2 = new Button { Content = "پروفایل", Tag = "Profile" };
             profileMenuButton2.Click += ProfileMenuItem_Click;
             profileMenu.Children.Add(profileMenuButton2);
-            var profileMenuButton3 = new Button();
+            var profileMenuButton3 = new Button { Content = "فعال‌سازی کلید", Tag = "RedeemKey" };
             profileMenuButton3.Click += ProfileMenuItem_Click;
             profileMenu.Children.Add(profileMenuButton3);
-            var profileMenuButton4 = new Button();
+            var profileMenuButton4 = new Button { Content = "خروج از حساب", Tag = "Logout" };
             profileMenuButton4.Click += ProfileMenuItem_Click;
             profileMenu.Children.Add(profileMenuButton4);
             ProfilePopup = new Popup
@@ -406,6 +442,7 @@ namespace GalmeLin.APP
             headerTools.Children.Add(ProfilePopup);
 
             var notificationsContent = new Grid();
+            notificationsContent.Children.Add(new TextBlock { Text = "اعلان‌ها" });
             NotificationUnreadCountText = new TextBlock();
             NotificationUnreadBadgeScale = new ScaleTransform();
             NotificationUnreadBadge = new Border
@@ -417,19 +454,19 @@ namespace GalmeLin.APP
                 VerticalAlignment = VerticalAlignment.Top
             };
             notificationsContent.Children.Add(NotificationUnreadBadge);
-            NotificationsButton = new Button { Content = notificationsContent };
+            NotificationsButton = new Button { Name = "NotificationsButton", Content = notificationsContent };
             NotificationsButton.Click += NotificationsButton_Click;
             headerTools.Children.Add(NotificationsButton);
 
-            UserSearchButton = new Button();
+            UserSearchButton = new Button { Name = "UserSearchButton", Content = "جستجوی بازیکن" };
             UserSearchButton.Click += UserSearchButton_Click;
             headerTools.Children.Add(UserSearchButton);
 
-            FriendsButton = new Button();
+            FriendsButton = new Button { Name = "FriendsButton", Content = "دوستان" };
             FriendsButton.Click += OpenFriendsButton_Click;
             headerTools.Children.Add(FriendsButton);
 
-            RoomInvitationsButton = new Button();
+            RoomInvitationsButton = new Button { Name = "RoomInvitationsButton", Content = "دعوت‌ها" };
             RoomInvitationsButton.Click += RoomInvitationsButton_Click;
             headerTools.Children.Add(RoomInvitationsButton);
 
@@ -488,7 +525,7 @@ namespace GalmeLin.APP
             iceCircleContent.Children.Add(IceStatusPulse);
             IceStatusDot = new Ellipse();
             iceCircleContent.Children.Add(IceStatusDot);
-            IceStatusSpinner = new TextBlock { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+            IceStatusSpinner = new TextBlock { Text = "⟳", RenderTransform = new RotateTransform(), RenderTransformOrigin = new Point(0.5, 0.5), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
             iceCircleContent.Children.Add(IceStatusSpinner);
             IceStatusCircle = new Border
             {
@@ -509,10 +546,10 @@ namespace GalmeLin.APP
             iceStatusLine.Children.Add(IceServerStatusText);
             iceCardStack.Children.Add(iceStatusLine);
 
-            HomeVpnBlueButton = new Button();
+            HomeVpnBlueButton = new Button { Content = "اتصال" };
             HomeVpnBlueButton.Click += VpnMicrosoftButton_Click;
             iceCardStack.Children.Add(HomeVpnBlueButton);
-            HomeVpnBlueDisconnectButton = new Button();
+            HomeVpnBlueDisconnectButton = new Button { Content = "قطع اتصال" };
             HomeVpnBlueDisconnectButton.Click += VpnDisconnectButton_Click;
             iceCardStack.Children.Add(HomeVpnBlueDisconnectButton);
 
@@ -539,7 +576,7 @@ namespace GalmeLin.APP
             fireCircleContent.Children.Add(HomeStatusPulse);
             HomeStatusDot = new Ellipse();
             fireCircleContent.Children.Add(HomeStatusDot);
-            HomeStatusSpinner = new TextBlock { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+            HomeStatusSpinner = new TextBlock { Text = "⟳", RenderTransform = new RotateTransform(), RenderTransformOrigin = new Point(0.5, 0.5), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
             fireCircleContent.Children.Add(HomeStatusSpinner);
             HomeStatusCircle = new Border
             {
@@ -560,10 +597,10 @@ namespace GalmeLin.APP
             fireStatusLine.Children.Add(HomeServerStatusText);
             fireCardStack.Children.Add(fireStatusLine);
 
-            HomeVpnOrangeButton = new Button();
+            HomeVpnOrangeButton = new Button { Content = "اتصال" };
             HomeVpnOrangeButton.Click += VpnLinuxButton_Click;
             fireCardStack.Children.Add(HomeVpnOrangeButton);
-            HomeVpnDisconnectButton = new Button();
+            HomeVpnDisconnectButton = new Button { Content = "قطع اتصال" };
             HomeVpnDisconnectButton.Click += VpnDisconnectButton_Click;
             fireCardStack.Children.Add(HomeVpnDisconnectButton);
 
@@ -603,19 +640,19 @@ namespace GalmeLin.APP
 
             var gamesToolbar = new StackPanel { Orientation = Orientation.Horizontal };
             GamesPagePanel.Children.Add(gamesToolbar);
-            var addGameButton = new Button();
+            var addGameButton = new Button { Content = "افزودن بازی" };
             addGameButton.Click += AddGameButton_Click;
             gamesToolbar.Children.Add(addGameButton);
-            var gameCatalogButton = new Button();
+            var gameCatalogButton = new Button { Content = "کاتالوگ بازی‌ها" };
             gameCatalogButton.Click += OpenGameCatalogButton_Click;
             gamesToolbar.Children.Add(gameCatalogButton);
-            var roomsButton = new Button();
+            var roomsButton = new Button { Content = "اتاق‌ها" };
             roomsButton.Click += OpenRoomsButton_Click;
             gamesToolbar.Children.Add(roomsButton);
-            var recentPlayersButton = new Button();
+            var recentPlayersButton = new Button { Content = "بازیکنان اخیر" };
             recentPlayersButton.Click += OpenRecentPlayersButton_Click;
             gamesToolbar.Children.Add(recentPlayersButton);
-            var activityFeedButton = new Button();
+            var activityFeedButton = new Button { Content = "فعالیت دوستان" };
             activityFeedButton.Click += OpenActivityFeedButton_Click;
             gamesToolbar.Children.Add(activityFeedButton);
 
@@ -643,10 +680,10 @@ namespace GalmeLin.APP
             miniGameHud.Children.Add(MiniGameComboText);
             MiniGameHighScoreText = new TextBlock();
             miniGameHud.Children.Add(MiniGameHighScoreText);
-            MiniGameResetButton = new Button();
+            MiniGameResetButton = new Button { Content = "شروع دوباره" };
             MiniGameResetButton.Click += MiniGameResetButton_Click;
             miniGameHud.Children.Add(MiniGameResetButton);
-            OnlineMiniGameButton = new Button();
+            OnlineMiniGameButton = new Button { Content = "بازی آنلاین" };
             OnlineMiniGameButton.Click += OnlineMiniGameButton_Click;
             miniGameHud.Children.Add(OnlineMiniGameButton);
 
@@ -663,7 +700,7 @@ namespace GalmeLin.APP
             endGameStack.Children.Add(EndGameRecordText);
             EndGameStatsText = new TextBlock();
             endGameStack.Children.Add(EndGameStatsText);
-            EndGameRestartButton = new Button();
+            EndGameRestartButton = new Button { Content = "دوباره" };
             EndGameRestartButton.Click += EndGameRestartButton_Click;
             endGameStack.Children.Add(EndGameRestartButton);
 
@@ -688,13 +725,13 @@ namespace GalmeLin.APP
             ServerSignal4 = new Rectangle();
             serverSignals.Children.Add(ServerSignal4);
             serverPage.Children.Add(serverSignals);
-            VpnDisconnectButton = new Button();
+            VpnDisconnectButton = new Button { Content = "قطع اتصال" };
             VpnDisconnectButton.Click += VpnDisconnectButton_Click;
             serverPage.Children.Add(VpnDisconnectButton);
-            VpnLinuxButton = new Button();
+            VpnLinuxButton = new Button { Content = "سرور آتشین" };
             VpnLinuxButton.Click += VpnLinuxButton_Click;
             serverPage.Children.Add(VpnLinuxButton);
-            VpnMicrosoftButton = new Button();
+            VpnMicrosoftButton = new Button { Content = "سرور یخی" };
             VpnMicrosoftButton.Click += VpnMicrosoftButton_Click;
             serverPage.Children.Add(VpnMicrosoftButton);
 
@@ -722,6 +759,71 @@ namespace GalmeLin.APP
             splashStack.Children.Add(new Border { ClipToBounds = true, Child = SplashProgressBar });
             SplashParticleCanvas = new Canvas { IsHitTestVisible = false };
             SplashOverlay.Children.Add(SplashParticleCanvas);
+        }
+
+        /// <summary>
+        /// Shows one page of the content cell and marks its nav button. Hidden panels raise no
+        /// Unloaded, so leaving the mini-game or Shahnameh stops them here.
+        /// </summary>
+        private void ShowPage(string page)
+        {
+            try
+            {
+                var leaving = _currentPage;
+                _currentPage = page;
+                if (leaving == "MiniGame" && page != "MiniGame") StopMiniGame();
+                if (leaving == "Shahnameh" && page != "Shahnameh") _shahnamehPanel?.StopGame();
+
+                foreach (var panel in new UIElement?[] { HomePagePanel, GamesPagePanel, MiniGamePagePanel, _shahnamehPanel, _pahlevananPanel })
+                {
+                    if (panel != null) panel.Visibility = Visibility.Collapsed;
+                }
+
+                var navButtons = new[]
+                {
+                    ("Home", NavHomeButton), ("Games", NavGamesButton), ("MiniGame", NavMiniGameButton),
+                    ("Shahnameh", NavShahnamehButton), ("Pahlevanan", NavPahlevananButton),
+                };
+                foreach (var (name, button) in navButtons)
+                {
+                    if (button != null) button.Tag = name == page ? "Active" : null;
+                }
+
+                (PageTitleText.Text, PageSubtitleText.Text) = page switch
+                {
+                    "Games" => ("بازی‌ها", "کتابخانه بازی‌های شما"),
+                    "MiniGame" => ("آرش کمانگیر", "نشانه بگیر و رها کن"),
+                    "Shahnameh" => ("پهلوانان شاهنامه", "نبرد پهلوانان"),
+                    "Pahlevanan" => ("دفاع پهلوانان", "از دژ دفاع کن"),
+                    _ => ("خانه", "اتصال به سرور و بازی‌های شما"),
+                };
+
+                switch (page)
+                {
+                    case "Games":
+                        GamesPagePanel.Visibility = Visibility.Visible;
+                        break;
+                    case "MiniGame":
+                        MiniGamePagePanel.Visibility = Visibility.Visible;
+                        StartMiniGame();
+                        break;
+                    case "Shahnameh":
+                        ShowShahnamehPage();
+                        break;
+                    case "Pahlevanan":
+                        ShowPahlevananPage();
+                        break;
+                    default:
+                        HomePagePanel.Visibility = Visibility.Visible;
+                        break;
+                }
+
+                PlayNavIconAnimation(page);
+            }
+            catch (Exception ex)
+            {
+                AppLogger.Error($"ShowPage failed. Page='{page}'", "UI", ex);
+            }
         }
 
         /// <summary>

@@ -92,6 +92,83 @@ public partial class MainWindow
         catch { }
     }
 
+    /// <summary>
+    /// Counterpart of StopWeatherEffects: a weather layer on the night sky with an aurora band,
+    /// drifting clouds and low fog, lightning every few seconds and the cloud drift.
+    /// </summary>
+    private void StartWeatherEffects()
+    {
+        try
+        {
+            if (_nightSkyCanvas is null) return;
+            StopWeatherEffects();
+
+            var w = Math.Max(800, MiniGamePagePanel?.ActualWidth ?? 800);
+            var h = Math.Max(600, MiniGamePagePanel?.ActualHeight ?? 600);
+            _weatherLayer = new Canvas { IsHitTestVisible = false };
+            _nightSkyCanvas.Children.Add(_weatherLayer);
+
+            _auroraBand = new Ellipse
+            {
+                Width = w * 1.2,
+                Height = 140,
+                Opacity = 0.25,
+                Fill = new LinearGradientBrush(System.Windows.Media.Color.FromRgb(16, 185, 129), System.Windows.Media.Color.FromRgb(139, 92, 246), 0)
+            };
+            System.Windows.Controls.Canvas.SetLeft(_auroraBand, -w * 0.1);
+            System.Windows.Controls.Canvas.SetTop(_auroraBand, 30);
+            _weatherLayer.Children.Add(_auroraBand);
+
+            for (int i = 0; i < 5; i++)
+            {
+                var cloud = new Ellipse
+                {
+                    Width = 140 + _gameRandom.NextDouble() * 120,
+                    Height = 40 + _gameRandom.NextDouble() * 30,
+                    Fill = new SolidColorBrush(System.Windows.Media.Color.FromArgb(40, 203, 213, 225))
+                };
+                System.Windows.Controls.Canvas.SetLeft(cloud, _gameRandom.NextDouble() * w);
+                System.Windows.Controls.Canvas.SetTop(cloud, 20 + _gameRandom.NextDouble() * 160);
+                _weatherLayer.Children.Add(cloud);
+                // Each cloud keeps its own speed in pixels per tick.
+                _clouds.Add((cloud, 0.2 + _gameRandom.NextDouble() * 0.6));
+            }
+
+            _fogOverlay = new Border
+            {
+                Width = w,
+                Height = 120,
+                Background = new LinearGradientBrush(System.Windows.Media.Color.FromArgb(0, 148, 163, 184), System.Windows.Media.Color.FromArgb(50, 148, 163, 184), 90)
+            };
+            System.Windows.Controls.Canvas.SetTop(_fogOverlay, h - 120);
+            _weatherLayer.Children.Add(_fogOverlay);
+
+            _lightningTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(6) };
+            _lightningTimer.Tick += Lightning_Tick;
+            _lightningTimer.Start();
+            _cloudTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(33) };
+            _cloudTimer.Tick += CloudDrift_Tick;
+            _cloudTimer.Start();
+        }
+        catch { }
+    }
+
+    private void CloudDrift_Tick(object? sender, EventArgs e)
+    {
+        try
+        {
+            if (_weatherLayer is null) return;
+            var w = Math.Max(800, MiniGamePagePanel?.ActualWidth ?? 800);
+            foreach (var (cloud, speed) in _clouds)
+            {
+                // A cloud that has drifted off the right edge comes back in from the left.
+                var x = System.Windows.Controls.Canvas.GetLeft(cloud) + speed;
+                System.Windows.Controls.Canvas.SetLeft(cloud, x > w ? -cloud.Width : x);
+            }
+        }
+        catch { }
+    }
+
     private void StopWeatherEffects()
     {
         try
@@ -226,6 +303,46 @@ public partial class MainWindow
                 catch { }
             };
             banner.BeginAnimation(UIElement.OpacityProperty, animOut);
+        }
+        catch { }
+    }
+
+    /// <summary>
+    /// Combo banner at 5, 10, 20, 30 and 50 hits, drawn and faded like the kill-streak banner.
+    /// _lastMilestoneShown keeps one banner per milestone; a new chain resets it.
+    /// </summary>
+    private void ShowMilestoneBanner(int combo)
+    {
+        try
+        {
+            if (MiniGamePagePanel is null || combo <= _lastMilestoneShown) return;
+            _lastMilestoneShown = combo;
+
+            var color = combo >= 30
+                ? System.Windows.Media.Color.FromRgb(239, 68, 68)
+                : System.Windows.Media.Color.FromRgb(249, 115, 22);
+            var banner = new TextBlock
+            {
+                Text = $"🔥 COMBO x{combo}!",
+                FontSize = combo >= 30 ? 34 : 26,
+                FontWeight = System.Windows.FontWeights.Black,
+                Foreground = new SolidColorBrush(color),
+                HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+                VerticalAlignment = System.Windows.VerticalAlignment.Top,
+                Margin = new Thickness(0, 170, 0, 0),
+                IsHitTestVisible = false,
+                Effect = new DropShadowEffect { BlurRadius = 24, ShadowDepth = 0, Color = color }
+            };
+            Panel.SetZIndex(banner, 1450);
+            MiniGamePagePanel.Children.Add(banner);
+
+            var fade = new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(500)) { BeginTime = TimeSpan.FromMilliseconds(1000) };
+            fade.Completed += (_, _) =>
+            {
+                try { MiniGamePagePanel?.Children.Remove(banner); }
+                catch { }
+            };
+            banner.BeginAnimation(UIElement.OpacityProperty, fade);
         }
         catch { }
     }

@@ -366,6 +366,90 @@ namespace GalmeLin.APP
             }
             catch (Exception ex) { AppLogger.Warning("CreateLeaderboardButton failed: " + ex.Message, "GAME"); }
         }
+
+        /// <summary>
+        /// The top scores (👑 on the record) and the name the next score is saved under.
+        /// </summary>
+        private void OpenLeaderboard()
+        {
+            try
+            {
+                if (MiniGamePagePanel == null) return;
+                // Each open rebuilds the overlay from the current board.
+                if (_leaderboardOverlay != null)
+                    try { MiniGamePagePanel.Children.Remove(_leaderboardOverlay); } catch { }
+
+                var content = new StackPanel();
+                content.Children.Add(new TextBlock
+                {
+                    Text = "🏅 جدول امتیازات",
+                    FontSize = 24, FontWeight = FontWeights.Black,
+                    Foreground = new SolidColorBrush(Color.FromRgb(245, 158, 11)),
+                    HorizontalAlignment = HorizontalAlignment.Center,
+                    Margin = new Thickness(0, 0, 0, 14)
+                });
+
+                if (_leaderboard.Count == 0)
+                    content.Children.Add(new TextBlock { Text = "هنوز امتیازی ثبت نشده است.", Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center });
+                for (int i = 0; i < _leaderboard.Count; i++)
+                {
+                    var entry = _leaderboard[i];
+                    content.Children.Add(new TextBlock
+                    {
+                        Text = $"{i + 1}. {entry.Name} — {entry.Score} — {entry.Date}{(entry.IsNewRecord ? " 👑" : "")}",
+                        FontSize = 14,
+                        Foreground = new SolidColorBrush(entry.IsNewRecord ? Color.FromRgb(251, 191, 36) : Color.FromRgb(226, 232, 240)),
+                        Margin = new Thickness(0, 0, 0, 6)
+                    });
+                }
+
+                content.Children.Add(new TextBlock { Text = "نام شما:", Foreground = Brushes.White, Margin = new Thickness(0, 12, 0, 4) });
+                _playerNameBox = new TextBox { Text = _playerName, FontSize = 14, MaxLength = 24 };
+                content.Children.Add(_playerNameBox);
+
+                var closeBtn = new Button
+                {
+                    Content = "ذخیره و بستن",
+                    Height = 40, FontSize = 14, FontWeight = FontWeights.Bold,
+                    Background = new SolidColorBrush(Color.FromRgb(245, 158, 11)),
+                    Foreground = Brushes.White, BorderThickness = new Thickness(0),
+                    Margin = new Thickness(0, 12, 0, 0), Cursor = Cursors.Hand
+                };
+                closeBtn.Template = CreateRoundButtonTemplate();
+                closeBtn.Click += (s, e) =>
+                {
+                    // A blank name keeps the previous one.
+                    if (!string.IsNullOrWhiteSpace(_playerNameBox.Text))
+                    {
+                        _playerName = _playerNameBox.Text.Trim();
+                        SavePlayerName();
+                    }
+                    if (_leaderboardOverlay != null) _leaderboardOverlay.Visibility = Visibility.Collapsed;
+                };
+                content.Children.Add(closeBtn);
+
+                _leaderboardOverlay = new Border
+                {
+                    Background = new SolidColorBrush(Color.FromArgb(221, 0, 0, 0)),
+                    Child = new Border
+                    {
+                        Width = 420,
+                        Padding = new Thickness(24),
+                        Background = new SolidColorBrush(Color.FromRgb(22, 17, 36)),
+                        BorderBrush = new SolidColorBrush(Color.FromRgb(245, 158, 11)),
+                        BorderThickness = new Thickness(2),
+                        CornerRadius = new CornerRadius(20),
+                        HorizontalAlignment = HorizontalAlignment.Center,
+                        VerticalAlignment = VerticalAlignment.Center,
+                        Child = content
+                    }
+                };
+                // Above the leaderboard button (500), like the gem shop.
+                System.Windows.Controls.Panel.SetZIndex(_leaderboardOverlay, 1100);
+                MiniGamePagePanel.Children.Add(_leaderboardOverlay);
+            }
+            catch (Exception ex) { AppLogger.Warning("OpenLeaderboard failed: " + ex.Message, "GAME"); }
+        }
         #endregion
     }
 }

@@ -24,6 +24,95 @@ namespace GalmeLin.APP
         // =================================================================
         // ENVIRONMENT PARTICLE SYSTEM
         // =================================================================
+        private void InitializeEnvironment()
+        {
+            if (_envTimer == null)
+            {
+                _envTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(ParticleIntervalMs) };
+                _envTimer.Tick += EnvTimer_Tick;
+            }
+            // Applied directly: _currentEnv already reads Neutral, so SetEnvironment would skip it.
+            ApplyEnvironment(EnvironmentState.Neutral, 0);
+        }
+
+        /// <summary>
+        /// Called on every VPN poll (2 s). An unchanged state returns at once, so the running
+        /// animations and particles are not rebuilt.
+        /// </summary>
+        private void SetEnvironment(EnvironmentState state, double seconds)
+        {
+            if (state == _currentEnv) return;
+            ApplyEnvironment(state, seconds);
+        }
+
+        private void ApplyEnvironment(EnvironmentState state, double seconds)
+        {
+            _currentEnv = state;
+            var profile = state switch
+            {
+                EnvironmentState.Fire => FireEnv,
+                EnvironmentState.Ice => IceEnv,
+                _ => NeutralEnv,
+            };
+            var dur = TimeSpan.FromSeconds(seconds);
+            var ease = new CubicEase { EasingMode = EasingMode.EaseInOut };
+
+            AnimateColorStop(EnvBgTopStop, profile.BgTop, dur, ease);
+            AnimateColorStop(EnvBgMidStop, profile.BgMid, dur, ease);
+            AnimateColorStop(EnvBgBottomStop, profile.BgBottom, dur, ease);
+            AnimateBrush(EdgeGlowBrush, profile.EdgeGlowColor, dur, ease);
+            AnimateEffectColor(EdgeGlowEffect, profile.EdgeGlowColor, dur, ease);
+
+            // The glow rises from the bottom for fire and hangs from the top for ice.
+            var glow = Color.FromArgb(90, profile.GlowColor.R, profile.GlowColor.G, profile.GlowColor.B);
+            var clear = Color.FromArgb(0, glow.R, glow.G, glow.B);
+            EnvBottomGlow.Background = new LinearGradientBrush(clear, glow, 90);
+            EnvTopGlow.Background = new LinearGradientBrush(glow, clear, 90);
+            FadeTo(EnvBottomGlow, profile.GlowPosition == "Bottom" ? 1 : 0, dur, ease);
+            FadeTo(EnvTopGlow, profile.GlowPosition == "Top" ? 1 : 0, dur, ease);
+
+            UpdateTemperatureBadge(profile, seconds);
+            UpdateCardBleed(profile, seconds);
+
+            // New particles for the new profile: fire rises (VY < 0), snow falls.
+            EnvironmentCanvas.Children.Clear();
+            _envParticles.Clear();
+            double w = EnvironmentCanvas.ActualWidth > 0 ? EnvironmentCanvas.ActualWidth : 1200;
+            double h = EnvironmentCanvas.ActualHeight > 0 ? EnvironmentCanvas.ActualHeight : 800;
+            for (int i = 0; i < profile.ParticleCount && profile.CachedBrushes.Length > 0; i++)
+            {
+                double size = 2 + _envRandom.NextDouble() * 4;
+                var shape = new Ellipse
+                {
+                    Width = size,
+                    Height = size,
+                    Fill = profile.CachedBrushes[i % profile.CachedBrushes.Length],
+                    Opacity = 0.5 + _envRandom.NextDouble() * 0.5,
+                    IsHitTestVisible = false
+                };
+                Canvas.SetLeft(shape, _envRandom.NextDouble() * w);
+                Canvas.SetTop(shape, _envRandom.NextDouble() * h);
+                EnvironmentCanvas.Children.Add(shape);
+
+                double speed = profile.ParticleSpeedMin + _envRandom.NextDouble() * (profile.ParticleSpeedMax - profile.ParticleSpeedMin);
+                _envParticles.Add(new EnvParticle
+                {
+                    Shape = shape,
+                    VX = (_envRandom.NextDouble() - 0.5) * 0.4,
+                    VY = profile.IsFire ? -speed : speed,
+                    Phase = _envRandom.NextDouble() * Math.PI * 2,
+                    WobbleAmp = 1 + _envRandom.NextDouble() * 3
+                });
+            }
+
+            if (state == EnvironmentState.Fire) StartEmberStreakTimer(); else StopEmberStreakTimer();
+            if (state == EnvironmentState.Ice) StartFrostCrystalTimer(); else StopFrostCrystalTimer();
+
+            // The cosmic theme has no particles, so the particle timer rests until fire or ice.
+            _cosmicParticlesPaused = _envParticles.Count == 0;
+            if (_cosmicParticlesPaused) _envTimer?.Stop(); else _envTimer?.Start();
+        }
+
         private void EnvTimer_Tick(object sender, EventArgs e)
         {
             try
@@ -441,6 +530,15 @@ namespace GalmeLin.APP
                     "کافه\u200Cبازی", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
+        /// <summary>
+        /// Only the Games page is filtered, so typing a search opens it.
+        /// </summary>
+        private void GameSearchBox_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            if (!string.IsNullOrWhiteSpace(GameSearchBox.Text) && _currentPage != "Games") ShowPage("Games");
+            FilterLocalLibraryGames(GameSearchBox.Text);
+        }
+
         private void FilterLocalLibraryGames(string query)
         {
             if (GamesPagePanel_Wrap == null) return;
