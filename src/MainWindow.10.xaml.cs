@@ -320,7 +320,7 @@ namespace GalmeLin.APP
             try
             {
                 // A new catalog client is created on every open.
-                var catalogClient = new GameCatalogClient("http://10.0.0.3:5050");
+                var catalogClient = new GameCatalogClient(ServerEndpointProvider.Pick("http://10.0.0.3:5050"));
                 var window = new GameCatalogWindow(catalogClient) { Owner = this };
                 window.ShowDialog();
             }
@@ -378,7 +378,7 @@ namespace GalmeLin.APP
         {
             try
             {
-                var catalogClient = new GameCatalogClient("http://10.0.0.3:5050");
+                var catalogClient = new GameCatalogClient(ServerEndpointProvider.Pick("http://10.0.0.3:5050"));
                 var window = new GalmeLin.APP.Catalog.Views.GameCatalogWindow(catalogClient) { Owner = this };
                 window.ShowDialog();
             }
@@ -514,6 +514,10 @@ namespace GalmeLin.APP
 
                 if (loginResult == true)
                 {
+                    // As at the first start: the login answer carries no role, so it is read from
+                    // the server, and the admin button follows the new account's permissions.
+                    await app.RefreshRoleAsync();
+                    await RefreshAdminIconAsync();
                     // Runs before Show, so the window reappears with the new account's name rather
                     // than the old one.
                     LoadCurrentUser();
@@ -546,6 +550,47 @@ namespace GalmeLin.APP
 
                 MessageBox.Show(
                     Bidi("خروج از حساب با خطا مواجه شد." + Environment.NewLine + Environment.NewLine + TechnicalMessage(exception.Message)),
+                    "کافه بازی ها",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+            }
+        }
+
+        private void UserChipButton_Click(object sender, RoutedEventArgs e)
+        {
+            ProfilePopup.IsOpen = !ProfilePopup.IsOpen;
+        }
+
+        /// <summary>
+        /// The four profile menu items carry their action in Tag (set in InitializeComponent).
+        /// </summary>
+        private void ProfileMenuItem_Click(object sender, RoutedEventArgs e)
+        {
+            ProfilePopup.IsOpen = false;
+            try
+            {
+                switch ((sender as FrameworkElement)?.Tag as string)
+                {
+                    case "Subscription":
+                        new PremiumPopup { Owner = this }.ShowDialog();
+                        break;
+                    case "Profile":
+                        ProfileButton_Click(sender, e);
+                        break;
+                    case "RedeemKey":
+                        new RedeemKeyWindow { Owner = this }.ShowDialog();
+                        break;
+                    case "Logout":
+                        LogoutButton_Click(sender, e);
+                        break;
+                }
+            }
+            catch (Exception exception)
+            {
+                AppLogger.Error("Profile menu action failed.", "UI", exception);
+
+                MessageBox.Show(
+                    Bidi("باز کردن این بخش با خطا مواجه شد." + Environment.NewLine + Environment.NewLine + TechnicalMessage(exception.Message)),
                     "کافه بازی ها",
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);

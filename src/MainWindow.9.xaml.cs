@@ -11,6 +11,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using GalmeLin.APP.Models;
 using GalmeLin.APP.Services;
+using GalmeLin.Services.Vpn;
 using MessageBox = System.Windows.MessageBox;
 
 namespace GalmeLin.APP;
@@ -457,6 +458,73 @@ public partial class MainWindow
             MessageBox.Show(Bidi("خطا هنگام اجرای بازی." + Environment.NewLine + Environment.NewLine + TechnicalMessage(ex.Message)),
                 "کافه بازی ها", MessageBoxButton.OK, MessageBoxImage.Error);
             return null;
+        }
+    }
+
+    /// <summary>
+    /// Brings up the VPN the game is set to (PPTP, else OpenVPN) unless it is already up, then
+    /// launches the game. When the switch fails, TrySwitchVpnAsync has told the user why and the
+    /// game is not started. The details window calls this without a button.
+    /// </summary>
+    private async Task StartGameWithVpnAsync(GameInfo game, Button? playButton)
+    {
+        if (playButton != null) playButton.IsEnabled = false;
+        try
+        {
+            var target = string.Equals(game.VpnProtocol?.Trim(), "PPTP", StringComparison.OrdinalIgnoreCase)
+                ? VpnType.Pptp
+                : VpnType.OpenVpn;
+            bool connected = target == VpnType.Pptp
+                ? await _vpnCoordinator.IsPptpConnectedAsync()
+                : await _vpnCoordinator.IsOpenVpnConnectedAsync();
+
+            if (!connected)
+            {
+                await TrySwitchVpnAsync(target);
+                // TrySwitchVpnAsync ends with a refresh of both flags.
+                connected = target == VpnType.Pptp ? _pptpConnected : _ovpnConnected;
+            }
+
+            if (!connected)
+            {
+                AppLogger.Warning($"Game not started: VPN is not connected. Game='{game.Name}', Vpn={target}", "GAME");
+                return;
+            }
+
+            LaunchGame(game);
+        }
+        catch (Exception ex)
+        {
+            AppLogger.Error($"StartGameWithVpn failed. Game='{game.Name}'", "GAME", ex);
+            MessageBox.Show(Bidi("خطا هنگام اجرای بازی." + Environment.NewLine + Environment.NewLine + TechnicalMessage(ex.Message)),
+                "کافه بازی ها", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+        finally
+        {
+            if (playButton != null) playButton.IsEnabled = true;
+        }
+    }
+
+    /// <summary>
+    /// The details window only records what the user asked for; the action runs here once it has
+    /// closed.
+    /// </summary>
+    private async Task OpenGameDetailsWindowAsync(GameInfo game)
+    {
+        try
+        {
+            var window = new GalmeLin.APP.Catalog.Views.GameDetailsWindow(game, _gameManager) { Owner = this };
+            window.ShowDialog();
+
+            if (window.StartRequested) await StartGameWithVpnAsync(game, null);
+            else if (window.EditRequested) EditGame(game);
+            else if (window.DeleteRequested) DeleteGame(game);
+        }
+        catch (Exception ex)
+        {
+            AppLogger.Error($"Could not open GameDetailsWindow. Game='{game.Name}'", "GAME", ex);
+            MessageBox.Show(Bidi("باز کردن جزئیات بازی با خطا مواجه شد." + Environment.NewLine + Environment.NewLine + TechnicalMessage(ex.Message)),
+                "کافه بازی ها", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 

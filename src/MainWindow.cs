@@ -257,7 +257,7 @@ namespace GalmeLin.APP
         /// between refreshes carries over.
         /// </summary>
         private GalmeLin.APP.Catalog.Services.GameCatalogClient CatalogService =>
-            _catalogService ??= new GalmeLin.APP.Catalog.Services.GameCatalogClient("http://10.0.0.3:5050");
+            _catalogService ??= new GalmeLin.APP.Catalog.Services.GameCatalogClient(ServerEndpointProvider.Pick("http://10.0.0.3:5050"));
 
         private async System.Threading.Tasks.Task LoadCatalogGamesAsync()
         {
@@ -338,5 +338,63 @@ namespace GalmeLin.APP
                 }
             }
         }
+
+        /// <summary>
+        /// A card the size of a game card holding one line of state (loading, empty, offline).
+        /// </summary>
+        private UIElement CreateCatalogStatusCard(string icon, string message)
+        {
+            var stack = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+            stack.Children.Add(new TextBlock { Text = icon, FontSize = 40, HorizontalAlignment = HorizontalAlignment.Center });
+            stack.Children.Add(new TextBlock
+            {
+                Text = message,
+                FontSize = 14,
+                Margin = new Thickness(0, 12, 0, 0),
+                Foreground = Brush("#94A3B8"),
+                TextWrapping = TextWrapping.Wrap,
+                TextAlignment = TextAlignment.Center,
+                FlowDirection = FlowDirection.RightToLeft
+            });
+            return CatalogCardFrame(stack);
+        }
+
+        /// <summary>
+        /// One server catalogue entry: genre icon, Persian and Latin names, genre and year, and the
+        /// description.
+        /// </summary>
+        private UIElement CreateCatalogCard(GameCatalogEntry game)
+        {
+            var stack = new StackPanel { FlowDirection = FlowDirection.RightToLeft };
+            stack.Children.Add(new TextBlock { Text = game.GenreEmoji, FontSize = 40, Margin = new Thickness(0, 0, 0, 12) });
+            stack.Children.Add(new TextBlock { Text = game.DisplayName, FontSize = 18, FontWeight = FontWeights.Bold, Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap });
+            if (game.SecondaryName is { } secondaryName)
+                stack.Children.Add(new TextBlock { Text = secondaryName, FontSize = 12, Foreground = Brush("#64748B") });
+            stack.Children.Add(new TextBlock
+            {
+                Text = game.Year > 0 ? $"{game.GenreFa ?? game.Genre} · {game.Year}" : game.GenreFa ?? game.Genre ?? string.Empty,
+                FontSize = 12,
+                Margin = new Thickness(0, 6, 0, 10),
+                Foreground = Brush("#60A5FA")
+            });
+            stack.Children.Add(new TextBlock { Text = game.Description ?? string.Empty, FontSize = 12, Foreground = Brush("#94A3B8"), TextWrapping = TextWrapping.Wrap });
+            var card = CatalogCardFrame(stack);
+            if (game.Featured) card.BorderBrush = Brush("#F59E0B");
+            return card;
+        }
+
+        // The size and look of a game card (CreateGameCard), so catalogue and library cards line up.
+        private static Border CatalogCardFrame(UIElement child) => new Border
+        {
+            Width = 260,
+            Height = 340,
+            Margin = new Thickness(0, 0, 14, 14),
+            Padding = new Thickness(16),
+            CornerRadius = new CornerRadius(14),
+            Background = Brush("#0D1626"),
+            BorderBrush = Brush("#1A2438"),
+            BorderThickness = new Thickness(1),
+            Child = child
+        };
     }
 }

@@ -443,6 +443,8 @@ namespace GalmeLin.APP
         /// </summary>
         private string GetOnlineApiBaseUrl()
         {
+            // The GALMELIN_SERVER_URL setting, when set, is the one backend.
+            if (ServerEndpointProvider.Override is not null) return ServerEndpointProvider.Pick("http://10.0.0.3:5050");
             try
             {
                 var dataPath = System.IO.Path.Combine(AppContext.BaseDirectory, "Data", "server.json");
