@@ -514,8 +514,8 @@ namespace GalmeLin.APP
 
                 if (loginResult == true)
                 {
-                    // As at the first start: the login answer carries no role, so it is read from
-                    // the server, and the admin button follows the new account's permissions.
+                    // As at the first start: the role is read again from the server, and the admin
+                    // button follows the new account's permissions.
                     await app.RefreshRoleAsync();
                     await RefreshAdminIconAsync();
                     // Runs before Show, so the window reappears with the new account's name rather
