@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
+using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
@@ -275,6 +276,10 @@ namespace GalmeLin.APP
         public void InitializeComponent()
         {
             Loaded += NotificationRealtimeUi_Loaded;
+            // App.xaml's storyboards are frozen (an application's resources are sealed). The three
+            // that are retargeted with Storyboard.SetTarget are held here as unfrozen copies.
+            foreach (var key in new[] { "PulseAnimation", "SpinAnimation", "BadgePulseAnimation" })
+                Resources[key] = ((Storyboard)FindResource(key)).Clone();
             Title = "کافه بازی ها";
             Width = 1280;
             Height = 800;
@@ -383,6 +388,7 @@ namespace GalmeLin.APP
 
             VersionText = new TextBlock();
             VersionButton = new Button { Content = VersionText };
+            VersionButton.Click += VersionButton_Click;
             sidebar.Children.Add(VersionButton);
 
             // Header
