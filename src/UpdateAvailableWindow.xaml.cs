@@ -143,6 +143,8 @@ namespace GalmeLin.APP
             SubtitleText.Text = _updateInfo.Mandatory
                 ? "این به‌روزرسانی اجباری است و تا نصب کامل آن نمی‌توانید از برنامه استفاده کنید."
                 : "این به‌روزرسانی اختیاری است و می‌توانید نصب آن را بعداً انجام دهید.";
+            // Only an optional update can be put off; OnClosing still refuses while downloading.
+            LaterButton.Visibility = _updateInfo.Mandatory ? Visibility.Collapsed : Visibility.Visible;
         }
 
         private void UpdateProgressBarWidth()
@@ -344,6 +346,8 @@ namespace GalmeLin.APP
 
             _manager.Start(_updateInfo);
         }
+
+        private void LaterButton_Click(object sender, RoutedEventArgs e) => Close();
 
         private void PauseResumeButton_Click(object sender, RoutedEventArgs e)
         {
