@@ -518,6 +518,8 @@ namespace GalmeLin.APP
                     // button follows the new account's permissions.
                     await app.RefreshRoleAsync();
                     await RefreshAdminIconAsync();
+                    // The new account's subscription replaces the old one's, as at start-up.
+                    _ = GalmeLin.APP.Services.SubscriptionManager.RefreshAsync(true);
                     // Runs before Show, so the window reappears with the new account's name rather
                     // than the old one.
                     LoadCurrentUser();
