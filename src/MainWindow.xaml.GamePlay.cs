@@ -78,6 +78,10 @@ namespace GalmeLin.APP
             UpdateScoreDisplay();
             UpdateComboDisplay();
 
+            if (particle.Type == ParticleType.Golden) _goldenKillsCount++;
+            if (particle.Type == ParticleType.Spaceship) _ufoKillsCount++;
+            CheckAchievementsOnHit(particle.Type, isCritical);
+
             // 12 for a critical, 8 for golden, spaceship or combo 3+, otherwise 3.
             double shakeIntensity = isCritical ? 12
                 : particle.Type == ParticleType.Golden || particle.Type == ParticleType.Spaceship || _comboCount >= 3 ? 8
