@@ -673,8 +673,7 @@ namespace GalmeLin.APP
             // Dim the gameplay behind the modal.
             if (GameCanvas is not null)
             {
-                // The animation holds its end value, so the canvas stays at 0.3 until this
-                // animation is removed or replaced.
+                // The animation holds its end value; StartMiniGame removes it for the next round.
                 var dim = new DoubleAnimation(1.0, 0.3, TimeSpan.FromMilliseconds(500))
                 {
                     EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut }

@@ -730,6 +730,8 @@ namespace GalmeLin.APP
             // Clearing the canvas removes every game element, so every cached reference to one is
             // nulled to force recreation.
             GameCanvas.Children.Clear();
+            // Drops the end screen's dim, which holds the canvas at 0.3.
+            GameCanvas.BeginAnimation(OpacityProperty, null);
             _gameParticles.Clear();
             _bowCanvas = null;
             _arrowInBow = null;
