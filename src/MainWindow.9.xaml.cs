@@ -519,6 +519,8 @@ public partial class MainWindow
             if (window.StartRequested) await StartGameWithVpnAsync(game, null);
             else if (window.EditRequested) EditGame(game);
             else if (window.DeleteRequested) DeleteGame(game);
+            // A path repaired in the window was saved there; the cards are rebuilt to show it.
+            else LoadGames();
         }
         catch (Exception ex)
         {
