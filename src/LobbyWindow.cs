@@ -1322,16 +1322,17 @@ namespace GalmeLin.APP
             VoiceStatusText.Foreground = Brush(colorHex);
 
             // Recording can start only when idle and the room connection is healthy. Stop and
-            // Cancel apply only to a running recording and are locked during an upload.
+            // Cancel apply to a running recording or a clip the 60 s limit stopped, and are
+            // locked during an upload.
             var voiceControlsEnabled = !_leavingRoom
                 && !_gameStarted
-                && !_voiceRecorder.IsRecording
+                && !_voiceRecorder.HasPendingRecording
                 && !_voiceUploading
                 && !_roomRecoveryActive;
 
             StartVoiceButton.IsEnabled = voiceControlsEnabled;
-            StopVoiceButton.IsEnabled = !_voiceUploading && _voiceRecorder.IsRecording;
-            CancelVoiceButton.IsEnabled = !_voiceUploading && _voiceRecorder.IsRecording;
+            StopVoiceButton.IsEnabled = !_voiceUploading && _voiceRecorder.HasPendingRecording;
+            CancelVoiceButton.IsEnabled = !_voiceUploading && _voiceRecorder.HasPendingRecording;
         }
 
         private static string FormatVoiceDuration(TimeSpan duration)
@@ -1378,12 +1379,10 @@ namespace GalmeLin.APP
 
             _ = Dispatcher.InvokeAsync(() =>
             {
-                // Leaves the upload status alone when the stop came from StopAndUploadVoiceAsync.
-                if (!_voiceUploading && !_leavingRoom)
-                {
-                    VoiceStatusText.Text = "ضبط متوقف شد؛ آماده ارسال.";
-                    VoiceStatusText.Foreground = Brush("#FBBF24");
-                }
+                // Only a clip the 60 s limit stopped waits to be sent; a stop from
+                // StopAndUploadVoiceAsync or a cancel leaves the status to its own handler.
+                if (!_voiceUploading && !_leavingRoom && _voiceRecorder.HasPendingRecording)
+                    UpdateVoiceUi("ضبط متوقف شد؛ آماده ارسال.", "#FBBF24");
             });
         }
 

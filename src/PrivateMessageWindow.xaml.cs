@@ -417,7 +417,8 @@ namespace GalmeLin.APP
                 return;
             }
 
-            if (_voiceRecorder.IsRecording)
+            // A clip the 60 s limit stopped is sent as a stopped one is.
+            if (_voiceRecorder.HasPendingRecording)
             {
                 // Fire-and-forget is safe to leave unobserved because StopAndUploadVoiceAsync
                 // catches its own exceptions.
@@ -470,7 +471,7 @@ namespace GalmeLin.APP
 
             try
             {
-                if (_voiceRecorder.IsRecording)
+                if (_voiceRecorder.HasPendingRecording)
                 {
                     await _voiceRecorder.CancelRecordingAsync();
                 }
@@ -499,7 +500,7 @@ namespace GalmeLin.APP
         {
             if (_voiceUploading ||
                 _closing ||
-                !_voiceRecorder.IsRecording)
+                !_voiceRecorder.HasPendingRecording)
             {
                 return;
             }

@@ -27,6 +27,9 @@ public sealed class VoiceRecorderService : IDisposable
     private DateTime _recordingStartedAtUtc;
     private CancellationTokenSource? _recordingTimeoutCts;
     private TaskCompletionSource<string?>? _stopped;
+    // A clip the 60 s limit stopped, kept for the next StopRecordingAsync as if the user had stopped it.
+    private string? _unsentFilePath;
+    private bool _stoppingAtLimit;
 
     public bool IsRecording
     {
@@ -35,6 +38,18 @@ public sealed class VoiceRecorderService : IDisposable
             lock (_sync)
             {
                 return _waveIn is not null && _writer is not null;
+            }
+        }
+    }
+
+    /// <summary>True while recording, and while a clip the limit stopped waits for StopRecordingAsync.</summary>
+    public bool HasPendingRecording
+    {
+        get
+        {
+            lock (_sync)
+            {
+                return IsRecording || _unsentFilePath is not null;
             }
         }
     }
@@ -136,8 +151,9 @@ public sealed class VoiceRecorderService : IDisposable
 
     /// <summary>
     /// Completes with the path once OnRecordingStopped has closed the writer, so the file is
-    /// complete and no longer locked. Returns null when nothing is recording, stopping fails or
-    /// capture ended with an error.
+    /// complete and no longer locked. When the limit stopped the recording, the finished clip is
+    /// returned once. Returns null when nothing is recording, stopping fails or capture ended with
+    /// an error.
     /// </summary>
     public Task<string?> StopRecordingAsync()
     {
@@ -145,11 +161,15 @@ public sealed class VoiceRecorderService : IDisposable
         {
             if (_waveIn is null)
             {
-                return Task.FromResult<string?>(null);
+                var unsent = _unsentFilePath;
+                _unsentFilePath = null;
+                return Task.FromResult(unsent);
             }
 
             try
             {
+                // A stop asked for here takes the clip, even when the limit began the stop.
+                _stoppingAtLimit = false;
                 _stopped ??= new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
                 _waveIn.StopRecording();
                 return _stopped.Task;
@@ -167,7 +187,7 @@ public sealed class VoiceRecorderService : IDisposable
 
     /// <summary>
     /// On a normal stop the file is kept and RecordingStopped still fires; only a failed stop
-    /// deletes it here.
+    /// deletes it here. A clip the limit stopped and no stop has taken is deleted.
     /// </summary>
     public Task CancelRecordingAsync()
     {
@@ -175,8 +195,12 @@ public sealed class VoiceRecorderService : IDisposable
         {
             if (_waveIn is null)
             {
+                CleanupTemporaryFile(_unsentFilePath);
+                _unsentFilePath = null;
                 return Task.CompletedTask;
             }
+
+            _stoppingAtLimit = false;
 
             try
             {
@@ -331,7 +355,13 @@ public sealed class VoiceRecorderService : IDisposable
                 "Maximum voice recording duration reached. Stopping recording.",
                 "VOICE_RECORDER");
 
-            await StopRecordingAsync();
+            lock (_sync)
+            {
+                // Set after the call, which clears it; OnRecordingStopped keeps the clip for the
+                // next StopRecordingAsync.
+                _ = StopRecordingAsync();
+                _stoppingAtLimit = _waveIn is not null;
+            }
         }
         catch (OperationCanceledException)
         {
@@ -358,7 +388,10 @@ public sealed class VoiceRecorderService : IDisposable
                     return;
                 }
 
-                _writer.Write(e.Buffer, 0, e.BytesRecorded);
+                // Audio past 60 s (the stop lands a little late) is dropped, so a clip the limit
+                // stopped still passes ValidateRecording.
+                var room = (long)_writer.WaveFormat.AverageBytesPerSecond * MaxDurationSeconds - _writer.Length;
+                _writer.Write(e.Buffer, 0, (int)Math.Clamp(room, 0, e.BytesRecorded));
                 // Flushing after each buffer keeps the WAV header sizes current, so the file stays
                 // readable up to the last buffer even if finalization never runs.
                 _writer.Flush();
@@ -425,6 +458,9 @@ public sealed class VoiceRecorderService : IDisposable
                 _recordingTimeoutCts = null;
 
                 _recordingStartedAtUtc = default;
+
+                _unsentFilePath = _stoppingAtLimit ? filePath : null;
+                _stoppingAtLimit = false;
             }
             catch (Exception ex)
             {
@@ -505,6 +541,8 @@ public sealed class VoiceRecorderService : IDisposable
             _recordingTimeoutCts = null;
             _currentFilePath = null;
             _recordingStartedAtUtc = default;
+            _unsentFilePath = null;
+            _stoppingAtLimit = false;
         }
 
         if (deleteFile && !string.IsNullOrWhiteSpace(filePath))
