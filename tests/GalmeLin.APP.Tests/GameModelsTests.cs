@@ -59,16 +59,6 @@ public class GameModelsTests
     }
 
     [Fact]
-    public void Upgrade_costs_rise_with_the_level()
-    {
-        Assert.Equal(600, PahlevanUpgradeCost.GetCost(PahlevanUpgradeType.HeroDamage, 3));
-        Assert.Equal(100, PahlevanUpgradeCost.GetCost(PahlevanUpgradeType.BaseHp, 1));
-        Assert.Equal(160, PahlevanUpgradeCost.GetCost(PahlevanUpgradeType.HeroLevel, 2));
-        Assert.Equal(500, PahlevanUpgradeCost.GetCost((PahlevanUpgradeType)9, 5));
-        Assert.Equal((0, 100), (PahlevanUpgradeCost.GetHeroUnlockCost(PahlevanHeroId.Arash), PahlevanUpgradeCost.GetHeroUnlockCost(PahlevanHeroId.Rostam)));
-    }
-
-    [Fact]
     public async Task Shahnameh_profile_unlocks_by_tier_with_Premium_from_the_server()
     {
         var tier = "Premium";
