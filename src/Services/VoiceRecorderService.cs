@@ -186,8 +186,9 @@ public sealed class VoiceRecorderService : IDisposable
     }
 
     /// <summary>
-    /// On a normal stop the file is kept and RecordingStopped still fires; only a failed stop
-    /// deletes it here. A clip the limit stopped and no stop has taken is deleted.
+    /// Completes once OnRecordingStopped has run, so IsRecording is false by then. On a normal
+    /// stop the file is kept and RecordingStopped still fires; only a failed stop deletes it here.
+    /// A clip the limit stopped and no stop has taken is deleted.
     /// </summary>
     public Task CancelRecordingAsync()
     {
@@ -204,7 +205,9 @@ public sealed class VoiceRecorderService : IDisposable
 
             try
             {
+                _stopped ??= new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
                 _waveIn.StopRecording();
+                return _stopped.Task;
             }
             catch (Exception ex)
             {
