@@ -18,6 +18,7 @@ public partial class AdminLogsPage : UserControl
     /// buttons keep it a multiple of PageSize.
     /// </summary>
     private int _offset;
+    private int _loadedOffset;
     private bool _isLoading;
 
     public AdminLogsPage()
@@ -47,11 +48,13 @@ public partial class AdminLogsPage : UserControl
             {
                 AppLogger.Warning("AdminLogsPage load failed: " + result.Error, "ADMIN");
                 StatusText.Text = result.Error!;
+                _offset = _loadedOffset;
                 // On failure the previous rows, status range and button states stay as they were.
                 return;
             }
 
             _rows.Clear();
+            _loadedOffset = _offset;
             foreach (AdminAuditLogInfo log in result.Data!)
             {
                 _rows.Add(AdminLogRowVm.FromModel(log));
@@ -73,6 +76,7 @@ public partial class AdminLogsPage : UserControl
         {
             AppLogger.Error("AdminLogsPage.LoadAsync failed.", "ADMIN", ex);
             StatusText.Text = "خطای غیرمنتظره در بارگذاری لاگ‌ها.";
+            _offset = _loadedOffset;
         }
         finally
         {
@@ -82,6 +86,8 @@ public partial class AdminLogsPage : UserControl
 
     private async void RefreshButton_Click(object sender, RoutedEventArgs e)
     {
+        if (_isLoading)
+            return;
         // Refresh always returns to the first page.
         _offset = 0;
         await LoadAsync();
@@ -89,6 +95,8 @@ public partial class AdminLogsPage : UserControl
 
     private async void PrevButton_Click(object sender, RoutedEventArgs e)
     {
+        if (_isLoading)
+            return;
         // Clamped so going back never produces a negative offset.
         _offset = System.Math.Max(0, _offset - PageSize);
         await LoadAsync();
@@ -96,6 +104,8 @@ public partial class AdminLogsPage : UserControl
 
     private async void NextButton_Click(object sender, RoutedEventArgs e)
     {
+        if (_isLoading)
+            return;
         _offset += PageSize;
         await LoadAsync();
     }
