@@ -14,6 +14,7 @@ namespace GalmeLin.APP.Admin
         private readonly AdminApiClient _client;
         private readonly ObservableCollection<SupportTicketInfo> _items = new();
         private readonly System.Windows.Threading.DispatcherTimer _autoRefresh;
+        private int _refreshVersion;
 
         /// <summary>سازنده‌ی صفحه تیکت‌ها.</summary>
         public AdminTicketsPage(AdminApiClient client)
@@ -43,6 +44,7 @@ namespace GalmeLin.APP.Admin
 
         private async Task RefreshAsync(bool silent = false)
         {
+            var version = ++_refreshVersion;
             try
             {
                 if (!silent) StatusText.Text = "در حال بارگذاری...";
@@ -56,6 +58,8 @@ namespace GalmeLin.APP.Admin
                     category: GetSelectedTag(CategoryFilter),
                     search: string.IsNullOrWhiteSpace(SearchBox.Text) ? null : SearchBox.Text.Trim());
                 await Task.WhenAll(statsTask, listTask);
+                // A newer refresh has started since this one; its results take precedence.
+                if (version != _refreshVersion) return;
 
                 var stats = await statsTask;
                 // Failed stats keep the previous counts.
@@ -82,7 +86,7 @@ namespace GalmeLin.APP.Admin
             }
             catch (Exception ex)
             {
-                if (!silent) StatusText.Text = "خطا: " + ex.Message;
+                if (!silent && version == _refreshVersion) StatusText.Text = "خطا: " + ex.Message;
             }
         }
 
