@@ -21,6 +21,7 @@ namespace GalmeLin.APP
         private readonly OutgoingFriendRequestStateService _outgoingFriendRequestStateService = new OutgoingFriendRequestStateService();
         private readonly PresenceClient _presenceClient = new PresenceClient();
         private DispatcherTimer? _presenceRefreshTimer;
+        private bool _isClosed;
 
         private readonly Dictionary<long, FriendPresenceClient> _presenceByPublicUserId =
             new Dictionary<long, FriendPresenceClient>();
@@ -57,11 +58,13 @@ namespace GalmeLin.APP
         private async void FriendsWindow_Loaded(object sender, RoutedEventArgs e)
         {
             await RefreshAsync();
+            if (_isClosed) return;
             StartPresenceRefreshTimer();
         }
 
         private void FriendsWindow_Closed(object? sender, EventArgs e)
         {
+            _isClosed = true;
             StopPresenceRefreshTimer();
         }
 
