@@ -382,6 +382,11 @@ namespace GalmeLin.APP
         {
             // Only a connection this lobby opened is torn down; one that was up before entry is
             // left alone.
+            if (_vpnJoinTask != null && !_vpnJoinTask.IsCompleted)
+            {
+                try { await _vpnJoinTask; } catch { }
+            }
+
             if (!_vpnConnectedByLobby)
                 return;
 
