@@ -882,6 +882,7 @@ namespace GalmeLin.APP
                 if (HomePagePanel != null) HomePagePanel.Visibility = Visibility.Collapsed;
                 if (GamesPagePanel != null) GamesPagePanel.Visibility = Visibility.Collapsed;
                 if (MiniGamePagePanel != null) MiniGamePagePanel.Visibility = Visibility.Collapsed;
+                if (_pahlevananPanel != null) _pahlevananPanel.Visibility = Visibility.Collapsed;
 
                 if (NavHomeButton != null) NavHomeButton.Tag = null;
                 if (NavGamesButton != null) NavGamesButton.Tag = null;
