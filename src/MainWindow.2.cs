@@ -425,7 +425,8 @@ public partial class MainWindow
 
             _timerRing.Stroke = new SolidColorBrush(color);
             // A gap as long as the full circumference keeps a single dash around the ring.
-            _timerRing.StrokeDashArray = new DoubleCollection { offset, circumference };
+            var thickness = _timerRing.StrokeThickness > 0 ? _timerRing.StrokeThickness : 1;
+            _timerRing.StrokeDashArray = new DoubleCollection { offset / thickness, circumference / thickness };
         }
         catch { }
     }
