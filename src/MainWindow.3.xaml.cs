@@ -276,6 +276,8 @@ namespace GalmeLin.APP
 
                 ring.BeginAnimation(FrameworkElement.WidthProperty, sizeAnim);
                 ring.BeginAnimation(FrameworkElement.HeightProperty, sizeAnim);
+                ring.BeginAnimation(Canvas.LeftProperty, new DoubleAnimation(center.X - 5, center.X - maxSize, TimeSpan.FromMilliseconds(320)) { EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut } });
+                ring.BeginAnimation(Canvas.TopProperty, new DoubleAnimation(center.Y - 5, center.Y - maxSize, TimeSpan.FromMilliseconds(320)) { EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut } });
                 ring.BeginAnimation(System.Windows.UIElement.OpacityProperty, opacityAnim);
             }
             catch { }
