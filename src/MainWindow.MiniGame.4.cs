@@ -96,8 +96,8 @@ public partial class MainWindow
                 // The eight sparks are spaced 45° apart and travel 25–50 px each.
                 double angle = i * (Math.PI / 4);
                 double dist = 25 + Random.Shared.NextDouble() * 25;
-                var ax = new System.Windows.Media.Animation.DoubleAnimation(0, Math.Cos(angle) * dist, TimeSpan.FromMilliseconds(350));
-                var ay = new System.Windows.Media.Animation.DoubleAnimation(0, Math.Sin(angle) * dist, TimeSpan.FromMilliseconds(350));
+                var ax = new System.Windows.Media.Animation.DoubleAnimation(center.X, center.X + Math.Cos(angle) * dist, TimeSpan.FromMilliseconds(350));
+                var ay = new System.Windows.Media.Animation.DoubleAnimation(center.Y, center.Y + Math.Sin(angle) * dist, TimeSpan.FromMilliseconds(350));
                 var fade = new System.Windows.Media.Animation.DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(350));
                 // All three animations last 350 ms, and the spark is removed once its fade
                 // completes.
@@ -408,6 +408,8 @@ public partial class MainWindow
             {
                 Background = new SolidColorBrush(Color.FromArgb(204, 0, 0, 0))
             };
+            overlay.SetBinding(FrameworkElement.WidthProperty, new System.Windows.Data.Binding("ActualWidth") { Source = GameCanvas });
+            overlay.SetBinding(FrameworkElement.HeightProperty, new System.Windows.Data.Binding("ActualHeight") { Source = GameCanvas });
             // The overlay sits above the game visuals on the same canvas.
             Panel.SetZIndex(overlay, 200);
 
