@@ -596,6 +596,8 @@ namespace GalmeLin.APP
             _isGameOver = true;
             _isGameRunning = false;
             _isArrowFlying = false;
+            _isDragging = false;
+            try { GameCanvas.ReleaseMouseCapture(); } catch { }
             _gameStopwatch.Stop();
             if (_gameTimer != null)
             {
