@@ -473,6 +473,19 @@ namespace GalmeLin.APP
                     EasingFunction = new CubicEase { EasingMode = EasingMode.EaseIn }
                 };
 
+                // Each crystal stays for about one spawn interval, then fades out and is removed.
+                TimeSpan life = _frostTimer != null ? _frostTimer.Interval : TimeSpan.Zero;
+                fadeIn.Completed += (_, _) =>
+                {
+                    crystal.Opacity = 1;
+                    var fadeOut = new DoubleAnimation(1, 0, TimeSpan.FromSeconds(1.2)) { BeginTime = life };
+                    fadeOut.Completed += (_, _) =>
+                    {
+                        try { EnvironmentCanvas.Children.Remove(crystal); } catch { }
+                    };
+                    crystal.BeginAnimation(UIElement.OpacityProperty, fadeOut);
+                };
+
                 crystal.BeginAnimation(UIElement.OpacityProperty, fadeIn);
             }
             catch { }
