@@ -50,19 +50,23 @@ public partial class ProfileEditWindow
             return;
         }
 
-        // Any failure while building the bitmap, such as a malformed URI or a failed download or
-        // decode, falls back to the initial letter.
+        // A failure while building the bitmap, such as a malformed URI, falls back to the initial
+        // letter.
         try
         {
             var bmp = new BitmapImage();
             bmp.BeginInit();
             bmp.UriSource = new Uri(absoluteUrl, UriKind.Absolute);
-            // OnLoad decodes the whole image during EndInit. IgnoreImageCache makes WPF fetch this
-            // URL again instead of reusing a cached bitmap, so a replaced avatar shows up.
+            // A remote image is still downloading after EndInit and cannot be frozen then.
+            // IgnoreImageCache makes WPF fetch this URL again instead of reusing a cached bitmap,
+            // so a replaced avatar shows up.
             bmp.CacheOption = BitmapCacheOption.OnLoad;
             bmp.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
             bmp.EndInit();
-            bmp.Freeze();
+            if (!bmp.IsDownloading)
+            {
+                bmp.Freeze();
+            }
 
             AvatarPreviewImage.Source = bmp;
             AvatarPreviewImage.Visibility = Visibility.Visible;
