@@ -117,7 +117,10 @@ public partial class ProfileWindow
             // rather than the cached bitmap.
             bmp.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
             bmp.EndInit();
-            bmp.Freeze();
+            if (!bmp.IsDownloading)
+            {
+                bmp.Freeze();
+            }
 
             AvatarImage.Source = bmp;
             AvatarImage.Visibility = Visibility.Visible;
