@@ -410,7 +410,7 @@ public class GameManager
                 $"ReadAllGames JSON error: {ex}",
                 "GAME");
 
-            return new List<GameInfo>();
+            throw;
         }
         catch (Exception ex)
         {
@@ -418,7 +418,7 @@ public class GameManager
                 $"ReadAllGames failed: {ex}",
                 "GAME");
 
-            return new List<GameInfo>();
+            throw;
         }
     }
 

@@ -62,7 +62,7 @@ public class GameManagerTests
     }
 
     [Fact]
-    public void A_missing_or_corrupt_games_file_reads_as_empty_and_invalid_entries_are_skipped()
+    public void A_missing_or_corrupt_games_file_reads_as_empty_is_not_overwritten_and_invalid_entries_are_skipped()
     {
         var file = _games.GetGamesFilePath();
         Assert.Empty(_games.GetGames());
@@ -70,6 +70,8 @@ public class GameManagerTests
 
         File.WriteAllText(file, "{ not json");
         Assert.Empty(_games.GetGames());
+        Assert.False(_games.SaveGame(new GameInfo { Id = "c", Name = "C", ExecutablePath = _exe }, out _));
+        Assert.Equal("{ not json", File.ReadAllText(file));
 
         File.WriteAllText(file, JsonSerializer.Serialize(new[]
         {
