@@ -156,7 +156,7 @@ namespace GalmeLin.APP.Services
 
                     ReleaseSession(waveOut);
 
-                    var ms = new MemoryStream(wavData);
+                    var ms = new MemoryStream(wavData, 44, wavData.Length - 44);
                     var stream = new RawSourceWaveStream(ms, _format);
 
                     var volProvider = new VolumeSampleProvider(stream.ToSampleProvider())
