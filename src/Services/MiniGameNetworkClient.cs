@@ -92,9 +92,14 @@ public class MiniGameNetworkClient : IAsyncDisposable
 
     public async Task ConnectAsync(CancellationToken ct = default)
     {
-        // While a hub object exists, whatever its state, this does nothing. Only DisposeAsync
-        // clears it.
-        if (_hub != null) return;
+        // While a hub object exists and is not disconnected, this does nothing. A disconnected
+        // hub is disposed and replaced by a new one.
+        if (_hub != null)
+        {
+            if (_hub.State != HubConnectionState.Disconnected) return;
+            try { await _hub.DisposeAsync(); } catch { }
+            _hub = null;
+        }
 
         // Retries run at once, then after 2 s, then after 5 s. After the third failed retry the
         // hub closes and Closed fires.
