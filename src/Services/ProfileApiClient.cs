@@ -141,6 +141,9 @@ public sealed class ProfileApiClient
         }
         catch (Exception ex)
         {
+            if (ex is HttpRequestException or TaskCanceledException)
+                ResetServerSelection();
+
             AppLogger.Warning(
                 $"GetMyProfile error: {ex.Message}",
                 "PROFILE");
@@ -186,6 +189,9 @@ public sealed class ProfileApiClient
         }
         catch (Exception ex)
         {
+            if (ex is HttpRequestException or TaskCanceledException)
+                ResetServerSelection();
+
             AppLogger.Warning(
                 $"GetUserProfile error: {ex.Message}",
                 "PROFILE");
@@ -250,6 +256,9 @@ public sealed class ProfileApiClient
         }
         catch (Exception ex)
         {
+            if (ex is HttpRequestException or TaskCanceledException)
+                ResetServerSelection();
+
             AppLogger.Warning(
                 $"UpdateMyProfile error: {ex.Message}",
                 "PROFILE");
@@ -347,6 +356,9 @@ public sealed class ProfileApiClient
         }
         catch (Exception ex)
         {
+            if (ex is HttpRequestException or TaskCanceledException)
+                ResetServerSelection();
+
             AppLogger.Warning(
                 $"UploadAvatar error: {ex.Message}",
                 "PROFILE");
@@ -387,6 +399,9 @@ public sealed class ProfileApiClient
         }
         catch (Exception ex)
         {
+            if (ex is HttpRequestException or TaskCanceledException)
+                ResetServerSelection();
+
             AppLogger.Warning(
                 $"DeleteAvatar error: {ex.Message}",
                 "PROFILE");
