@@ -32,6 +32,25 @@ public sealed class UpdateDownloadManager : IDisposable
         PhaseChanged?.Invoke(this, phase);
     }
 
+    /// <summary>
+    /// Sets the phase from the download task. The check and the change are made under _sync, but
+    /// PhaseChanged is raised outside it: its handlers wait for the UI thread, which may itself be
+    /// waiting for _sync in Pause, Resume or Cancel. With whileBusy, a download that is paused or
+    /// has finished keeps its phase.
+    /// </summary>
+    private void SetPhaseFromDownload(DownloadPhase phase, bool whileBusy)
+    {
+        lock (_sync)
+        {
+            if (Phase == phase || (whileBusy && (!IsBusy || IsPaused)))
+                return;
+
+            Phase = phase;
+        }
+
+        PhaseChanged?.Invoke(this, phase);
+    }
+
     public bool IsBusy =>
         Phase is DownloadPhase.Connecting or
                  DownloadPhase.Downloading or
@@ -71,8 +90,8 @@ public sealed class UpdateDownloadManager : IDisposable
                         LastProgress = p;
                         ProgressChanged?.Invoke(this, p);
 
-                        // A late progress event must not pull a paused download
-                        // back into an active phase.
+                        // A late progress event must not pull a paused or finished
+                        // download back into an active phase.
                         if (Phase == DownloadPhase.Paused)
                             return;
 
@@ -80,16 +99,16 @@ public sealed class UpdateDownloadManager : IDisposable
                         switch (p.State)
                         {
                             case DownloadState.Connecting:
-                                SetPhase(DownloadPhase.Connecting);
+                                SetPhaseFromDownload(DownloadPhase.Connecting, whileBusy: true);
                                 break;
                             case DownloadState.Downloading:
-                                SetPhase(DownloadPhase.Downloading);
+                                SetPhaseFromDownload(DownloadPhase.Downloading, whileBusy: true);
                                 break;
                             case DownloadState.Resuming:
-                                SetPhase(DownloadPhase.Resuming);
+                                SetPhaseFromDownload(DownloadPhase.Resuming, whileBusy: true);
                                 break;
                             case DownloadState.Retrying:
-                                SetPhase(DownloadPhase.Retrying);
+                                SetPhaseFromDownload(DownloadPhase.Retrying, whileBusy: true);
                                 break;
                         }
                     });
@@ -103,23 +122,23 @@ public sealed class UpdateDownloadManager : IDisposable
                     if (string.IsNullOrWhiteSpace(path))
                     {
                         LastError = "دانلود ناموفق بود. لطفاً دوباره تلاش کنید.";
-                        SetPhase(DownloadPhase.Failed);
+                        SetPhaseFromDownload(DownloadPhase.Failed, whileBusy: false);
                         return;
                     }
 
                     DownloadedExePath = path;
-                    SetPhase(DownloadPhase.Completed);
+                    SetPhaseFromDownload(DownloadPhase.Completed, whileBusy: false);
                 }
                 catch (OperationCanceledException)
                 {
                     LastError = "دانلود لغو شد.";
-                    SetPhase(DownloadPhase.Cancelled);
+                    SetPhaseFromDownload(DownloadPhase.Cancelled, whileBusy: false);
                 }
                 catch (Exception ex)
                 {
                     LastError = ExceptionTranslator.Translate(ex);
                     AppLogger.Error("UpdateDownloadManager download failed.", "UPDATER", ex);
-                    SetPhase(DownloadPhase.Failed);
+                    SetPhaseFromDownload(DownloadPhase.Failed, whileBusy: false);
                 }
                 finally
                 {
