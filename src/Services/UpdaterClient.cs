@@ -395,7 +395,7 @@ public sealed class UpdaterClient : IDisposable
                 }
 
                 // ---------- Success ----------
-                if (totalBytes.HasValue && totalRead >= totalBytes.Value)
+                if ((totalBytes.HasValue && totalRead >= totalBytes.Value) || (!totalBytes.HasValue && !gotStuck))
                 {
                     AppLogger.Info($"Download complete. {totalRead} bytes in {stopwatch.Elapsed.TotalSeconds:0.0}s", "UPDATER");
 

@@ -9,8 +9,8 @@ public class UpdateTests
 {
     private static readonly byte[] Package = RandomNumberGenerator.GetBytes(300_000);
 
-    /// <summary>Serves the package, honouring "Range: bytes=N-"; with breakOff the first answer stops halfway.</summary>
-    private static (int, object?) Serve(FakeBackend.Request r, List<string> ranges, bool breakOff) => r.PathAndQuery == "/"
+    /// <summary>Serves the package, honouring "Range: bytes=N-"; with breakOff the first answer stops halfway; chunked sends no length.</summary>
+    private static (int, object?) Serve(FakeBackend.Request r, List<string> ranges, bool breakOff, bool chunked = false) => r.PathAndQuery == "/"
         ? (200, "GalmeLin")
         : (200, (Action<HttpListenerContext>)(c =>
         {
@@ -23,7 +23,10 @@ public class UpdateTests
                 c.Response.AddHeader("Content-Range", $"bytes {from}-{Package.Length - 1}/{Package.Length}");
             }
 
-            c.Response.ContentLength64 = Package.Length - from;
+            if (chunked)
+                c.Response.SendChunked = true;
+            else
+                c.Response.ContentLength64 = Package.Length - from;
             if (breakOff && ranges.Count == 1)
             {
                 c.Response.OutputStream.Write(Package, 0, Package.Length / 2);
@@ -99,6 +102,25 @@ public class UpdateTests
         Assert.Equal(Package, File.ReadAllBytes(path));
         Assert.Equal(2, ranges.Count);
         Assert.Matches("^bytes=[1-9][0-9]*-$", ranges[1]);
+        File.Delete(path);
+    }
+
+    [Fact]
+    public async Task A_package_sent_without_a_length_is_complete_when_its_stream_ends()
+    {
+        var ranges = new List<string>();
+        using var backend = new FakeBackend(r => Serve(r, ranges, breakOff: false, chunked: true));
+        var info = new UpdateCheckResponse
+        {
+            LatestVersion = "9.0.3",
+            Url = backend.BaseUrl + "updates/GalmeLin.APP.exe",
+            Sha256 = Convert.ToHexString(SHA256.HashData(Package))
+        };
+
+        Assert.Equal(DownloadPhase.Completed, await DownloadAsync(info));
+        var path = UpdateDownloadManager.Instance.DownloadedExePath!;
+        Assert.Equal(Package, File.ReadAllBytes(path));
+        Assert.Equal("", Assert.Single(ranges));
         File.Delete(path);
     }
 
