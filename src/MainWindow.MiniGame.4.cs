@@ -389,6 +389,8 @@ public partial class MainWindow
             if (_onlineGameOver) return;
             _onlineGameOver = true;
             _onlineTimer?.Stop();
+            _onlineDragging = false;
+            try { GameCanvas!.ReleaseMouseCapture(); } catch { }
 
             // Slot 1 reads P1's score, and every other slot reads P2's.
             int myScore = _mySlot == 1 ? info.P1Score : info.P2Score;
