@@ -729,7 +729,7 @@ namespace GalmeLin.APP
                 Background = Brush("#2563EB"),
                 Foreground = Brushes.White,
                 BorderThickness = new Thickness(0),
-                FontSize = FormationDescendSpeed,
+                FontSize = 12,
                 FontWeight = FontWeights.SemiBold,
                 Cursor = Cursors.Hand
             };

@@ -164,9 +164,9 @@ namespace GalmeLin.APP
             NeutralEnv = new EnvironmentProfile
             {
                 Name = "Cosmic",
-                BgTop = Color.FromRgb((byte)DangerZoneSeconds, 7, 16),
+                BgTop = Color.FromRgb(10, 7, 16),
                 BgMid = Color.FromRgb(15, 8, 32),
-                BgBottom = Color.FromRgb((byte)DangerZoneSeconds, 7, 16),
+                BgBottom = Color.FromRgb(10, 7, 16),
                 GlowColor = Color.FromRgb(139, 92, 246),
                 GlowPosition = "None",
                 EdgeGlowColor = Color.FromRgb(139, 92, 246),
@@ -182,7 +182,7 @@ namespace GalmeLin.APP
             FireEnv = new EnvironmentProfile
             {
                 Name = "Inferno",
-                BgTop = Color.FromRgb(26, (byte)DangerZoneSeconds, 5),
+                BgTop = Color.FromRgb(26, 10, 5),
                 BgMid = Color.FromRgb(42, 16, 5),
                 BgBottom = Color.FromRgb(61, 15, 5),
                 GlowColor = Color.FromRgb(249, 115, 22),
@@ -191,7 +191,7 @@ namespace GalmeLin.APP
                 Temperature = 32,
                 TemperatureIcon = "🔥",
                 TemperatureColor = "#F97316",
-                ParticleCount = LatencyHistorySize,
+                ParticleCount = 30,
                 ParticleColor1 = Color.FromRgb(249, 115, 22),
                 ParticleColor2 = Color.FromRgb(239, 68, 68),
                 ParticleColor3 = Color.FromRgb(251, 191, 36),
@@ -210,7 +210,7 @@ namespace GalmeLin.APP
             IceEnv = new EnvironmentProfile
             {
                 Name = "Glacier",
-                BgTop = Color.FromRgb((byte)DangerZoneSeconds, (byte)WindDustCount, 41),
+                BgTop = Color.FromRgb(10, 25, 41),
                 BgMid = Color.FromRgb(15, 31, 46),
                 BgBottom = Color.FromRgb(12, 27, 46),
                 GlowColor = Color.FromRgb(56, 189, 248),

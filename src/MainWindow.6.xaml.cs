@@ -594,10 +594,10 @@ public partial class MainWindow
                 ripple.RenderTransform = scale;
                 canvas.Children.Add(ripple);
 
-                // The ripple grows from 0.2 to FormationDescendSpeed, while the fade runs for the
+                // The ripple grows from 0.2 to 12 times its size, while the fade runs for the
                 // same 650 ms. When the fade completes, the ellipse is removed, so ripples do not
                 // pile up on the canvas.
-                var scaleAnim = new DoubleAnimation(0.2, FormationDescendSpeed, TimeSpan.FromMilliseconds(650))
+                var scaleAnim = new DoubleAnimation(0.2, 12, TimeSpan.FromMilliseconds(650))
                 {
                     EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
                 };

@@ -284,13 +284,13 @@ public partial class MainWindow
             {
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
                 VerticalAlignment = System.Windows.VerticalAlignment.Bottom,
-                Margin = new Thickness(FormationDescendSpeed, 0, FormationDescendSpeed, 10)
+                Margin = new Thickness(12, 0, 12, 10)
             };
             // A blank name shows a generic label instead of an empty line.
             titleOverlay.Child = new TextBlock
             {
                 Text = string.IsNullOrWhiteSpace(game.Name) ? "بازی" : game.Name,
-                FontSize = FormationDescendSpeed,
+                FontSize = 12,
                 FontWeight = FontWeights.Bold,
                 Foreground = System.Windows.Media.Brushes.White,
                 TextTrimming = TextTrimming.CharacterEllipsis,

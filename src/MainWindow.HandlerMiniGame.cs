@@ -324,8 +324,8 @@ namespace GalmeLin.APP
                 _leaderboard.Sort((a, b) => b.Score.CompareTo(a.Score));
                 // Trimming happens after the sort, so the entries dropped are always the lowest
                 // scores.
-                if (_leaderboard.Count > DangerZoneSeconds)
-                    _leaderboard.RemoveRange(DangerZoneSeconds, _leaderboard.Count - DangerZoneSeconds);
+                if (_leaderboard.Count > 10)
+                    _leaderboard.RemoveRange(10, _leaderboard.Count - 10);
                 // Only the entry at index 0 ends up flagged. This pass overwrites the false stored
                 // just above, and any flags read from the file.
                 for (int i = 0; i < _leaderboard.Count; i++)

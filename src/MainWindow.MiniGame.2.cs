@@ -99,7 +99,7 @@ namespace GalmeLin.APP
                 // Each line holds one achievement by index. Extra lines are ignored, and missing
                 // lines leave those achievements as they are. Only a trimmed "1" unlocks, and
                 // nothing here resets an entry to locked.
-                for (int i = 0; i < Math.Min(lines.Length, UpdateCheckIntervalMinutes); i++)
+                for (int i = 0; i < Math.Min(lines.Length, _achievementUnlocked.Length); i++)
                     if (lines[i].Trim() == "1") _achievementUnlocked[i] = true;
             }
             catch (Exception ex) { AppLogger.Warning($"LoadAchievements failed: {ex.Message}", "GAME"); }
@@ -109,10 +109,10 @@ namespace GalmeLin.APP
         {
             try
             {
-                // Always writes exactly UpdateCheckIntervalMinutes lines, replacing the whole
+                // Always writes exactly _achievementUnlocked.Length lines, replacing the whole
                 // file, so the line order must stay aligned with the achievement indices.
-                var lines = new string[UpdateCheckIntervalMinutes];
-                for (int i = 0; i < UpdateCheckIntervalMinutes; i++)
+                var lines = new string[_achievementUnlocked.Length];
+                for (int i = 0; i < _achievementUnlocked.Length; i++)
                     lines[i] = _achievementUnlocked[i] ? "1" : "0";
                 System.IO.File.WriteAllLines(GetAchievementsFilePath(), lines);
             }
@@ -122,7 +122,7 @@ namespace GalmeLin.APP
         private int GetAchievementsCount()
         {
             int count = 0;
-            for (int i = 0; i < UpdateCheckIntervalMinutes; i++)
+            for (int i = 0; i < _achievementUnlocked.Length; i++)
                 if (_achievementUnlocked[i]) count++;
             return count;
         }
@@ -131,7 +131,7 @@ namespace GalmeLin.APP
         {
             // Out-of-range indices are ignored silently. Index 19 is used below, so this bound
             // must exceed 19 for that achievement to ever unlock.
-            if (index < 0 || index >= UpdateCheckIntervalMinutes) return;
+            if (index < 0 || index >= _achievementUnlocked.Length) return;
             // Already-unlocked entries return early. This makes the per-hit checks cheap and stops
             // a toast or save from repeating.
             if (_achievementUnlocked[index]) return;
@@ -143,7 +143,7 @@ namespace GalmeLin.APP
             AppLogger.Info($"[MiniGame] Achievement unlocked: {_achNames[index]}", "GAME");
             // _achCountText exists only once the overlay has been built. Until then there is no
             // counter to refresh.
-            if (_achCountText != null) _achCountText.Text = $"🏆 {GetAchievementsCount()}/{UpdateCheckIntervalMinutes}";
+            if (_achCountText != null) _achCountText.Text = $"🏆 {GetAchievementsCount()}/{_achievementUnlocked.Length}";
         }
 
         private void ShowAchievementToast(int index)
@@ -337,14 +337,14 @@ namespace GalmeLin.APP
                 // counter of the current overlay.
                 _achCountText = new TextBlock
                 {
-                    Text = $"🏆 {GetAchievementsCount()}/{UpdateCheckIntervalMinutes}", FontSize = 16, FontWeight = FontWeights.Bold,
+                    Text = $"🏆 {GetAchievementsCount()}/{_achievementUnlocked.Length}", FontSize = 16, FontWeight = FontWeights.Bold,
                     Foreground = new SolidColorBrush(Color.FromRgb(0x10, 0xB9, 0x81)),
                     HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 8, 0, 16)
                 };
                 sp.Children.Add(_achCountText);
                 var scroll = new ScrollViewer { Height = 400, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
                 var listPanel = new StackPanel();
-                for (int i = 0; i < UpdateCheckIntervalMinutes; i++)
+                for (int i = 0; i < _achievementUnlocked.Length; i++)
                 {
                     // Row colours and icons are fixed at build time. Reopening the list is what
                     // shows newer unlocks.

@@ -26,7 +26,7 @@ public partial class MainWindow {
 
             if (_aimOverlay is null) {
                 _aimOverlay = new Canvas { IsHitTestVisible = false };
-                Panel.SetZIndex(_aimOverlay, UpdateCheckIntervalMinutes);
+                Panel.SetZIndex(_aimOverlay, 20);
                 GameCanvas.Children.Add(_aimOverlay);
 
                 var crosshairCanvas = new Canvas { Width = 40, Height = 40 };
@@ -42,7 +42,7 @@ public partial class MainWindow {
                     Stroke = new SolidColorBrush(Color.FromArgb(221, 251, 191, 36)),
                     StrokeThickness = 2,
                     Effect = new DropShadowEffect {
-                        BlurRadius = FormationDescendSpeed, ShadowDepth = 0,
+                        BlurRadius = 12, ShadowDepth = 0,
                         Opacity = 0.9, Color = Color.FromRgb(251, 191, 36)
                     }
                 };

@@ -726,7 +726,7 @@ namespace GalmeLin.APP
             _criticalHits = 0;
             _comboArmor = 0;
             _difficultySpeedMultiplier = 1.0;
-            _maxParticles = UpdateCheckIntervalMinutes;
+            _maxParticles = 20;
             _lastDifficultyLevel = 0;
             _isArrowFlying = false;
             _isSlowMotion = false;
