@@ -409,7 +409,7 @@ namespace GalmeLin.APP
                 // apart going up.
                 for(int i=0; i<40; i++)
                 {
-                    v.Y += 0.0;
+                    v.Y += Gravity;
                     pos.X += v.X;
                     pos.Y += v.Y;
                     if (!double.IsFinite(pos.X) || !double.IsFinite(pos.Y)) break;

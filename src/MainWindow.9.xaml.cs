@@ -412,7 +412,7 @@ public partial class MainWindow
             if (iconResult == IntPtr.Zero || shellInfo.hIcon == IntPtr.Zero)
             {
                 // Retried with an extra flag when the first call yields no icon handle.
-                iconResult = SHGetFileInfo(executablePath, 0, out shellInfo, shellInfoSize, SHGFI_ICON | 0x000000001);
+                iconResult = SHGetFileInfo(executablePath, 0, out shellInfo, shellInfoSize, SHGFI_ICON | SHGFI_SMALLICON);
             }
             if (iconResult == IntPtr.Zero || shellInfo.hIcon == IntPtr.Zero) return null;
 

@@ -23,7 +23,7 @@ public partial class MainWindow
         // The position before this frame's move is kept so the trail segment spans exactly this
         // frame's travel.
         Point prevPos = _arrowPos;
-        _arrowVelocity.Y += 0; // constant forward velocity, no arc
+        _arrowVelocity.Y += Gravity; // constant forward velocity, no arc
         ApplyWindToArrow();
         _arrowPos.X += _arrowVelocity.X;
         _arrowPos.Y += _arrowVelocity.Y;

@@ -459,7 +459,7 @@ namespace GalmeLin.APP
 
                 Vector vel = -dir;
                 // Scale drag into launch velocity
-                _myOnlineArrowVel = vel * 0.06;
+                _myOnlineArrowVel = vel * ArrowSpeedMultiplier;
 
                 // Spawn arrow at bow position
                 _myOnlineArrowPos = _myOnlineBowPos;

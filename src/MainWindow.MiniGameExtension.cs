@@ -576,7 +576,7 @@ public partial class MainWindow
     // ========== EFFECTIVE STATS ==========
     private double GetEffectiveArrowSpeedMultiplier()
     {
-        double baseSpeed = 0.06; // Current default
+        double baseSpeed = ArrowSpeedMultiplier; // Current default
         // With upgrade level 4 and prestige 2: 0.06 * 1.20 * 1.20 = 0.0864. The gem upgrade
         // doubles this to 0.1728.
         double upgradeBonus = 1.0 + (_upgradeArrowSpeedLevel * 0.05);

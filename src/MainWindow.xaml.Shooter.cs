@@ -821,7 +821,7 @@ namespace GalmeLin.APP
                 }
 
                 // Spawn new formation every 4 seconds (slower now, enemies descend slower)
-                if ((DateTime.UtcNow - _lastFormationSpawn).TotalSeconds > 4.0 && _gameParticles.Count < _maxParticles)
+                if ((DateTime.UtcNow - _lastFormationSpawn).TotalSeconds > FormationSpawnIntervalSec && _gameParticles.Count < _maxParticles)
                 {
                     SpawnFormation();
                     _lastFormationSpawn = DateTime.UtcNow;

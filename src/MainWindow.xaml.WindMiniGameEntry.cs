@@ -184,7 +184,7 @@ namespace GalmeLin.APP
         {
             if (Math.Abs(_windStrength) < 0.01) return;
             // Particles feel much less wind than the arrow. At 0.3 they gain 0.018 px per call.
-            var effect = _windStrength * 0.06;
+            var effect = _windStrength * WindParticleInfluence;
             foreach (var p in _gameParticles)
                 p.Velocity.X += effect;
         }
@@ -614,7 +614,7 @@ namespace GalmeLin.APP
 
                 // 33 ms is about 30 ticks per second. The velocities above are in px per tick,
                 // within ±0.3.
-                _particleTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(33) };
+                _particleTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(ParticleIntervalMs) };
                 _particleTimer.Tick += ParticleTimer_Tick;
                 _particleTimer.Start();
 

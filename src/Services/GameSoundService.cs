@@ -14,7 +14,7 @@ namespace GalmeLin.APP.Services
         /// Must match what ShortsToWav writes (44100 Hz, 16-bit, mono), because RawSourceWaveStream
         /// reads the cached bytes with this format and no header parsing.
         /// </summary>
-        private static readonly WaveFormat _format = new WaveFormat(44100, 16, 1);
+        private static readonly WaveFormat _format = new WaveFormat(SampleRate, BitsPerSample, Channels);
         private static readonly Dictionary<GameSoundType, byte[]> _soundCache = new();
 
         /// <summary>

@@ -38,7 +38,7 @@ namespace GalmeLin.APP.Shahnameh
         private Point _playerPos;
 
         private const double EarthHpMax = 100.0;
-        private double _earthHp = 100.0;
+        private double _earthHp = EarthHpMax;
         private int _score;
         private int _meteorsDestroyed;
         private int _currentWave = 1;
