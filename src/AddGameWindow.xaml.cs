@@ -219,9 +219,7 @@ namespace GalmeLin.APP
             {
                 var cleaned = path.Trim().Trim('"');
 
-                return Path.IsPathRooted(cleaned)
-                    ? Path.GetFullPath(cleaned)
-                    : Path.GetFullPath(cleaned);
+                return Path.GetFullPath(cleaned);
             }
             catch
             {

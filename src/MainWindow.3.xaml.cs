@@ -308,7 +308,6 @@ namespace GalmeLin.APP
                 Panel.SetZIndex(tb, 60);
                 GameCanvas.Children.Add(tb);
 
-                double startX = Canvas.GetLeft(tb);
                 double startY = center.Y - 10;
 
                 var moveUp = new DoubleAnimation(startY, startY - 60, TimeSpan.FromMilliseconds(700)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } };

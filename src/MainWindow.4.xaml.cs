@@ -702,10 +702,7 @@ namespace GalmeLin.APP
                 // Within MiniGamePagePanel, z 500 keeps this below the record banner at 900.
                 Panel.SetZIndex(_goldDisplayBorder, 500);
 
-                if (MiniGamePagePanel != null)
-                    MiniGamePagePanel.Children.Add(_goldDisplayBorder);
-                else
-                    (MiniGamePagePanel as Panel)?.Children.Add(_goldDisplayBorder);
+                MiniGamePagePanel?.Children.Add(_goldDisplayBorder);
             }
             catch (Exception ex)
             {

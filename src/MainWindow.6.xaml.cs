@@ -98,8 +98,8 @@ public partial class MainWindow
                 // HomeVpnServerText. Whichever card was updated last decides what those fields
                 // show.
                 case "Idle":
-                    (isFire ? title : IceServerTitleText).Text = isFire ? "سرور آتشین" : "سرور یخی";
-                    (isFire ? status : IceServerStatusText).Text = "آماده — یک سرور انتخاب کنید";
+                    title.Text = isFire ? "سرور آتشین" : "سرور یخی";
+                    status.Text = "آماده — یک سرور انتخاب کنید";
                     circle.Background = accentBg;
                     circle.BorderBrush = accent;
                     dot.Fill = accent;
@@ -119,8 +119,8 @@ public partial class MainWindow
                 // on every call. If a resource is missing or the cast fails, the empty catch skips
                 // only the animation, and the button setup after it still runs.
                 case "Connecting":
-                    (isFire ? title : IceServerTitleText).Text = "در حال اتصال...";
-                    (isFire ? status : IceServerStatusText).Text = string.IsNullOrEmpty(serverName)
+                    title.Text = "در حال اتصال...";
+                    status.Text = string.IsNullOrEmpty(serverName)
                         ? "در حال اتصال..."
                         : $"اتصال به {serverName}...";
                     circle.Background = yellowBg;
@@ -156,8 +156,8 @@ public partial class MainWindow
                 // border.
                 case "Connected":
                     ApplyConnectedServerCardBorder(isFire);
-                    (isFire ? title : IceServerTitleText).Text = isFire ? "سرور آتشین" : "سرور یخی";
-                    (isFire ? status : IceServerStatusText).Text = "اتصال برقرار است";
+                    title.Text = isFire ? "سرور آتشین" : "سرور یخی";
+                    status.Text = "اتصال برقرار است";
                     circle.Background = greenBg;
                     dot.Fill = green;
                     miniDot.Fill = green;
@@ -184,8 +184,8 @@ public partial class MainWindow
                 // Both buttons are hidden here. IsEnabled, Tag and the shared IP, RTT and server
                 // texts are left as the previous state set them.
                 case "Disconnecting":
-                    (isFire ? title : IceServerTitleText).Text = "در حال قطع...";
-                    (isFire ? status : IceServerStatusText).Text = "اتصال در حال بسته شدن";
+                    title.Text = "در حال قطع...";
+                    status.Text = "اتصال در حال بسته شدن";
                     circle.Background = yellowBg;
                     circle.BorderBrush = yellow;
                     dot.Fill = yellow;
@@ -208,8 +208,8 @@ public partial class MainWindow
                     break;
 
                 case "Failed":
-                    (isFire ? title : IceServerTitleText).Text = "اتصال ناموفق";
-                    (isFire ? status : IceServerStatusText).Text = "دوباره تلاش کنید";
+                    title.Text = "اتصال ناموفق";
+                    status.Text = "دوباره تلاش کنید";
                     circle.Background = redBg;
                     circle.BorderBrush = red;
                     dot.Fill = red;
@@ -229,8 +229,8 @@ public partial class MainWindow
 
                 case "Disconnected":
                 default:
-                    (isFire ? title : IceServerTitleText).Text = isFire ? "سرور آتشین" : "سرور یخی";
-                    (isFire ? status : IceServerStatusText).Text = "قطع — یک سرور انتخاب کنید";
+                    title.Text = isFire ? "سرور آتشین" : "سرور یخی";
+                    status.Text = "قطع — یک سرور انتخاب کنید";
                     circle.Background = grayBg;
                     circle.BorderBrush = gray;
                     dot.Fill = gray;
@@ -580,7 +580,7 @@ public partial class MainWindow
                 {
                     Width = 20,
                     Height = 20,
-                    Fill = new SolidColorBrush(MediaColor.FromArgb((byte)100, (byte)255, (byte)255, (byte)255)),
+                    Fill = new SolidColorBrush(MediaColor.FromArgb(100, 255, 255, 255)),
                     IsHitTestVisible = false,
                     RenderTransformOrigin = new Point(0.5, 0.5)
                 };

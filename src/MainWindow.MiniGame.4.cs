@@ -530,11 +530,7 @@ public partial class MainWindow
 
         // The button is kept above other children of the page panel.
         Panel.SetZIndex(_soundButtonBorder, 500);
-        var parent = MiniGamePagePanel;
-        if (parent is not null)
-            parent.Children.Add(_soundButtonBorder);
-        else
-            MiniGamePagePanel?.Children.Add(_soundButtonBorder);
+        MiniGamePagePanel?.Children.Add(_soundButtonBorder);
     }
 
     private void SoundButton_Click(object sender, MouseButtonEventArgs e)

@@ -226,10 +226,7 @@ public partial class MainWindow {
                 // The sky goes at index 0 with a negative z-index so it draws behind the page
                 // content. Hit testing is off so it never takes clicks.
                 Panel.SetZIndex(_nightSkyCanvas, -1);
-                if (MiniGamePagePanel is Grid grid)
-                    grid.Children.Insert(0, _nightSkyCanvas);
-                else
-                    MiniGamePagePanel.Children.Insert(0, _nightSkyCanvas);
+                MiniGamePagePanel.Children.Insert(0, _nightSkyCanvas);
             }
             // The three star lists are parallel and read by index in StarTimer_Tick, so they must
             // always be cleared and filled together.

@@ -246,7 +246,7 @@ namespace GalmeLin.APP
 
             // TickCount64 is in milliseconds, so this value is in seconds. It sets the phase of
             // each mote's vertical sway.
-            var timeMs = (double)Environment.TickCount64 / 1000.0;
+            var timeSeconds = Environment.TickCount64 / 1000.0;
 
             foreach (var d in _windDust)
             {
@@ -257,7 +257,7 @@ namespace GalmeLin.APP
                 if (double.IsNaN(y)) y = 0;
 
                 x += totalDrift * d.Speed;
-                y += Math.Sin(timeMs * d.Speed * 2.5) * 0.2;
+                y += Math.Sin(timeSeconds * d.Speed * 2.5) * 0.2;
 
                 // Wrap with a 10 px margin, so a mote leaves fully before it reappears on the
                 // opposite edge.
@@ -339,10 +339,7 @@ namespace GalmeLin.APP
             // off, it never blocks clicks.
             Panel.SetZIndex(_windIndicatorBorder, 150);
 
-            if (MiniGamePagePanel is Panel miniPanel)
-                miniPanel.Children.Add(_windIndicatorBorder);
-            else
-                MiniGamePagePanel?.Children.Add(_windIndicatorBorder);
+            MiniGamePagePanel?.Children.Add(_windIndicatorBorder);
         }
 
         private void UpdateWindIndicator()

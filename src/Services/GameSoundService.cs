@@ -221,7 +221,7 @@ namespace GalmeLin.APP.Services
         {
             // Integer maths. For example, 100 ms gives 100 * 44100 / 1000 = 4410 samples.
             // durationMs above about 48700 overflows the multiplication.
-            int totalSamples = (int)(durationMs * SampleRate / 1000);
+            int totalSamples = durationMs * SampleRate / 1000;
             short[] samples = new short[totalSamples];
             double phase = 0;
             double twoPi = 2 * Math.PI;
@@ -277,7 +277,7 @@ namespace GalmeLin.APP.Services
         /// </summary>
         private static byte[] GenerateNoise(int durationMs, double peakAmplitude)
         {
-            int totalSamples = (int)(durationMs * SampleRate / 1000);
+            int totalSamples = durationMs * SampleRate / 1000;
             short[] samples = new short[totalSamples];
 
             for (int i = 0; i < totalSamples; i++)
@@ -356,12 +356,12 @@ namespace GalmeLin.APP.Services
             bw.Write(new[] { 'f', 'm', 't', ' ' });
             bw.Write(16);
             bw.Write((short)1);
-            bw.Write((short)Channels);
+            bw.Write(Channels);
             bw.Write(SampleRate);
             // Byte rate 44100 * 1 * 16 / 8 = 88200. The block align on the next line is 2.
             bw.Write(SampleRate * Channels * BitsPerSample / 8);
             bw.Write((short)(Channels * BitsPerSample / 8));
-            bw.Write((short)BitsPerSample);
+            bw.Write(BitsPerSample);
             bw.Write(new[] { 'd', 'a', 't', 'a' });
             bw.Write(dataSize);
 

@@ -513,7 +513,7 @@ public sealed class UpdaterClient : IDisposable
                     await pauseToken.Value.WaitWhilePausedAsync(cancellationToken);
                 }
 
-                var chunk = (int)Math.Min(remaining, 200);
+                var chunk = Math.Min(remaining, 200);
                 await Task.Delay(chunk, cancellationToken);
                 remaining -= chunk;
             }

@@ -41,7 +41,7 @@ public static class ShahnamehCharacterRegistry
     private static ShahnamehCharacterConfig Make(ShahnamehCharacter type, string weaponFa, string quoteFa, double speed,
         double damage, int shots, double spread, int pierce, int cooldownMs, CharacterTier tier, int unlockWins = 0)
     {
-        var hero = PahlevanHeroRegistry.Get((PahlevanHeroId)(int)type);
+        var hero = PahlevanHeroRegistry.Get((PahlevanHeroId)type);
         return new ShahnamehCharacterConfig
         {
             Type = type,
