@@ -226,7 +226,7 @@ namespace GalmeLin.APP
 
                     // From matches the top set by SetTop, so the dot starts where it was placed.
                     // While the animation runs, it overrides that base value.
-                    var salesAnim = new DoubleAnimation(top, top - riseDistance, duration)
+                    var riseAnim = new DoubleAnimation(top, top - riseDistance, duration)
                     {
                         AutoReverse = true,
                         RepeatBehavior = RepeatBehavior.Forever,
@@ -241,7 +241,7 @@ namespace GalmeLin.APP
                         EasingFunction = ease
                     };
 
-                    dot.BeginAnimation(Canvas.TopProperty, salesAnim);
+                    dot.BeginAnimation(Canvas.TopProperty, riseAnim);
                     dot.BeginAnimation(UIElement.OpacityProperty, opacityAnim);
                 }
 
@@ -296,7 +296,7 @@ namespace GalmeLin.APP
                     var beginTime = TimeSpan.FromMilliseconds(rnd.Next(2000));
                     var ease = new SineEase { EasingMode = EasingMode.EaseInOut };
 
-                    var salesAnim = new DoubleAnimation(top, top + fallDistance, duration)
+                    var fallAnim = new DoubleAnimation(top, top + fallDistance, duration)
                     {
                         AutoReverse = true,
                         RepeatBehavior = RepeatBehavior.Forever,
@@ -311,7 +311,7 @@ namespace GalmeLin.APP
                         EasingFunction = ease
                     };
 
-                    dot.BeginAnimation(Canvas.TopProperty, salesAnim);
+                    dot.BeginAnimation(Canvas.TopProperty, fallAnim);
                     dot.BeginAnimation(UIElement.OpacityProperty, opacityAnim);
                 }
 

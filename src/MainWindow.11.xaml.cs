@@ -428,15 +428,15 @@ namespace GalmeLin.APP
             var subscriptionMenuButton = new Button { Content = SubscriptionMenuText, Tag = "Subscription" };
             subscriptionMenuButton.Click += ProfileMenuItem_Click;
             profileMenu.Children.Add(subscriptionMenuButton);
-            var profileMenuButton2 = new Button { Content = "پروفایل", Tag = "Profile" };
-            profileMenuButton2.Click += ProfileMenuItem_Click;
-            profileMenu.Children.Add(profileMenuButton2);
-            var profileMenuButton3 = new Button { Content = "فعال‌سازی کلید", Tag = "RedeemKey" };
-            profileMenuButton3.Click += ProfileMenuItem_Click;
-            profileMenu.Children.Add(profileMenuButton3);
-            var profileMenuButton4 = new Button { Content = "خروج از حساب", Tag = "Logout" };
-            profileMenuButton4.Click += ProfileMenuItem_Click;
-            profileMenu.Children.Add(profileMenuButton4);
+            var profileMenuButton = new Button { Content = "پروفایل", Tag = "Profile" };
+            profileMenuButton.Click += ProfileMenuItem_Click;
+            profileMenu.Children.Add(profileMenuButton);
+            var redeemKeyMenuButton = new Button { Content = "فعال‌سازی کلید", Tag = "RedeemKey" };
+            redeemKeyMenuButton.Click += ProfileMenuItem_Click;
+            profileMenu.Children.Add(redeemKeyMenuButton);
+            var logoutMenuButton = new Button { Content = "خروج از حساب", Tag = "Logout" };
+            logoutMenuButton.Click += ProfileMenuItem_Click;
+            profileMenu.Children.Add(logoutMenuButton);
             ProfilePopup = new Popup
             {
                 PlacementTarget = UserChipButton,

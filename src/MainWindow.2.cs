@@ -670,18 +670,18 @@ public partial class MainWindow
         double[] notes = { 293.66, 329.63, 349.23, 392.00, 440.00, 392.00, 349.23, 329.63, 293.66, 261.63, 293.66, 329.63, 349.23, 329.63, 293.66, 261.63 };
         // 176400 samples over 16 notes gives 11025 samples per note, so each note lasts 0.5 s at
         // 22050 Hz.
-        int notesPerCycle = samples / notes.Length;
+        int samplesPerNote = samples / notes.Length;
         var data = new short[samples];
         for (int i = 0; i < samples; i++)
         {
-            int noteIdx = i / notesPerCycle;
+            int noteIdx = i / samplesPerNote;
             // Clamps the index for any remainder samples left when the sample count doesn't divide
             // evenly by the note count.
             if (noteIdx >= notes.Length) noteIdx = notes.Length - 1;
             double freq = notes[noteIdx];
             // Both t and phase restart at every note, so each note begins at zero phase.
-            double t = (double)(i % notesPerCycle) / sampleRate;
-            double phase = (double)(i % notesPerCycle) / notesPerCycle;
+            double t = (double)(i % samplesPerNote) / sampleRate;
+            double phase = (double)(i % samplesPerNote) / samplesPerNote;
             // Half-sine envelope that rises from 0 and falls back to 0 within each note, so notes
             // join without a jump in level.
             double envelope = Math.Sin(Math.PI * phase);

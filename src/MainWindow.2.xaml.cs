@@ -138,9 +138,9 @@ namespace GalmeLin.APP
                 ? new SolidColorBrush(Color.FromRgb(139, 101, 8)) // شلوار طلایی تیره
                 : new SolidColorBrush(Color.FromRgb(26, 46, 92)); // آبی تیره شلوار
             var accentGold = new SolidColorBrush(Color.FromRgb(251, 191, 36)); // طلایی کردی پررنگ
-            var bootBrush = new SolidColorBrush(Color.FromRgb(184, 139, 58));
-            var redBrush = new SolidColorBrush(Color.FromRgb(42, 24, 10));
-            var belt = new SolidColorBrush(Color.FromRgb(26, 15, 8));
+            var hatBrush = new SolidColorBrush(Color.FromRgb(184, 139, 58));
+            var beardBrush = new SolidColorBrush(Color.FromRgb(42, 24, 10));
+            var shoeBrush = new SolidColorBrush(Color.FromRgb(26, 15, 8));
             
             // بال همای زرین بر سر (نشانه ایران)
             var wing = new System.Windows.Shapes.Path
@@ -155,7 +155,7 @@ namespace GalmeLin.APP
             var hat = new System.Windows.Shapes.Path
             {
                 Data = Geometry.Parse("M 30,28 L 30,20 Q 45,8 60,20 L 60,28 Z"),
-                Fill = bootBrush,
+                Fill = hatBrush,
                 Stroke = new SolidColorBrush(Color.FromRgb(107, 79, 26)),
                 StrokeThickness = 1.5
             };
@@ -193,12 +193,12 @@ namespace GalmeLin.APP
                 new Point(45, 62),
                 new Point(40, 60)
             };
-            beard.Fill = redBrush;
+            beard.Fill = beardBrush;
             c.Children.Add(beard);
             
             // سبیل (یک خط تیره زیر دماغ)
             var mustache = new Line { X1 = 40, Y1 = 46, X2 = 50, Y2 = 46 };
-            mustache.Stroke = redBrush;
+            mustache.Stroke = beardBrush;
             mustache.StrokeThickness = 2;
             mustache.StrokeStartLineCap = PenLineCap.Round;
             mustache.StrokeEndLineCap = PenLineCap.Round;
@@ -223,20 +223,20 @@ namespace GalmeLin.APP
             c.Children.Add(bodyStripe);
             
             // شانه‌ها
-            var shoulderL = new Ellipse { Width = 20, Height = 12, Fill = bootBrush };
+            var shoulderL = new Ellipse { Width = 20, Height = 12, Fill = hatBrush };
             Canvas.SetLeft(shoulderL, 18);
             Canvas.SetTop(shoulderL, 55);
             c.Children.Add(shoulderL);
-            var shoulderR = new Ellipse { Width = 20, Height = 12, Fill = bootBrush };
+            var shoulderR = new Ellipse { Width = 20, Height = 12, Fill = hatBrush };
             Canvas.SetLeft(shoulderR, 52);
             Canvas.SetTop(shoulderR, 55);
             c.Children.Add(shoulderR);
             
             // کمر بند (طلایی)
-            var belt2 = new Rectangle { Width = 50, Height = 6, Fill = accentGold, RadiusX = 2, RadiusY = 2 };
-            Canvas.SetLeft(belt2, 20);
-            Canvas.SetTop(belt2, 92);
-            c.Children.Add(belt2);
+            var belt = new Rectangle { Width = 50, Height = 6, Fill = accentGold, RadiusX = 2, RadiusY = 2 };
+            Canvas.SetLeft(belt, 20);
+            Canvas.SetTop(belt, 92);
+            c.Children.Add(belt);
             
             // قفل بند (گل طلایی)
             var buckle = new Ellipse { Width = 8, Height = 8, Fill = trousersBrush, Stroke = accentGold, StrokeThickness = 1.5 };
@@ -255,11 +255,11 @@ namespace GalmeLin.APP
             c.Children.Add(legR);
             
             // پاپوش (چکمه‌ها)
-            var shoeL = new Rectangle { Width = 18, Height = 8, Fill = belt, RadiusX = 3, RadiusY = 3 };
+            var shoeL = new Rectangle { Width = 18, Height = 8, Fill = shoeBrush, RadiusX = 3, RadiusY = 3 };
             Canvas.SetLeft(shoeL, 26);
             Canvas.SetTop(shoeL, 118);
             c.Children.Add(shoeL);
-            var shoeR = new Rectangle { Width = 18, Height = 8, Fill = belt, RadiusX = 3, RadiusY = 3 };
+            var shoeR = new Rectangle { Width = 18, Height = 8, Fill = shoeBrush, RadiusX = 3, RadiusY = 3 };
             Canvas.SetLeft(shoeR, 46);
             Canvas.SetTop(shoeR, 118);
             c.Children.Add(shoeR);
@@ -324,16 +324,16 @@ namespace GalmeLin.APP
                 // انیمیشن دست آرچر - به طور دینامیک
                 if (_archerRightArm != null && _archerRightHand != null)
                 {
-                    // armX feeds Y2, so the hand moves down from 15 to 50 while X2 goes from 78 to
+                    // handY feeds Y2, so the hand moves down from 15 to 50 while X2 goes from 78 to
                     // 70. At t = 0.5: Y2 = 32.5, X2 = 74, and the hand's top-left is (69, 27.5).
-                    double armX = 15 + t * 35; // از 15 تا 50 حرکت بیشتر
+                    double handY = 15 + t * 35; // از 15 تا 50 حرکت بیشتر
                     double handX = 78 - t * 8; // از 78 تا 70 حرکت بیشتر
-                    _archerRightArm.Y2 = armX;
+                    _archerRightArm.Y2 = handY;
                     _archerRightArm.X2 = handX;
                     
                     // The -5 offsets centre the 10x10 hand on the arm's end.
                     Canvas.SetLeft(_archerRightHand, handX - 5);
-                    Canvas.SetTop(_archerRightHand, armX - 5);
+                    Canvas.SetTop(_archerRightHand, handY - 5);
                 }
                 
                 // نمایش تیر روی زه کمان

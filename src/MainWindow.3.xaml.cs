@@ -127,16 +127,16 @@ namespace GalmeLin.APP
                 // 800 with 5 peaks gives a spacing of 200: 0, 200, 400, 600, 800.
                 double peakX = (w / (peakCount - 1)) * i + (_gameRandom.NextDouble() - 0.5) * 80;
                 double peakHeight = 80 + _gameRandom.NextDouble() * 100;
-                // The full base width is halfBase, 120 to 200 px, with halfBase / 2 on each side
+                // The full base width is baseWidth, 120 to 200 px, with baseWidth / 2 on each side
                 // of the peak.
-                double halfBase = 120 + _gameRandom.NextDouble() * 80;
-                double baseX1 = peakX - halfBase / 2;
-                double baseX2 = peakX + halfBase / 2;
+                double baseWidth = 120 + _gameRandom.NextDouble() * 80;
+                double baseX1 = peakX - baseWidth / 2;
+                double baseX2 = peakX + baseWidth / 2;
                 // Shifting the peak along with the base keeps the triangle's shape while holding
                 // each base within 30 px outside the canvas. With w at least 800 and a base at
                 // most 200 wide, the second clamp cannot push baseX1 back past -30.
-                if (baseX1 < -30) { double shift = -30 - baseX1; peakX += shift; baseX1 = -30; baseX2 = peakX + halfBase / 2; }
-                if (baseX2 > w + 30) { double shift = baseX2 - (w + 30); peakX -= shift; baseX2 = w + 30; baseX1 = peakX - halfBase / 2; }
+                if (baseX1 < -30) { double shift = -30 - baseX1; peakX += shift; baseX1 = -30; baseX2 = peakX + baseWidth / 2; }
+                if (baseX2 > w + 30) { double shift = baseX2 - (w + 30); peakX -= shift; baseX2 = w + 30; baseX1 = peakX - baseWidth / 2; }
 
                 var poly = new Polygon
                 {

@@ -180,15 +180,15 @@ namespace GalmeLin.APP
             };
             var count = _latencyHistory.Count;
             var stepX = width / Math.Max(1, count - 1);
-            var yPadding = height - 6.0; // 3px top/bottom
+            var plotHeight = height - 6.0; // 3px top/bottom
             for (var i = 0; i < count; i++)
             {
                 // For example, min 20, max 120 and sample 70 give range 100 and normalized 0.5.
-                // With height 22, yPadding is 16, so y = 3 + (1 − 0.5) × 16 = 11.
+                // With height 22, plotHeight is 16, so y = 3 + (1 − 0.5) × 16 = 11.
                 var normalized = (double)(_latencyHistory[i] - min) / range;
                 var x = i * stepX;
                 // Y is inverted (0 = top). We also flip normalized so high ping = high pixel.
-                var y = 3.0 + (1.0 - normalized) * yPadding;
+                var y = 3.0 + (1.0 - normalized) * plotHeight;
                 polyline.Points.Add(new Point(x, y));
             }
 
@@ -220,7 +220,7 @@ namespace GalmeLin.APP
             // Its Y repeats the formula used in the loop.
             Canvas.SetLeft(tip, (count - 1) * stepX - 2.5);
             var latestNormalized = (double)(latest - min) / range;
-            Canvas.SetTop(tip, 3.0 + (1.0 - latestNormalized) * yPadding - 2.5);
+            Canvas.SetTop(tip, 3.0 + (1.0 - latestNormalized) * plotHeight - 2.5);
             canvas.Children.Add(tip);
         }
 
@@ -238,20 +238,20 @@ namespace GalmeLin.APP
                 var period = TimeSpan.FromSeconds(2.8);
                 // The scale runs from 1.0 to 1.07 and back forever, so each full pulse takes 5.6s
                 // and peaks 7% larger.
-                var anim = new DoubleAnimation(1.0, 1.07, period)
-                {
-                    AutoReverse = true,
-                    RepeatBehavior = RepeatBehavior.Forever,
-                    EasingFunction = breathe
-                };
                 var animX = new DoubleAnimation(1.0, 1.07, period)
                 {
                     AutoReverse = true,
                     RepeatBehavior = RepeatBehavior.Forever,
                     EasingFunction = breathe
                 };
-                HomeStatusCircleScale.BeginAnimation(ScaleTransform.ScaleXProperty, anim);
-                HomeStatusCircleScale.BeginAnimation(ScaleTransform.ScaleYProperty, animX);
+                var animY = new DoubleAnimation(1.0, 1.07, period)
+                {
+                    AutoReverse = true,
+                    RepeatBehavior = RepeatBehavior.Forever,
+                    EasingFunction = breathe
+                };
+                HomeStatusCircleScale.BeginAnimation(ScaleTransform.ScaleXProperty, animX);
+                HomeStatusCircleScale.BeginAnimation(ScaleTransform.ScaleYProperty, animY);
                 AppLogger.Info("Status circle breathing started.", "UI");
             }
             catch (Exception ex)
@@ -361,7 +361,7 @@ namespace GalmeLin.APP
         private readonly List<(Ellipse, double, double)> _embers = new();
         private readonly List<(Ellipse, double)> _fireflies = new();
         private DateTime _rainEndTime = DateTime.MinValue;
-        private readonly List<(Line Element, double Length)> _rainDrops = new List<(Line, double)>();
+        private readonly List<(Line Element, double Speed)> _rainDrops = new List<(Line, double)>();
         private readonly List<Ellipse> _stars = new();
         private readonly List<double> _starBaseOpacity = new();
         private readonly List<double> _starTwinkleSpeeds = new();

@@ -215,15 +215,15 @@ namespace GalmeLin.APP
 
                 var stack = new StackPanel { Orientation = Orientation.Horizontal, FlowDirection = FlowDirection.RightToLeft };
 
-                // My side point on left (displayed right since RTL)
-                string myName = _mySlot == 1 ? "تو" : info.Player1.Username;
+                // Slot 1's half (displayed right since RTL)
+                string slot1Name = _mySlot == 1 ? "تو" : info.Player1.Username;
                 // The two score halves are placed by slot, not by who is viewing: slot 1 always
                 // comes first (rightmost under RTL) and slot 2 after the timer. Only the name of
                 // the local player's half is replaced by "تو".
-                string myClr  = _mySlot == 1 ? _myColor : _enemyColor;
-                stack.Children.Add(new TextBlock { Text = $"🏹 {myName}: ", FontSize = 14, Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(myClr)), VerticalAlignment = VerticalAlignment.Center });
-                var myPtsTxt = new TextBlock { Text = "0", FontSize = 18, FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(myClr)), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 15, 0) };
-                stack.Children.Add(myPtsTxt);
+                string slot1Color  = _mySlot == 1 ? _myColor : _enemyColor;
+                stack.Children.Add(new TextBlock { Text = $"🏹 {slot1Name}: ", FontSize = 14, Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(slot1Color)), VerticalAlignment = VerticalAlignment.Center });
+                var slot1ScoreText = new TextBlock { Text = "0", FontSize = 18, FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(slot1Color)), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 15, 0) };
+                stack.Children.Add(slot1ScoreText);
 
                 stack.Children.Add(new Border { Width = 1, Background = new SolidColorBrush(Color.FromRgb(0x3D, 0x2E, 0x5F)), Margin = new Thickness(15, 0, 15, 0) });
 
@@ -234,16 +234,16 @@ namespace GalmeLin.APP
 
                 stack.Children.Add(new Border { Width = 1, Background = new SolidColorBrush(Color.FromRgb(0x3D, 0x2E, 0x5F)), Margin = new Thickness(15, 0, 15, 0) });
 
-                // Opponent's side point
-                string oppName = _mySlot == 2 ? "تو" : info.Player2.Username;
-                string oppClr  = _mySlot == 2 ? _myColor : _enemyColor;
-                var oppPtsTxt = new TextBlock { Text = "0", FontSize = 18, FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(oppClr)), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 15, 0) };
-                stack.Children.Add(oppPtsTxt);
-                stack.Children.Add(new TextBlock { Text = $"🏹 {oppName}", FontSize = 14, Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(oppClr)), VerticalAlignment = VerticalAlignment.Center });
+                // Slot 2's half
+                string slot2Name = _mySlot == 2 ? "تو" : info.Player2.Username;
+                string slot2Color  = _mySlot == 2 ? _myColor : _enemyColor;
+                var slot2ScoreText = new TextBlock { Text = "0", FontSize = 18, FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(slot2Color)), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 15, 0) };
+                stack.Children.Add(slot2ScoreText);
+                stack.Children.Add(new TextBlock { Text = $"🏹 {slot2Name}", FontSize = 14, Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(slot2Color)), VerticalAlignment = VerticalAlignment.Center });
 
                 // Assign TextBlock references correctly
-                _onlineMyScoreText = _mySlot == 1 ? myPtsTxt : oppPtsTxt;
-                _onlineEnemyScoreText = _mySlot == 1 ? oppPtsTxt : myPtsTxt;
+                _onlineMyScoreText = _mySlot == 1 ? slot1ScoreText : slot2ScoreText;
+                _onlineEnemyScoreText = _mySlot == 1 ? slot2ScoreText : slot1ScoreText;
 
                 border.Child = stack;
                 GameCanvas.Children.Add(border);

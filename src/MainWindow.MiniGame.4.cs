@@ -283,8 +283,8 @@ public partial class MainWindow
             double dist = Math.Sqrt(dx * dx + dy * dy);
             // A hit is any tip within radius + 15 of a particle center. For a particle with radius
             // 20, that is any distance under 35 px.
-            const double arrowHeadHalf = 15;
-            if (dist < arrowHeadHalf + op.Radius)
+            const double hitRadius = 15;
+            if (dist < hitRadius + op.Radius)
             {
                 // The claim is fire-and-forget and the particle is not removed here. It only
                 // leaves when DespawnOnlineParticle runs. Only the first overlapping particle is

@@ -455,8 +455,8 @@ public partial class MainWindow {
             }
             // This factor scales only the dot size, by 0.7 to 1.3. The fade length stays the
             // per-type value. A Spaceship dot is 5.6 to 10.4 px.
-            var durationVariation = 0.7 + _gameRandom.NextDouble() * 0.6;
-            var actualSize = dotSize * durationVariation;
+            var sizeVariation = 0.7 + _gameRandom.NextDouble() * 0.6;
+            var actualSize = dotSize * sizeVariation;
             // The source shape must already have Canvas Left and Top set, or the centre is NaN.
             var centerX = Canvas.GetLeft(sourceShape) + sourceShape.Width / 2;
             var centerY = Canvas.GetTop(sourceShape) + sourceShape.Height / 2;

@@ -256,7 +256,7 @@ public partial class MainWindow
             };
 
             // ===== Header: Shop title + Gold display =====
-            var billStack = new StackPanel();
+            var shopContent = new StackPanel();
             
             var titleRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
             titleRow.Children.Add(new TextBlock
@@ -266,7 +266,7 @@ public partial class MainWindow
                 FontWeight = System.Windows.FontWeights.Black,
                 Foreground = new SolidColorBrush(Color.FromRgb(251, 191, 36)), // #FBBF24
             });
-            billStack.Children.Add(titleRow);
+            shopContent.Children.Add(titleRow);
 
             _shopGoldText = new TextBlock
             {
@@ -277,11 +277,11 @@ public partial class MainWindow
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
                 Margin = new Thickness(0, 8, 0, 20)
             };
-            billStack.Children.Add(_shopGoldText);
+            shopContent.Children.Add(_shopGoldText);
 
             // Separator
             var sep1 = new Border { Height = 1, Background = new SolidColorBrush(Color.FromRgb(75, 85, 99)), Margin = new Thickness(0, 0, 0, 16) };
-            billStack.Children.Add(sep1);
+            shopContent.Children.Add(sep1);
 
             // ===== Upgrades Section =====
             var upgradeData = new[]
@@ -380,12 +380,12 @@ public partial class MainWindow
                 upGrid.Children.Add(rightStack);
 
                 upBorder.Child = upGrid;
-                billStack.Children.Add(upBorder);
+                shopContent.Children.Add(upBorder);
             }
 
             // ===== Prestige Section =====
             var sep2 = new Border { Height = 2, Background = new SolidColorBrush(Color.FromRgb(251, 191, 36)), Margin = new Thickness(0, 16, 0, 12) };
-            billStack.Children.Add(sep2);
+            shopContent.Children.Add(sep2);
 
             var prestigeTitle = new TextBlock
             {
@@ -396,7 +396,7 @@ public partial class MainWindow
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
                 Margin = new Thickness(0, 0, 0, 6)
             };
-            billStack.Children.Add(prestigeTitle);
+            shopContent.Children.Add(prestigeTitle);
 
             _prestigeInfoText = new TextBlock
             {
@@ -406,7 +406,7 @@ public partial class MainWindow
                 TextAlignment = System.Windows.TextAlignment.Center,
                 Margin = new Thickness(0, 0, 0, 10)
             };
-            billStack.Children.Add(_prestigeInfoText);
+            shopContent.Children.Add(_prestigeInfoText);
 
             _prestigeBtn = new Button
             {
@@ -422,7 +422,7 @@ public partial class MainWindow
             };
             _prestigeBtn.Template = CreateRoundButtonTemplate();
             _prestigeBtn.Click += (s, e) => DoPrestige();
-            billStack.Children.Add(_prestigeBtn);
+            shopContent.Children.Add(_prestigeBtn);
 
             // Close button
             var closeBtn = new Button
@@ -439,9 +439,9 @@ public partial class MainWindow
             };
             closeBtn.Template = CreateRoundButtonTemplate();
             closeBtn.Click += (s, e) => CloseShop();
-            billStack.Children.Add(closeBtn);
+            shopContent.Children.Add(closeBtn);
 
-            shopCard.Child = billStack;
+            shopCard.Child = shopContent;
             _shopOverlay.Child = shopCard;
             MiniGamePagePanel?.Children.Add(_shopOverlay);
 

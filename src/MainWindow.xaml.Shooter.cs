@@ -353,11 +353,11 @@ namespace GalmeLin.APP
 
                             // Travels 40 times its velocity over 2 s. Both animations share that
                             // duration, so only the vertical one removes the shape when done.
-                            var splitFade = new DoubleAnimation(_bowPos.X - 6, _bowPos.X + splitVel.X * 40, TimeSpan.FromSeconds(2));
-                            var splitFadeTop = new DoubleAnimation(_bowPos.Y, _bowPos.Y + splitVel.Y * 40, TimeSpan.FromSeconds(2));
-                            splitFadeTop.Completed += (_, _) => { try { GameCanvas.Children.Remove(splitShape); } catch { } };
-                            splitShape.BeginAnimation(Canvas.LeftProperty, splitFade);
-                            splitShape.BeginAnimation(Canvas.TopProperty, splitFadeTop);
+                            var splitMoveX = new DoubleAnimation(_bowPos.X - 6, _bowPos.X + splitVel.X * 40, TimeSpan.FromSeconds(2));
+                            var splitMoveY = new DoubleAnimation(_bowPos.Y, _bowPos.Y + splitVel.Y * 40, TimeSpan.FromSeconds(2));
+                            splitMoveY.Completed += (_, _) => { try { GameCanvas.Children.Remove(splitShape); } catch { } };
+                            splitShape.BeginAnimation(Canvas.LeftProperty, splitMoveX);
+                            splitShape.BeginAnimation(Canvas.TopProperty, splitMoveY);
                         }
                         catch { }
                     }

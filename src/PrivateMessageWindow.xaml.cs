@@ -221,12 +221,12 @@ namespace GalmeLin.APP
 
             // Falls back to 0 when the application is not App. No message then counts as mine
             // unless its sender id is 0.
-            long currentUserId =
+            long currentPublicUserId =
                 (Application.Current as App)?.CurrentPublicUserId ?? 0;
 
             foreach (PrivateMessageClient message in messages)
             {
-                bool isMine = message.SenderPublicUserId == currentUserId;
+                bool isMine = message.SenderPublicUserId == currentPublicUserId;
 
                 MessagesPanel.Children.Add(
                     CreateMessageBubble(
