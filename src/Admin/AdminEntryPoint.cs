@@ -11,7 +11,7 @@ namespace GalmeLin.APP.Admin;
 public static class AdminEntryPoint
 {
     private const string ButtonName = "AdminPanelButton";
-    private const string HostTag = "AdminButtonInjected";
+    private const string AdminButtonTag = "AdminButtonInjected";
     private static bool _refreshInProgress = false;
 
     /// <summary>
@@ -159,7 +159,7 @@ public static class AdminEntryPoint
             if (mainWindow.FindName(ButtonName) is Button byName)
                 return byName;
             // Fallback: tree walk by Tag
-            return FindInTree(mainWindow, el => el is Button b && b.Tag as string == HostTag) as Button;
+            return FindInTree(mainWindow, el => el is Button b && b.Tag as string == AdminButtonTag) as Button;
         }
         catch { return null; }
     }
@@ -242,7 +242,7 @@ public static class AdminEntryPoint
         var btn = new Button
         {
             Name = ButtonName,
-            Tag = HostTag,
+            Tag = AdminButtonTag,
             Width = 42,
             Height = 42,
             Margin = new Thickness(0, 0, 10, 0),

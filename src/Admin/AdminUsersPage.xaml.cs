@@ -507,8 +507,8 @@ public partial class AdminUsersPage : UserControl
             }
 
             // ─── 3. Permission check ───
-            var pm2 = PermissionManager.Instance;
-            if (pm2.IsLoaded && !pm2.Has("users.delete") && !pm2.IsSuperAdmin)
+            var permissionManager = PermissionManager.Instance;
+            if (permissionManager.IsLoaded && !permissionManager.Has("users.delete") && !permissionManager.IsSuperAdmin)
             {
                 MessageBox.Show("شما دسترسی حذف کاربر را ندارید.",
                     "خطا", MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -163,8 +163,8 @@ public partial class PahlevanGamePlay : UserControl
         // completes empty.
         if (_stage.BasicPool == null || _stage.BasicPool.Length == 0 || BattleCanvas == null) return;
 
-        var cfgId = _stage.BasicPool[_rng.Next(_stage.BasicPool.Length)];
-        var enCfg = PahlevanEnemyRegistry.Get(cfgId);
+        var enemyType = _stage.BasicPool[_rng.Next(_stage.BasicPool.Length)];
+        var enCfg = PahlevanEnemyRegistry.Get(enemyType);
 
         var visual = new TextBlock
         {
@@ -299,18 +299,18 @@ public partial class PahlevanGamePlay : UserControl
 
         // Damage is BaseDamage × level factor × prestige factor. BaseDamage 10, damage level 3 and
         // prestige 2 give 10 × 1.2 × 1.4 = 16.8, shown as 16 by the int cast.
-        double dmgFlat = 1.0 + (_data.HeroDamageLevel - 1) * 0.1;
+        double damageLevelFactor = 1.0 + (_data.HeroDamageLevel - 1) * 0.1;
         double prestigeMult = 1.0 + _data.PrestigeLevel * 0.2;
-        double finalDmg = hero.Config.BaseDamage * dmgFlat * prestigeMult;
+        double finalDmg = hero.Config.BaseDamage * damageLevelFactor * prestigeMult;
         target.CurrentHp -= finalDmg;
         AnimateHeroShoot(hero, target.Position);
         ShowFloatingDamage($"-{(int)finalDmg}", target.Position);
         FlashEnemyRed(target);
-        double spdFlat = 1.0 + (_data.HeroAttackSpeedLevel - 1) * 0.05;
+        double attackSpeedLevelFactor = 1.0 + (_data.HeroAttackSpeedLevel - 1) * 0.05;
         // The cooldown is the reciprocal of the attack rate. Max(0.1, …) keeps the divisor at
         // least 0.1, so a cooldown never exceeds 10 s. BaseAttackSpeed 2 at speed level 5 gives 2
         // × 1.2 = 2.4 attacks per second, about 0.417 s apart.
-        hero.CooldownEnd = now.AddSeconds(1.0 / Math.Max(0.1, hero.Config.BaseAttackSpeed * spdFlat));
+        hero.CooldownEnd = now.AddSeconds(1.0 / Math.Max(0.1, hero.Config.BaseAttackSpeed * attackSpeedLevelFactor));
 
         // Visuals fire first, so the damage text appears at the target even on the killing hit.
         if (target.CurrentHp <= 0)
@@ -346,9 +346,9 @@ public partial class PahlevanGamePlay : UserControl
 
         // Gold uses +10% per rate level and +10% per prestige. GoldReward 10, rate level 3 and
         // prestige 1 give 10 × 1.2 × 1.1 = 13.2, truncated to 13.
-        double rateFlat = 1.0 + (_data.GoldRateLevel - 1) * 0.1;
+        double goldRateFactor = 1.0 + (_data.GoldRateLevel - 1) * 0.1;
         double prestigeMult = 1.0 + _data.PrestigeLevel * 0.1;
-        var reward = (int)(en.Config.GoldReward * rateFlat * prestigeMult);
+        var reward = (int)(en.Config.GoldReward * goldRateFactor * prestigeMult);
         _gold += reward;
         _sessionGoldEarned += reward;
         _enemiesKilled++;
@@ -456,8 +456,8 @@ public partial class PahlevanGamePlay : UserControl
             {
                 try
                 {
-                    var vuf = _slots[i]!.Visual;
-                    if (vuf != null) BattleCanvas?.Children.Remove(vuf);
+                    var heroVisual = _slots[i]!.Visual;
+                    if (heroVisual != null) BattleCanvas?.Children.Remove(heroVisual);
                 }
                 catch { }
             }
@@ -680,9 +680,9 @@ public partial class PahlevanGamePlay : UserControl
 
         // This is the slot's centre, not its corner, mapped into canvas coordinates. Range checks
         // and shot origins use it.
-        var slotTopLeft = slotBorder.TranslatePoint(new Point(slotBorder.ActualWidth / 2, slotBorder.ActualHeight / 2), BattleCanvas);
+        var slotCenter = slotBorder.TranslatePoint(new Point(slotBorder.ActualWidth / 2, slotBorder.ActualHeight / 2), BattleCanvas);
 
-        double posY = slotTopLeft.Y;
+        double posY = slotCenter.Y;
         // Keep the hero above the 30 px base strip at the bottom of the canvas.
         if (posY > BattleCanvas.ActualHeight - 30) posY = BattleCanvas.ActualHeight - 30;
 
@@ -694,7 +694,7 @@ public partial class PahlevanGamePlay : UserControl
         {
             string color = cfg.Id == PahlevanHeroId.Arash ? "#FBBF24" : "#F97316";
             visualElem = CreateArcherVisual(color);
-            Canvas.SetLeft(visualElem, slotTopLeft.X - 30);
+            Canvas.SetLeft(visualElem, slotCenter.X - 30);
             Canvas.SetTop(visualElem, posY - 50);
         }
         else
@@ -704,7 +704,7 @@ public partial class PahlevanGamePlay : UserControl
                 Text = cfg.Emoji,
                 FontSize = 36
             };
-            Canvas.SetLeft(visual, slotTopLeft.X - 18);
+            Canvas.SetLeft(visual, slotCenter.X - 18);
             Canvas.SetTop(visual, posY - 18);
             visualElem = visual;
         }
@@ -718,14 +718,14 @@ public partial class PahlevanGamePlay : UserControl
         {
             Config = cfg,
             Visual = visualElem,
-            Position = new Point(slotTopLeft.X, posY),
+            Position = new Point(slotCenter.X, posY),
             CooldownEnd = DateTime.MinValue
         };
 
         slotBorder.Background = new SolidColorBrush(Color.FromArgb(0x44, 0xFB, 0xBF, 0x24));
         slotBorder.BorderBrush = new SolidColorBrush(Color.FromRgb(251, 191, 36));
 
-        ShowFloatingText(cfg.NameFa, new Point(slotTopLeft.X - 30, posY - 40), "#10B981");
+        ShowFloatingText(cfg.NameFa, new Point(slotCenter.X - 30, posY - 40), "#10B981");
 
         if (HeroSlotsPanel != null)
         {
@@ -929,11 +929,11 @@ public partial class PahlevanGamePlay : UserControl
             if (hours < 0.05) return;
             if (hours > 8) hours = 8;
 
-            double rateFlat = 1.0 + (_data.GoldRateLevel - 1) * 0.1;
+            double goldRateFactor = 1.0 + (_data.GoldRateLevel - 1) * 0.1;
             double prestigeMult = 1.0 + _data.PrestigeLevel * 0.1;
             // The base rate is 600 gold per hour. 2.5 h at rate level 2 and prestige 1 gives 2.5 ×
             // 600 × 1.1 × 1.1 = 1815.
-            int gained = (int)(hours * 600 * rateFlat * prestigeMult);
+            int gained = (int)(hours * 600 * goldRateFactor * prestigeMult);
             if (gained > 0)
             {
                 _data.OfflineGold = gained;

@@ -180,9 +180,9 @@ namespace GalmeLin.APP.Shahnameh
             grid.Children.Add(weaponText);
 
             // Stats (row 3)
-            var bio = new StackPanel();
-            bio.VerticalAlignment = System.Windows.VerticalAlignment.Center;
-            bio.Children.Add(new TextBlock
+            var statsPanel = new StackPanel();
+            statsPanel.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+            statsPanel.Children.Add(new TextBlock
             {
                 Text = "سرعت: " + cfg.SpeedStars,
                 FontSize = 9,
@@ -190,7 +190,7 @@ namespace GalmeLin.APP.Shahnameh
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
                 Margin = new Thickness(0, 2, 0, 0)
             });
-            bio.Children.Add(new TextBlock
+            statsPanel.Children.Add(new TextBlock
             {
                 Text = "دمیج: " + cfg.DamageStars,
                 FontSize = 9,
@@ -198,8 +198,8 @@ namespace GalmeLin.APP.Shahnameh
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
                 Margin = new Thickness(0, 2, 0, 0)
             });
-            Grid.SetRow(bio, 3);
-            grid.Children.Add(bio);
+            Grid.SetRow(statsPanel, 3);
+            grid.Children.Add(statsPanel);
 
             // Tier label (row 4)
             var tierText = new TextBlock

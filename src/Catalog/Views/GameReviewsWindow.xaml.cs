@@ -217,7 +217,7 @@ public partial class GameReviewsWindow : Window
         int[] counts = { s.Rating5Count, s.Rating4Count, s.Rating3Count, s.Rating2Count, s.Rating1Count };
         // At least 1, so a game with no reviews divides by 1 instead of 0. For example, 4
         // five-star reviews out of 10 gives 0.4 × 300 = 120 px.
-        int max = Math.Max(1, s.ReviewCount);
+        int totalReviews = Math.Max(1, s.ReviewCount);
 
         for (int star = 5; star >= 1; star--)
         {
@@ -248,7 +248,7 @@ public partial class GameReviewsWindow : Window
             };
             Grid.SetColumn(track, 1);
 
-            var ratio = (double)count / max;
+            var ratio = (double)count / totalReviews;
             var bar = new Border
             {
                 Height = 8,
