@@ -208,7 +208,7 @@ namespace GalmeLin.APP
                 StartRain();
         }
 
-        // ============= FEATURE 3: DYNAMIC SKY CHANGE =============
+        // ============= DYNAMIC SKY CHANGE =============
 
         // Returns the phase index for a given score
         private int GetSkyPhaseForScore(int score)
@@ -280,7 +280,7 @@ namespace GalmeLin.APP
             _nightSkyCanvas.Background = brush;
         }
 
-        // ============= FEATURE 4: RAIN SYSTEM =============
+        // ============= RAIN SYSTEM =============
 
         private void StartRain()
         {
@@ -421,7 +421,7 @@ namespace GalmeLin.APP
             catch { }
         }
 
-        // ============= FEATURE 5: RECORD CELEBRATION =============
+        // ============= RECORD CELEBRATION =============
 
         /// <summary>
         /// Triggers the full record celebration: slow-motion, gold flash,

@@ -31,7 +31,7 @@ namespace GalmeLin.APP;
 
 public partial class MainWindow
 {
-    // ==================== NEW HELPER FUNCTIONS ====================
+    // ==================== HELPER FUNCTIONS ====================
 
     /// <summary>
     /// New VPN Server Card Status UI Update.

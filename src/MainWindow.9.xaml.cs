@@ -89,7 +89,7 @@ public partial class MainWindow
                 var tiltX = (pos.X - w / 2) / (w / 2);
                 var tiltY = -((pos.Y - h / 2) / (h / 2));
 
-                // Dev-Loop: تکان از جهت حرکت ماوس
+                // تکان از جهت حرکت ماوس
                 const double TiltAmplitude = 8.0;
                 // Clamped to -1..1 before scaling, so the skew never exceeds ±8 degrees; a tilt of
                 // 0.5 gives 4 degrees.
@@ -122,7 +122,7 @@ public partial class MainWindow
             catch { }
         };
 
-        // Dev-Loop: مقیاس بزرگ‌تر + نور قوی‌تر
+        // مقیاس بزرگ‌تر + نور قوی‌تر
         card.MouseEnter += (_, _) =>
         {
             var ease = new System.Windows.Media.Animation.CubicEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut };
@@ -138,7 +138,7 @@ public partial class MainWindow
             shadow.BeginAnimation(System.Windows.Media.Effects.DropShadowEffect.BlurRadiusProperty, blur);
             shadow.BeginAnimation(System.Windows.Media.Effects.DropShadowEffect.OpacityProperty, op);
 
-            // Dev-Loop: نور قوی‌تر
+            // نور قوی‌تر
             var lightOpacity = new System.Windows.Media.Animation.DoubleAnimation(0.30, TimeSpan.FromMilliseconds(220)) { EasingFunction = ease };
             lightOverlay.BeginAnimation(UIElement.OpacityProperty, lightOpacity);
 

@@ -14,7 +14,7 @@ namespace GalmeLin.APP;
 
 public partial class MainWindow
 {
-    // ==================== ARROW PHYSICS (rewritten v3.4.5) ====================
+    // ==================== ARROW PHYSICS ====================
     // Simple kinematics with a forward propulsion. No gravity — arrow follows
     // a straight line from bottom-center toward the player's mouse position.
 
@@ -48,7 +48,7 @@ public partial class MainWindow
             }
         }
 
-        // ==================== COLLISION DETECTION (v3.4.5) ====================
+        // ==================== COLLISION DETECTION ====================
         double hitRadius = 15; // generous hit box for the flying arrow (~30px diameter)
         // The loop walks backwards so that removing an entry inside it keeps the remaining indices
         // valid. Only the first hit is handled, because the method returns right after it.
@@ -91,7 +91,7 @@ public partial class MainWindow
         }
     }
 
-    // ==================== MINI GAME (rewritten v3.4.5) ====================
+    // ==================== MINI GAME ====================
     private void SpawnFormation()
     {
         try

@@ -218,7 +218,7 @@ namespace GalmeLin.APP
         }
         #endregion
 
-        #region 10 — LEADERBOARD SYSTEM
+        #region LEADERBOARD SYSTEM
         /// <summary>
         /// Both path helpers create the data folder on every call, so callers can write without
         /// checking it exists.
