@@ -28,7 +28,7 @@ public partial class MainWindow : Window
     // VpnCoordinator.
     private async Task TrySwitchVpnAsync(VpnType target)
     {
-        // This guard and the flag set at 63 run with no await between them on the UI thread, so a
+        // This guard and the flag set below run with no await between them on the UI thread, so a
         // second click cannot get past the check before the flag is set. The finally block always
         // clears it.
         if (_vpnSwitchInProgress) return;
