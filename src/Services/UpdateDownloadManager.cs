@@ -23,22 +23,13 @@ public sealed class UpdateDownloadManager : IDisposable
     public string? DownloadedExePath { get; private set; }
     public string? LastError { get; private set; }
 
-    private void SetPhase(DownloadPhase phase)
-    {
-        if (Phase == phase)
-            return;
-
-        Phase = phase;
-        PhaseChanged?.Invoke(this, phase);
-    }
-
     /// <summary>
-    /// Sets the phase from the download task. The check and the change are made under _sync, but
-    /// PhaseChanged is raised outside it: its handlers wait for the UI thread, which may itself be
-    /// waiting for _sync in Pause, Resume or Cancel. With whileBusy, a download that is paused or
-    /// has finished keeps its phase.
+    /// The check and the change are made under _sync, but PhaseChanged is raised after it is
+    /// released: its handlers wait for the UI thread, which may itself be waiting for _sync in
+    /// Pause, Resume or Cancel while the download task sets a phase. With whileBusy, a download
+    /// that is paused or has finished keeps its phase.
     /// </summary>
-    private void SetPhaseFromDownload(DownloadPhase phase, bool whileBusy)
+    private void SetPhase(DownloadPhase phase, bool whileBusy = false)
     {
         lock (_sync)
         {
@@ -99,16 +90,16 @@ public sealed class UpdateDownloadManager : IDisposable
                         switch (p.State)
                         {
                             case DownloadState.Connecting:
-                                SetPhaseFromDownload(DownloadPhase.Connecting, whileBusy: true);
+                                SetPhase(DownloadPhase.Connecting, whileBusy: true);
                                 break;
                             case DownloadState.Downloading:
-                                SetPhaseFromDownload(DownloadPhase.Downloading, whileBusy: true);
+                                SetPhase(DownloadPhase.Downloading, whileBusy: true);
                                 break;
                             case DownloadState.Resuming:
-                                SetPhaseFromDownload(DownloadPhase.Resuming, whileBusy: true);
+                                SetPhase(DownloadPhase.Resuming, whileBusy: true);
                                 break;
                             case DownloadState.Retrying:
-                                SetPhaseFromDownload(DownloadPhase.Retrying, whileBusy: true);
+                                SetPhase(DownloadPhase.Retrying, whileBusy: true);
                                 break;
                         }
                     });
@@ -122,23 +113,23 @@ public sealed class UpdateDownloadManager : IDisposable
                     if (string.IsNullOrWhiteSpace(path))
                     {
                         LastError = "دانلود ناموفق بود. لطفاً دوباره تلاش کنید.";
-                        SetPhaseFromDownload(DownloadPhase.Failed, whileBusy: false);
+                        SetPhase(DownloadPhase.Failed);
                         return;
                     }
 
                     DownloadedExePath = path;
-                    SetPhaseFromDownload(DownloadPhase.Completed, whileBusy: false);
+                    SetPhase(DownloadPhase.Completed);
                 }
                 catch (OperationCanceledException)
                 {
                     LastError = "دانلود لغو شد.";
-                    SetPhaseFromDownload(DownloadPhase.Cancelled, whileBusy: false);
+                    SetPhase(DownloadPhase.Cancelled);
                 }
                 catch (Exception ex)
                 {
                     LastError = ExceptionTranslator.Translate(ex);
                     AppLogger.Error("UpdateDownloadManager download failed.", "UPDATER", ex);
-                    SetPhaseFromDownload(DownloadPhase.Failed, whileBusy: false);
+                    SetPhase(DownloadPhase.Failed);
                 }
                 finally
                 {
