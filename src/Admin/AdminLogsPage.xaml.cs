@@ -18,7 +18,6 @@ public partial class AdminLogsPage : UserControl
     /// buttons keep it a multiple of PageSize.
     /// </summary>
     private int _offset;
-    private int _loadedOffset;
     private bool _isLoading;
 
     public AdminLogsPage()
@@ -33,7 +32,11 @@ public partial class AdminLogsPage : UserControl
         _client = client;
     }
 
-    public async Task LoadAsync()
+    /// <summary>
+    /// Loads the page at offset, or the current page when none is given. _offset moves only when
+    /// the page has loaded, so a failed or refused load leaves it on the rows shown.
+    /// </summary>
+    public async Task LoadAsync(int? offset = null)
     {
         if (_client == null || _isLoading)
             return;
@@ -43,18 +46,17 @@ public partial class AdminLogsPage : UserControl
             _isLoading = true;
             StatusText.Text = "در حال بارگذاری...";
 
-            AdminResult<System.Collections.Generic.List<AdminAuditLogInfo>> result = await _client.GetLogsAsync(PageSize, _offset);
+            AdminResult<System.Collections.Generic.List<AdminAuditLogInfo>> result = await _client.GetLogsAsync(PageSize, offset ?? _offset);
             if (!result.IsSuccess)
             {
                 AppLogger.Warning("AdminLogsPage load failed: " + result.Error, "ADMIN");
                 StatusText.Text = result.Error!;
-                _offset = _loadedOffset;
                 // On failure the previous rows, status range and button states stay as they were.
                 return;
             }
 
             _rows.Clear();
-            _loadedOffset = _offset;
+            _offset = offset ?? _offset;
             foreach (AdminAuditLogInfo log in result.Data!)
             {
                 _rows.Add(AdminLogRowVm.FromModel(log));
@@ -76,7 +78,6 @@ public partial class AdminLogsPage : UserControl
         {
             AppLogger.Error("AdminLogsPage.LoadAsync failed.", "ADMIN", ex);
             StatusText.Text = "خطای غیرمنتظره در بارگذاری لاگ‌ها.";
-            _offset = _loadedOffset;
         }
         finally
         {
@@ -86,28 +87,19 @@ public partial class AdminLogsPage : UserControl
 
     private async void RefreshButton_Click(object sender, RoutedEventArgs e)
     {
-        if (_isLoading)
-            return;
         // Refresh always returns to the first page.
-        _offset = 0;
-        await LoadAsync();
+        await LoadAsync(0);
     }
 
     private async void PrevButton_Click(object sender, RoutedEventArgs e)
     {
-        if (_isLoading)
-            return;
         // Clamped so going back never produces a negative offset.
-        _offset = System.Math.Max(0, _offset - PageSize);
-        await LoadAsync();
+        await LoadAsync(System.Math.Max(0, _offset - PageSize));
     }
 
     private async void NextButton_Click(object sender, RoutedEventArgs e)
     {
-        if (_isLoading)
-            return;
-        _offset += PageSize;
-        await LoadAsync();
+        await LoadAsync(_offset + PageSize);
     }
 }
 
