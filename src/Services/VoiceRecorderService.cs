@@ -30,6 +30,7 @@ public sealed class VoiceRecorderService : IDisposable
     // A clip the 60 s limit stopped, kept for the next StopRecordingAsync as if the user had stopped it.
     private string? _unsentFilePath;
     private bool _stoppingAtLimit;
+    private bool _cancelling;
 
     public bool IsRecording
     {
@@ -186,9 +187,9 @@ public sealed class VoiceRecorderService : IDisposable
     }
 
     /// <summary>
-    /// Completes once OnRecordingStopped has run, so IsRecording is false by then. On a normal
-    /// stop the file is kept and RecordingStopped still fires; only a failed stop deletes it here.
-    /// A clip the limit stopped and no stop has taken is deleted.
+    /// Completes once OnRecordingStopped has run, so IsRecording is false by then. The file is
+    /// deleted and RecordingStopped does not fire. A clip the limit stopped and no stop has taken
+    /// is deleted.
     /// </summary>
     public Task CancelRecordingAsync()
     {
@@ -202,6 +203,7 @@ public sealed class VoiceRecorderService : IDisposable
             }
 
             _stoppingAtLimit = false;
+            _cancelling = true;
 
             try
             {
@@ -432,6 +434,14 @@ public sealed class VoiceRecorderService : IDisposable
             stopped = _stopped;
             _stopped = null;
 
+            // A cancel discards the file and skips RecordingStopped.
+            if (_cancelling)
+            {
+                CleanupRecordingResources(deleteFile: true);
+                stopped?.TrySetResult(null);
+                return;
+            }
+
             // A capture error discards the file and skips RecordingStopped.
             if (e.Exception is not null)
             {
@@ -546,6 +556,7 @@ public sealed class VoiceRecorderService : IDisposable
             _recordingStartedAtUtc = default;
             _unsentFilePath = null;
             _stoppingAtLimit = false;
+            _cancelling = false;
         }
 
         if (deleteFile && !string.IsNullOrWhiteSpace(filePath))
