@@ -965,9 +965,19 @@ namespace GalmeLin.APP.Shahnameh
         {
             _isPaused = !_isPaused;
             PauseButton.Content = _isPaused ? "▶" : "⏸";
-            // The wave clock stands still while paused: resuming moves its start on by the pause.
+            // The wave clock, boosts, combo and cooldown stand still while paused: resuming moves
+            // them on by the pause.
             if (_isPaused) _pausedAt = DateTime.UtcNow;
-            else _waveStartTime += DateTime.UtcNow - _pausedAt;
+            else
+            {
+                var paused = DateTime.UtcNow - _pausedAt;
+                _waveStartTime += paused;
+                _powerUpEndTime += paused;
+                _invulnerableUntil += paused;
+                _slowMeteorsUntil += paused;
+                _abilityCooldownEnd += paused;
+                _lastHitTime += paused;
+            }
         }
 
         /// <summary>
